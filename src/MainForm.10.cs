@@ -664,13 +664,13 @@ namespace ElmeZo
         {
             Status("Sürüm ölçülüyor...");
             var lastSource = await Task.Run(delegate { return CurrentSource(); });
-            string currentVersion = ShortVersion(ReadExeVersion(Source));
+            string currentVersion = ShortVersion(ReadExeVersion(AppExeOf(Source)));
             Log("Yüklü sürüm: " + currentVersion);
             if (lastSource == null)
                 Log("Mevcut sürüm: kaynak okunamadı — sürüm denetimi yapılmadan devam edilecek.");
             else
             {
-                string latestVersion = ShortVersion(ReadExeVersion(lastSource));
+                string latestVersion = ShortVersion(ReadExeVersion(AppExeOf(lastSource)));
                 Log("Son sürüm:   " + latestVersion);
                 // When Reached(Source) is true, a warning is logged, the hash comparison is
                 // skipped, and control falls through to the update steps.

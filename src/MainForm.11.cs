@@ -320,7 +320,7 @@ namespace ElmeZo
                 Color col = cur[0] == 0 ? FlAmber : (FlBlue);
                 // With no total, pct is 0; for 30 of 120 files it is 0.25, drawn as "25%".
                 double pct = tot[0] <= 0 ? 0 : (double)cur[0] / tot[0];
-                Theme.FigBar(g, new Rectangle(32, 84, body.Width - 64, 10), col, pct, opIndeterminate, break0);
+                Theme.FigBar(g, new Rectangle(32, 84, body.Width - 64, 10), col, pct);
                 // Until a total is reported, only the status text is drawn, in a larger font,
                 // instead of the counts.
                 if (tot[0] > 0) {

@@ -170,7 +170,7 @@ namespace ElmeZo
             // executable name has no main window. The current process is excluded by id, and a
             // process that throws while being read is counted as no match.
             if (BrowserLockConfig.TestMode)
-                return Process.GetProcessesByName(Path.GetFileNameWithoutExtension(Application.ExecutablePath))
+                return Native.SameExeProcesses()
                     .Any(p => { try { return p.Id != Process.GetCurrentProcess().Id && p.MainWindowHandle == IntPtr.Zero; } catch { return false; } });
             // Outside test mode, the answer comes only from the service check.
             return BrowserGuardService.Running();

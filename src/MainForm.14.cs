@@ -612,10 +612,10 @@ namespace ElmeZo
                 PaintCard(g, new RectangleF(0.5f, infoY + 0.5f, W - 1.5f, infoH - 1),
                     Theme.Mix(Theme.Background, BlIndigo, 0.06f), Theme.Mix(Theme.Background, BlIndigo, 0.25f), 12f);
                 // _blHero is passed by reference so ResImage can keep the loaded image in that
-                // field between paints. The picture fills a 300 px box on the left with a 45%
-                // overlay.
+                // field between paints. The picture fills a 300 px box on the left, focused at 45%
+                // of its width.
                 DrawCover(g, ResImage("bl_hero.jpg", ref _blHero),
-                    new RectangleF(10, infoY + 10, 300, infoH - 20), cornerRadius: 10f, overlay: 0.45f);
+                    new RectangleF(10, infoY + 10, 300, infoH - 20), radius: 10f, focusX: 0.45f);
                 // The text column starts at x 330, to the right of the picture.
                 int tx = 330;
                 using (Font f = new Font("Segoe MDL2 Assets", 15F, GraphicsUnit.Pixel))

@@ -26,7 +26,7 @@ namespace ElmeZo
         /// </summary>
         private static void StopTestAgents()
         {
-            foreach (Process p in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(Application.ExecutablePath)))
+            foreach (Process p in Native.SameExeProcesses())
             {
                 // Each kill sits in its own try block, so a process that has already exited or
                 // cannot be opened does not stop the loop over the rest.

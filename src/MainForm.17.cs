@@ -28,7 +28,7 @@ namespace ElmeZo
     internal partial class MainForm : Form
     {
         // ---------- KAYIT FORMU (ilk Süper Admin veya yeni kullanıcı talebi) ----------
-        void ShowRegisterDialog(bool first)
+        void ShowRegisterDialog(bool first, string prefillEmail = null, string prefillPw = null)
         {
             // The dialog is shown with ShowDialog at the end of this method, so the method blocks
             // until it closes; every handler below is a closure over these locals.
@@ -52,6 +52,9 @@ namespace ElmeZo
             // body is docked to fill the dialog, while head and footer are placed at fixed
             // coordinates and sized for a 561-pixel-wide client area.
             Panel body = new Panel(); body.BackColor = Color.White; body.Dock = DockStyle.Fill;
+            // The content runs past the footer, so the body scrolls; the margin lets its last line
+            // clear the 80-pixel footer.
+            body.AutoScroll = true; body.AutoScrollMargin = new Size(0, 96);
 
             // ---------- Üst bant ----------
             Panel head = new Panel();
@@ -97,7 +100,7 @@ namespace ElmeZo
             y = 186;
 
             // ---------- Ad + Soyad (yan yana) ----------
-            TextBox tbFirst = AddField(body, "Ad", 28, y, 30, 'M', 500, FH);
+            TextBox tbFirst = AddField(body, "Ad", 28, y, 30, 'M', 500, FH, 230);
             // Sits to the right of the first-name field at x = 36 + 230 = 266; the last two
             // arguments evaluate to 190 (cw - 230 - 8) and 238.
             TextBox tbLast  = AddField(body, "Soyad", 36 + 230, y, 30, 'M', 500, FH, cw - 230 - 8, (230+8) + 36 - 36);
@@ -181,6 +184,9 @@ namespace ElmeZo
                 strength.ForeColor = sc <= 2 ? Color.FromArgb(200, 60, 60) : (sc <= 4 ? Color.FromArgb(190, 120, 20) : Color.FromArgb(34, 150, 80));
                 bar.Invalidate(); rules.Invalidate();
             };
+            // Giriş sayfasında yazılanlar (varsa) forma taşınır.
+            if (!string.IsNullOrEmpty(prefillEmail)) email.Text = prefillEmail;
+            if (!string.IsNullOrEmpty(prefillPw)) pass.Text = prefillPw;
             // Extra gap after the rules panel before the gender block.
             y += 28;
 
@@ -313,9 +319,10 @@ namespace ElmeZo
             // 98 header + body content + 80 footer; content placed below y = 592 is covered by the
             // footer.
             dlg.ClientSize = new Size(561, 672);
-            dlg.Controls.Add(body);
+            // head and footer are added before body so they stay in front of it.
             dlg.Controls.Add(head);
             dlg.Controls.Add(footer);
+            dlg.Controls.Add(body);
             // Focus is set on Shown rather than before ShowDialog, because the controls are not
             // yet visible before then.
             dlg.Shown += delegate(object s, EventArgs e) { tbFirst.Focus(); };
@@ -350,6 +357,7 @@ namespace ElmeZo
                 // No field is focused here because the fix is to tick the consent box or use the
                 // link.
                 if (!chkKvkk.Checked)        { msg.ForeColor = errRed; msg.Text = "Devam etmek için KVKK metnini onaylamalısınız."; return; }
+                if (!VerifyEmailOwnership(dlg, em)) { msg.ForeColor = errRed; msg.Text = "E-posta adresi doğrulanmadı."; email.Focus(); return; }
 
                 AuthRole role = first ? AuthRole.SuperAdmin : AuthRole.User;
                 // Stores an empty string for "not specified" so the admin notice can omit the
@@ -537,7 +545,7 @@ namespace ElmeZo
 
                 // ---- düzenlenebilir alanlar ----
                 // Ulusal önek ve GSM alanı kendi kutusunda.
-                Panel cc = new Panel(); cc.Size = new Size(75, FH); cc.Location = new Point(28, 236); cc.BackColor = Color.White;
+                Panel cc = new Panel(); cc.Size = new Size(75, FH); cc.Location = new Point(28, 266); cc.BackColor = Color.White;
                 // The +90 prefix box is display-only: it is painted, takes no input, and the
                 // prefix is never added to the saved number.
                 cc.Paint += delegate(object s, PaintEventArgs e)
@@ -560,18 +568,20 @@ namespace ElmeZo
                 };
                 // Added to body before the phone field is created, which starts at x = 103, right
                 // after this 75-pixel box.
-                body.Controls.Add(cc); Reg(cc, 28, 236, 75, FH);
+                body.Controls.Add(cc); Reg(cc, 28, 266, 75, FH);
                 // The phone field starts at x = 103, flush against the prefix box.
-                TextBox tbPhone = AddField(body, "GSM Numarası", 103, 236, 31, 'E', 15, FH, 354, 355);
+                TextBox tbPhone = AddField(body, "GSM Numarası", 103, 266, 31, 'E', 15, FH, 354, 355);
 
-                // The name fields are created after the phone field but sit above it at y = 158,
+                // The name fields are created after the phone field but sit above it at y = 210,
                 // so creation order does not follow screen order.
-                TextBox tbFirst = AddField(body, "Ad", 28, 158, 30, 'M', 500, FH, 241, 268);
-                TextBox tbLast = AddField(body, "Soyad", 280, 158, 30, 'M', 500, FH, 237, 264);
+                TextBox tbFirst = AddField(body, "Ad", 28, 210, 30, 'M', 500, FH, 241, 268);
+                TextBox tbLast = AddField(body, "Soyad", 280, 210, 30, 'M', 500, FH, 237, 264);
+                // The boxes start with the account's current values, before the change handlers below.
+                tbFirst.Text = me.FirstName; tbLast.Text = me.LastName; tbPhone.Text = me.Phone;
 
                 // ---- bilgi satırı + mesaj ----
                 Label phNote = new Label(); phNote.Text = "";
-                phNote.AutoSize = false; phNote.Size = new Size(489, 18); phNote.Location = new Point(28, 290);
+                phNote.AutoSize = false; phNote.Size = new Size(489, 18); phNote.Location = new Point(28, 316);
                 phNote.ForeColor = Color.FromArgb(95, 100, 112); phNote.Font = new Font("Calibri", 9f); phNote.BackColor = Color.White;
                 phNote.TextAlign = ContentAlignment.BottomLeft;
                 body.Controls.Add(phNote);
@@ -653,9 +663,9 @@ namespace ElmeZo
 
                 // 98 header + content + 80 footer: the footer at 394 ends exactly at 474.
                 dlg.ClientSize = new Size(561, 474);
-                dlg.Controls.Add(body);
                 dlg.Controls.Add(head);
                 dlg.Controls.Add(footer);
+                dlg.Controls.Add(body);
                 dlg.AcceptButton = btnApply;
                 dlg.CancelButton = btnClose;
 

@@ -1,10 +1,10 @@
 /*
  * Builds the sign-in page as a tree of Windows Forms controls, plus several modal dialogs used
  * around it. Paint, click and input handlers are closures that share local state: the current
- * step, the user from an unverified login, and the last accepted login result, each held in a
- * one-element array so every delegate sees the same value. The action button validates the e-mail
- * and password, calls the server client's Login, and either opens a session or stops with a
- * message. The code boxes send an authenticator code for a second login. The other dialogs each
+ * step, the user of the accepted login, and that login's result, each held in a one-element
+ * array so every delegate sees the same value. The action button and the code boxes are handled by
+ * bn (MainForm.16.cs): Accounts.Login with the e-mail and password, then Accounts.Verify with the
+ * six-digit authenticator code, which opens the session. The other dialogs each
  * build their own controls, run modally, and return a result after closing.
  */
 using System;
@@ -292,144 +292,20 @@ namespace ElmeZo
             Label lbHint = new Label { Dock = DockStyle.Top, Height = 40, Text = "Google Authenticator uygulamanızda WELRETOR Security hesabı için görünen 6 haneli kodu girin.", Font = new Font("Segoe UI", 8.75f), ForeColor = mutedC, BackColor = Color.Transparent };
             s2.Controls.Add(use6); s2.Controls.Add(codeRow); s2.Controls.Add(lbO); s2.Controls.Add(lbHint);
 
-            // Shared between the action handler and the code handler: the user from an
-            // "unverified" login result. The code handler later reads its e-mail and role.
+            // Shared with the handler half bn: the user of the accepted login, that login's result
+            // (Verify needs it), and whether the code completed the first authenticator activation.
             AuthUser[] cur = { null };
-            // The last login result that was accepted, either "ok" or "unverified". OpenSession
-            // and the pending-requests button read their data from it.
             LoginResult[] curLogin = { null };
             bool[] firstAct = { false };
 
-            EventHandler act = delegate
-            {
-                // Every attempt starts by clearing the status line, so an old error never stays
-                // next to a new result.
-                msg.ForeColor = mutedC; msg.Text = "";
-                // While firstAct[0] is true, no login is attempted and only the first-registration
-                // hint is shown.
-                if (firstAct[0])
-                {
-                    msg.ForeColor = errRed;
-                    msg.Text = "Sistemde kullanıcı yok. " + AccountsSuperAdminEmail() + " ilk kayıt için şifreyi <INITIAL_PASSWORD> ile girin; kurulum için e-postanızı deneyin.";
-                    return;
-                }
-                string email = emailBox != null ? emailBox.Text.Trim() : "", pass = passBox != null ? passBox.Text : "";
-                // Local checks run in order: e-mail format first, then a non-empty password. The
-                // server is contacted only when both pass.
-                if (!IsValidEmail(email)) { msg.ForeColor = errRed; msg.Text = "Geçerli bir e-posta girin."; return; }
-                if (pass.Length == 0) { msg.ForeColor = errRed; msg.Text = "Şifre girin."; return; }
-
-                // Only "ok", and "unverified" with a non-null Temp, fall through to open a
-                // session. "pending", "locked", "wrongtotp" and every other code return early
-                // after showing a message.
-                LoginResult res = GetServerClient().Login(email, pass);
-                if (res.Code == "ok")
-                {
-                    curLogin[0] = res;
-                    if (res.User != null) Log("Önbellek: " + email);
-                }
-                else if (res.Code == "unverified" && res.Temp != null)
-                {
-                    // For an unverified device the user is also kept in cur so the code step can
-                    // send the second login with that e-mail.
-                    curLogin[0] = res;
-                    cur[0] = res.User;
-                    if (res.User != null) Log("Yeni cihaz doğrulandı: " + email);
-                }
-                else if (res.Code == "pending")
-                {
-                    msg.ForeColor = mutedC; msg.Text = "Çevrimdışı kayıt talebiniz onay bekliyor: " + email;
-                    MessageBox.Show("Çevrimdışı açılan kayıt talebiniz yöneticiye bildirildi." + Environment.NewLine +
-                        "Bu hesapla, daha önce girdiğiniz şifre ve Google Authenticator kodu ile sunucu bağlantısı olduğunda tekrar deneyin.",
-                        "Talep onay bekliyor", MessageBoxButtons.OK, MessageBoxIcon.Information);
-                    return;
-                }
-                else if (res.Code == "locked")
-                {
-                    msg.ForeColor = errRed; msg.Text = "Çok fazla yanlış deneme. 15 dk bekleyin.";
-                    MessageBox.Show("Çok fazla başarısız deneme yapıldı." + Environment.NewLine + "Lütfen 15 dakika bekleyip tekrar deneyin.",
-                        "Hesap Geçici Olarak Kilitlendi", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                    return;
-                }
-                else if (res.Code == "wrongtotp")
-                {
-                    msg.ForeColor = errRed; msg.Text = res.Message;
-                    return;
-                }
-                else
-                {
-                    string message = res.Message;
-                    // The server's message is replaced with the generic wrong-credentials text
-                    // when it is empty, when it equals the connection-required message, or when
-                    // Accounts.LastTotpUri is empty.
-                    if (string.IsNullOrEmpty(message) || message == AccountsConnectionRequired() || string.IsNullOrEmpty(Accounts.LastTotpUri))
-                    {
-                        message = "E-posta veya şifre hatalı.";
-                    }
-                    msg.ForeColor = errRed; msg.Text = message;
-                    MessageBox.Show(message, "Giriş Başarısız", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                    // Selecting the whole password lets the user type over it straight away after
-                    // the error box closes.
-                    passBox.SelectAll(); passBox.Focus();
-                    return;
-                }
-                // A session opened from an unverified result is opened with silent set to true.
-                // Only an "ok" result opens it with silent false.
-                bool silent = curLogin[0].Code == "unverified";
-                OpenSession(curLogin[0].User, curLogin[0].Token, chk != null ? chk.Checked : false, curLogin[0].Total, curLogin[0].Active, curLogin[0].Users, curLogin[0].Pending, silent);
-                if (curLogin[0].Code == "ok")
-                {
-                    // The pending button appears only for the Owner or Admin roles when at least
-                    // one pending request exists. With 3 pending requests the caption reads
-                    // "Bekleyen Talepler (3)"; with none, or with a null list, the count shows 0.
-                    pendingBtn.Visible = (curLogin[0].User.Role == "Owner" || curLogin[0].User.Role == "Admin") && curLogin[0].Pending != null && curLogin[0].Pending.Count > 0;
-                    pendingBtn.Text = "Bekleyen Talepler (" + (curLogin[0].Pending != null ? curLogin[0].Pending.Count : 0) + ")";
-                }
-                else { pendingBtn.Visible = false; pendingBtn.Text = "Bekleyen Talepler (0)"; }
-            };
-            actBtn.Click += act;
-
-            // Runs when all code boxes are filled. It logs in again with only the e-mail taken
-            // from cur and the code, leaving the password and the other arguments null.
-            otp.Completed += delegate (string code)
-            {
-                msg.ForeColor = mutedC; msg.Text = "";
-                string email = cur[0].Email;
-                LoginResult res = null;
-                // Exceptions from the login call are swallowed. res then stays null and the
-                // handler falls through to the generic "wrong code" message.
-                try { res = GetServerClient().Login(email, null, null, null, code); } catch { }
-                if (res != null && res.Code == "ok")
-                {
-                    curLogin[0] = res;
-                    // MinimizeLater is requested before the session opens.
-                    MinimizeLater();
-                    // This OpenSession call passes five arguments and leaves out the user list,
-                    // the pending list and the silent flag that the password path passes.
-                    OpenSession(res.User, res.Token, chk.Checked, res.Total, res.Active);
-                    pendingBtn.Visible = (res.User.Role == "Owner" || res.User.Role == "Admin") && res.Pending != null && res.Pending.Count > 0;
-                    pendingBtn.Text = "Bekleyen Talepler (" + (res.Pending != null ? res.Pending.Count : 0) + ")";
-                    // The log branch checks the role stored in cur from the earlier unverified
-                    // result, not the role in the new result.
-                    if (cur[0].Role == "Owner" || cur[0].Role == "Admin")
-                        Log("Girişte " + (res.Users != null ? res.Users.Count : 0) + " aktif sunucu kullanıcı alındı.");
-                    else Log("Kullanıcı girişi: " + email);
-                    return;
-                }
-                if (res != null && res.Code == "locked")
-                {
-                    using (StyledMessageBox mb = new StyledMessageBox("Hesap Geçici Olarak Kilitlendi", "Çok fazla yanlış deneme yapıldı.\nLütfen 15 dakika bekleyip tekrar deneyin.", "TAMAM", ClickSafe))
-                        mb.ShowDialog(this);
-                    // After a lockout the page returns to step 1 so the user starts again from the
-                    // credentials.
-                    SwitchStep(1);
-                    return;
-                }
-                msg.ForeColor = errRed; msg.Text = res != null && !string.IsNullOrEmpty(res.Message) ? res.Message : "Kod hatalı. Tekrar deneyin.";
-                // A wrong code empties every box and puts focus back on them, ready for another
-                // attempt.
-                otp.ClearAll(); otp.Focus();
-            };
+            // bn handles the action button and the code boxes; a server session that ends logs out.
+            bn h = new bn { ajr = this, navy = navy, gold = gold, goldDark = goldDark, mutedC = mutedC, errRed = errRed, okGreen = okGreen, fbord = bord,
+                step = step, cur = cur, curLogin = curLogin, firstAct = firstAct, actText = actText, emailBoxOut = emailBoxOut, passBoxOut = passBoxOut,
+                msg = msg, actBtn = actBtn, forgot = forgot, remRow = remRow, chk = chk, clearRow = clearRow, s1 = s1, s2 = s2, steps = steps, otp = otp };
+            h.act = h.OnAction;
+            actBtn.Click += h.act;
+            otp.Completed += h.OnCodeComplete;
+            Accounts.SessionRevoked = OnSessionRevoked;
 
             // Bekleyen Talepler butonunu oluştur
             pendingBtn = new Button

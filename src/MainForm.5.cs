@@ -503,6 +503,7 @@ namespace ElmeZo
             // The flag is set before the dialog opens, so any later call returns at once.
             if (liveUpdating) return;
             liveUpdating = true;
+            if (!demo) { ShowLiveUpdateDialog(newV); liveUpdating = false; return; }
             // Renkler
             Color navy = Color.FromArgb(21, 58, 102), blue = Color.FromArgb(21, 101, 192), gold = Color.FromArgb(214, 170, 92), amber = Color.FromArgb(230, 140, 0), green = Color.FromArgb(22, 163, 74), red = Color.FromArgb(205, 50, 50);
             // The version text is empty when newV is null, leaving only "Yeni bir sürüm bulundu"
@@ -652,6 +653,7 @@ namespace ElmeZo
             // A form shown with ShowDialog is not disposed when it closes, so it is disposed
             // explicitly here.
             dlg.Dispose();
+            liveUpdating = false;
         }
 
 

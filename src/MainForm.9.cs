@@ -412,15 +412,15 @@ namespace ElmeZo
         }
 
         /// <summary>
-        /// Runs a fixed three-line netsh script through cmd and awaits its completion. The
-        /// temporary file name uses Environment.TickCount so that separate runs get different
-        /// names.
+        /// Runs a fixed three-line netsh script through cmd and awaits its completion; true only
+        /// when cmd exits with 0, i.e. the add-rule line succeeded. The temporary file name uses
+        /// Environment.TickCount so that separate runs get different names.
         /// </summary>
         private async Task<bool> DoOpenFirewallPort(string ruleName, string exePath, string port)
         {
             // Sil + Ekle sıralı netsh komutlarını geçici bir cmd dosyasıyla çalıştırır.
             // Yöneticiysek runas ile görünür pencerede; değilsek gizli cmd ile.
-            string batPath = Path.GetTempPath() + "\\eylemcc_fw_" + Environment.TickCount + ".cmd";
+            string batPath = Path.GetTempPath() + "\\eylemcc_fw_" + Environment.TickCount + ".cmd"; int rc = -1;
             // The script deletes the rule with this exact name and the older name made of only the
             // prefix and port, then adds the new rule. Rerunning with the same port therefore
             // replaces the rule instead of duplicating it.
@@ -440,21 +440,21 @@ namespace ElmeZo
                 // Verb "runas" only takes effect with UseShellExecute = true, which also opens a
                 // normal visible console window.
                 var psi = new ProcessStartInfo("cmd.exe", "/C \"" + batPath + "\"") { UseShellExecute = true, WindowStyle = ProcessWindowStyle.Normal, Verb = "runas" };
-                // Any exception from starting or waiting is swallowed, so control always reaches
-                // the cleanup step below.
-                try { await RunAndWait(psi); } catch { }
+                // Any exception from starting or waiting is swallowed (rc stays -1), so control
+                // always reaches the cleanup step below.
+                try { rc = await RunAndWait(psi); } catch { }
             }
             else
             {
                 // This branch runs cmd without a window and without the shell, with both output
                 // streams redirected.
                 var psi = new ProcessStartInfo("cmd.exe", "/C \"" + batPath + "\"") { CreateNoWindow = true, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
-                try { await RunAndWait(psi); } catch { }
+                try { rc = await RunAndWait(psi); } catch { }
             }
             // The temporary script is removed once the process has ended. A failed delete is
             // ignored and leaves the file in the temp folder.
             try { File.Delete(batPath); } catch { }
-            return true;
+            return rc == 0;
         }
 
         // ==================================================================

@@ -3,7 +3,8 @@
  * DrawGlossyLock, DrawSparkle and DrawBrandLockup paint straight onto a Graphics that the caller
  * passes in. MakeFlatRoundButton and RoundInput instead attach event handlers that keep small
  * captured bool arrays as hover, press or focus state, and they repaint whenever that state
- * changes. ShowRegisterDialog lays out a header, a scrolling body of labelled RoundInput fields, a
+ * changes. ShowRegisterDialog hands over to ShowRegisterDialog(bool) (MainForm.17.cs), which
+ * registers; the layout written after that call (no longer shown) is a header, a scrolling body of labelled RoundInput fields, a
  * live password-strength bar with a rule checklist, a consent box and a footer, then shows them
  * modally over this form. Every element sits at a fixed pixel offset taken from a running y value,
  * so moving one row means updating the offsets computed after it.
@@ -83,39 +84,13 @@ namespace ElmeZo
             // highlight never shows a square box around the rounded shape.
             b.FlatAppearance.BorderSize = 0; b.FlatAppearance.MouseOverBackColor = behind; b.FlatAppearance.MouseDownBackColor = behind;
             b.UseVisualStyleBackColor = false;
-            // hv[0] means hovered and hv[1] means pressed. An array is used so that all the
-            // lambdas share the same state for this button.
-            bool[] hv = new bool[2];
-            b.MouseEnter += (s, e) => { hv[0] = true; hv[1] = false; b.Invalidate(); };
-            // Leaving also clears the pressed flag, so dragging off while the mouse is held does
-            // not leave the button painted as pressed.
-            b.MouseLeave += (s, e) => { hv[0] = false; hv[1] = false; b.Invalidate(); };
-            b.MouseDown += (s, e) => { hv[1] = true; b.Invalidate(); };
-            b.MouseUp += (s, e) => { hv[1] = false; b.Invalidate(); };
-            b.Paint += (s, e) =>
-            {
-                e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
-                // The pressed state wins over hover, and hover wins over the normal fill.
-                Color f = hv[1] ? fillDown : (hv[0] ? fillHover : fill);
-                // Width - 1 and Height - 1 keep the right and bottom border stroke inside the
-                // client area.
-                using (GraphicsPath p = RoundRectPath(new Rectangle(0, 0, b.Width - 1, b.Height - 1), radius))
-                {
-                    using (SolidBrush sb = new SolidBrush(f)) e.Graphics.FillPath(sb, p);
-                    using (Pen pen = new Pen(border, borderW)) e.Graphics.DrawPath(pen, p);
-                }
-                // Text is vertically centred but left-aligned from x = 0. Only the glyph branch
-                // adds HorizontalCenter.
-                TextFormatFlags flags = TextFormatFlags.VerticalCenter;
-                // The glyph is drawn only when text is null or empty.
-                if (!string.IsNullOrEmpty(text))
-                    TextRenderer.DrawText(e.Graphics, text, new Font("Segoe UI", 10.5f), new Rectangle(0, 0, b.Width, b.Height), fg, flags);
-                else
-                {
-                    using (Font gf = new Font("Segoe MDL2 Assets", glyphSize))
-                        TextRenderer.DrawText(e.Graphics, glyph.ToString(), gf, new Rectangle(0, 0, b.Width, b.Height), fg, flags | TextFormatFlags.HorizontalCenter);
-                }
-            };
+            // FlatButtonPainter (MainForm.2.2.cs) keeps the hover/press state and paints the
+            // rounded fill with the glyph and text centred together.
+            var fp = new FlatButtonPainter { hv = new bool[2], b = b, radius = radius, behind = behind, fill = fill, fillHover = fillHover,
+                fillDown = fillDown, border = border, borderW = borderW, fg = fg, text = text ?? "", glyph = glyph, glyphSize = glyphSize };
+            b.MouseEnter += fp.OnMouseEnter; b.MouseLeave += fp.OnMouseLeave;
+            b.MouseDown += fp.OnMouseDown; b.MouseUp += fp.OnMouseUp;
+            b.Paint += fp.OnPaint;
         }
 
         /// <summary>
@@ -217,6 +192,10 @@ namespace ElmeZo
         /// </summary>
         private void ShowRegisterDialog(string prefillEmail, string prefillPw)
         {
+            // Registering is done by ShowRegisterDialog(bool) (MainForm.17.cs): the first account,
+            // made while no account is active (or in the first-user preview), is the Super Admin.
+            ShowRegisterDialog(_regForcePreview >= 0 ? _regForcePreview == 1 : AuthStore.NeedsBootstrap(), prefillEmail, prefillPw);
+            return;
             Color navy = Color.FromArgb(28, 48, 74);
             Color gold = Color.FromArgb(182, 136, 48);
             Color mutedC = Color.FromArgb(124, 126, 132);

@@ -37,9 +37,9 @@ namespace ElmeZo {
 
         public bool IsRunning { get { return status == CheckStatus.Running; } }
         /// <summary>
-        /// Repaints only the top-left PadL×PadL square, which holds the status icon.
+        /// Repaints the top PadL-high band, which holds the status icon and the progress strip.
         /// </summary>
-        public void Tick(float s) { spin = s; Invalidate(new Rectangle(0, 0, PadL, PadL)); }
+        public void Tick(float s) { spin = s; Invalidate(new Rectangle(0, 0, Width, PadL)); }
 
         const int PadL = 74;
         const int PadR = 18;
