@@ -109,7 +109,8 @@ namespace ElmeZo
             Label meta = new Label { AutoSize = true, Font = new Font("Segoe UI", 7.5f), ForeColor = Theme.MutedText,
                 BackColor = Color.Transparent, Text = ChatTime(m.Ts, false) + st };
             meta.Size = meta.PreferredSize;
-            Panel row = new Panel { Tag = m, BackColor = Color.Transparent, Margin = new Padding(0, 0, 0, 6) };
+            // Solid like the scroller: the bubble paints its corners in its parent's colour.
+            Panel row = new Panel { Tag = m, BackColor = chatMsgScroll.BackColor, Margin = new Padding(0, 0, 0, 6) };
             row.Controls.Add(b);
             row.Controls.Add(meta);
             chatMsgCol.Controls.Add(row);

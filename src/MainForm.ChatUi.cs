@@ -38,7 +38,9 @@ namespace ElmeZo
             // slightly different weight in dark mode.
             Color chatBg = Theme.Mix(Theme.Background, Theme.Primary, Theme.Dark ? 0.035f : 0.03f);
 
-            Panel page = new Panel { Dock = DockStyle.Fill, BackColor = bg, Padding = new Padding(10) };
+            // Built at a real size before it is docked: laid out at the default 200×100, the scroller
+            // gets a negative client area and Mono's scrollbars throw.
+            Panel page = new Panel { Dock = DockStyle.Fill, BackColor = bg, Padding = new Padding(10), Size = new Size(1000, 700) };
 
             // ---- sohbet alani (sag) ----
             Panel right = new Panel { Dock = DockStyle.Fill, BackColor = chatBg, Padding = new Padding(0) };

@@ -175,7 +175,7 @@ namespace ElmeZo
                 Tuple.Create("Sistem Kontrolleri", '\uEA18', PurpleC, 4), Tuple.Create("Ağ ve İnternet", '\uE774', TealC, 0),
                 Tuple.Create("Klasör Kilidi", '\uE72E', Color.FromArgb(21, 101, 192), 0), Tuple.Create("Tarayıcı Kilidi", '\uE785', BlIndigo, 0),
                 Tuple.Create("İşlem Kayıtları", '\uE7C3', SlateC, 0), Tuple.Create("Destek", '\uE95B', CyanC, 0) };
-            var grid = new TableLayoutPanel { Dock = DockStyle.Top, Height = 2 * 70, ColumnCount = 4, RowCount = 2, BackColor = Color.Transparent };
+            var grid = new TableLayoutPanel { Dock = DockStyle.Top, Height = 2 * 70, ColumnCount = 4, RowCount = 2, BackColor = Theme.Background };
             for (int i = 0; i < 4; i++) grid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 25f));
             for (int i = 0; i < 2; i++) grid.RowStyles.Add(new RowStyle(SizeType.Percent, 50f));
             for (int i = 0; i < secs.Length; i++)

@@ -17,7 +17,8 @@ phone must be that user's phone (digits only); otherwise 401.
 
 Events: {"type": "msg"|"nudge"|"photo", "from": phone, "name", ...the sent fields}. A number is
 online while it polls (last poll started or ended under 30 s ago); events are held in memory only
-for online numbers until their next poll, and nothing is kept after that or written to disk.
+for online numbers until their next poll, and nothing is kept after that or written to disk. A new
+poll of a number ends its older one (a restarted client), so events never go to a dead connection.
 """
 import json
 import sys
@@ -29,7 +30,7 @@ from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 ACCOUNT = sys.argv[2].rstrip("/") if len(sys.argv) > 2 else ""
 ONLINE_S, POLL_S = 30, 25
 cond = threading.Condition()
-queues, seen = {}, {}
+queues, seen, gen = {}, {}, {}
 
 
 def digits(s):
@@ -67,10 +68,12 @@ def poll(me, wait):
         if not online(me):
             queues.pop(me, None)
         seen[me] = time.time()
-        while not queues.get(me) and time.time() < end:
+        gen[me] = mine = gen.get(me, 0) + 1      # a newer poll of the same number replaces this one
+        cond.notify_all()
+        while not queues.get(me) and time.time() < end and gen[me] == mine:
             cond.wait(end - time.time())
         seen[me] = time.time()
-        return queues.pop(me, [])
+        return queues.pop(me, []) if gen[me] == mine else []
 
 
 class Handler(BaseHTTPRequestHandler):
@@ -80,7 +83,10 @@ class Handler(BaseHTTPRequestHandler):
         self.send_header("Content-Type", "application/json; charset=utf-8")
         self.send_header("Content-Length", str(len(data)))
         self.end_headers()
-        self.wfile.write(data)
+        try:
+            self.wfile.write(data)
+        except OSError:     # the client stopped (aborted poll)
+            pass
 
     def do_POST(self):
         try:

@@ -1,15 +1,20 @@
 #!/usr/bin/env bash
-# Builds the program and its tests, then runs the tests under Mono inside a virtual X display.
-set -euo pipefail
+# Builds the program and its tests, then runs each test class in its own Mono process (the classes
+# open windows and start stand-ins) inside a virtual X display.
+set -uo pipefail
 cd "$(dirname "$0")/.."
-dotnet build tests/ElmeZo.Tests -c Release -nologo -v q
+dotnet build tests/ElmeZo.Tests -c Release -nologo -v q || exit 1
 runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
-set +e
-xvfb-run -a mono "$runner" tests/ElmeZo.Tests/bin/Release/net48/ElmeZo.Tests.dll -parallel none -noshadow | tee /tmp/elmezo-tests.txt
-rc=${PIPESTATUS[0]}
-set -e
-sum=$(grep -E 'Total: [0-9]+' /tmp/elmezo-tests.txt | tail -1)
-total=$(sed -E 's/.*Total: ([0-9]+).*/\1/' <<<"$sum"); failed=$(sed -E 's/.*Failed: ([0-9]+).*/\1/' <<<"$sum")
-echo "$((total - failed)) passed, $failed failed"
-[ "$total" -gt 0 ] || exit 1
+dll=tests/ElmeZo.Tests/bin/Release/net48/ElmeZo.Tests.dll
+passed=0 failed=0 rc=0
+for c in $(sed -nE 's/^\s*public (sealed )?class (\w+Tests)\b.*/\2/p' tests/ElmeZo.Tests/*.cs); do
+  out=$(timeout 600 xvfb-run -a mono "$runner" "$dll" -parallel none -noshadow -class "ElmeZo.Tests.$c" 2>&1) || rc=1
+  echo "$out" | grep -vE '^\s*(Discover|Start|Finish)'
+  sum=$(grep -E 'Total: [0-9]+' <<<"$out" | tail -1)
+  [ -n "$sum" ] || { echo "$c: no result"; failed=$((failed + 1)); rc=1; continue; }
+  t=$(sed -E 's/.*Total: ([0-9]+).*/\1/' <<<"$sum"); f=$(sed -E 's/.*Failed: ([0-9]+).*/\1/' <<<"$sum")
+  passed=$((passed + t - f)); failed=$((failed + f))
+done
+echo "$passed passed, $failed failed"
+[ "$passed" -gt 0 ] || rc=1
 exit $rc

@@ -17,6 +17,7 @@ namespace ElmeZo.Tests {
     public class ChatServers : IDisposable {
         public readonly string AccUrl, ChatUrl, PhoneA, PhoneB, EmailA, EmailB, TokA, TokB;
         readonly List<Process> procs = new List<Process>();
+        readonly string[] saved = { Accounts.ServerUrl, Accounts.Token, Accounts.ChatUrl };
 
         public ChatServers() {
             int pa = ChatTests.FreePort(), pc = ChatTests.FreePort();
@@ -42,7 +43,10 @@ namespace ElmeZo.Tests {
             return Accounts.Token;
         }
 
-        public void Dispose() { foreach (var p in procs) try { p.Kill(); } catch { } }
+        public void Dispose() {
+            foreach (var p in procs) try { p.Kill(); } catch { }
+            Accounts.ServerUrl = saved[0]; Accounts.Token = saved[1]; Accounts.ChatUrl = saved[2];
+        }
     }
 
     public class ChatTests : IClassFixture<ChatServers> {

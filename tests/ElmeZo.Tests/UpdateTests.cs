@@ -77,7 +77,8 @@ namespace ElmeZo.Tests
             catch (TargetInvocationException e) { throw e.InnerException; }
         }
 
-        static T Await<T>(object o, string name, params object[] args) { return ((Task<T>)Call(o, name, args)).GetAwaiter().GetResult(); }
+        /// <summary>Runs the async method on the thread pool: the test thread has the form's context but no message loop.</summary>
+        static T Await<T>(object o, string name, params object[] args) { return Task.Run(() => (Task<T>)Call(o, name, args)).GetAwaiter().GetResult(); }
 
         static object Field(object o, string name) { return o.GetType().GetField(name, Any).GetValue(o); }
 
@@ -104,6 +105,7 @@ namespace ElmeZo.Tests
             Assert.Equal(Path.Combine(got.Item3, "dosyalar", "ElmeZo", "ElmeZo.exe"), got.Item1);
             Assert.False(got.Item2);
             Assert.Equal(new Version(9, 9, 9, 9), got.Item4);
+            Directory.Delete(got.Item3, true);
 
             Put(f, "selfupdateurlbackup", "");
             Assert.Null(Await<Tuple<string, bool, string, Version>>(f, "DownloadLiveUpdate"));
@@ -130,8 +132,13 @@ namespace ElmeZo.Tests
             Python("pack \"" + Path.Combine(tmp, "build") + "\" \"" + www + "\" 1.0");
             var f = Form("selfupdateurl", Serve() + "ElmeZo.zip");
 
-            ((Task)Call(f, "DoUpdate")).GetAwaiter().GetResult();
+            Task.Run(() => (Task)Call(f, "DoUpdate")).GetAwaiter().GetResult();
+            Application.DoEvents();
             Assert.Equal("Uygulama zaten en son sürümde.", ((Label)Field(f, "lblStatus")).Text);
+            var v = typeof(MainForm).Assembly.GetName().Version;
+            string log = ((Control)Field(f, "logView")).Text, shortV = v.Major + "." + v.Minor + "." + v.Build;
+            Assert.Contains("Yüklü sürüm: " + shortV, log);
+            Assert.Contains("Son sürüm:   " + shortV, log);
         }
 
         [Fact]
