@@ -181,7 +181,7 @@ namespace ElmeZo
         // ---------------- Kendi kendini güncelleme (DoUpdate) ----------------
 
         /// <summary>This program's own folder: the installed side of DoUpdate's comparison.</summary>
-        static string Source { get { return AppDomain.CurrentDomain.BaseDirectory; } }
+        static string Source { get { return Path.GetDirectoryName(typeof(MainForm).Assembly.Location); } }
 
         static string AppExeOf(string dir) { return Path.Combine(dir, "ElmeZo.exe"); }
 

@@ -7,8 +7,10 @@ dotnet build tests/ElmeZo.Tests -c Release -nologo -v q || exit 1
 runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
 dll=tests/ElmeZo.Tests/bin/Release/net48/ElmeZo.Tests.dll
 passed=0 failed=0 rc=0
+# The program keeps its settings and registry under HOME: the tests get an empty one of their own.
+export HOME=$(mktemp -d); unset XDG_CONFIG_HOME
 for c in $(sed -nE 's/^\s*public (sealed )?class (\w+Tests)\b.*/\2/p' tests/ElmeZo.Tests/*.cs); do
-  out=$(timeout 600 xvfb-run -a mono "$runner" "$dll" -parallel none -noshadow -class "ElmeZo.Tests.$c" 2>&1) || rc=1
+  out=$(timeout 600 xvfb-run -a mono "$runner" "$dll" -parallel none -noshadow -noappdomain -class "ElmeZo.Tests.$c" 2>&1) || rc=1
   echo "$out" | grep -vE '^\s*(Discover|Start|Finish)'
   sum=$(grep -E 'Total: [0-9]+' <<<"$out" | tail -1)
   [ -n "$sum" ] || { echo "$c: no result"; failed=$((failed + 1)); rc=1; continue; }

@@ -55,7 +55,7 @@ namespace ElmeZo.Tests
 
         static string Stub(string name)
         {
-            for (var d = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); d != null; d = d.Parent)
+            for (var d = new DirectoryInfo(Path.GetDirectoryName(typeof(MainForm).Assembly.Location)); d != null; d = d.Parent)
                 if (File.Exists(Path.Combine(d.FullName, "stubs", name))) return Path.Combine(d.FullName, "stubs", name);
             throw new FileNotFoundException(name);
         }

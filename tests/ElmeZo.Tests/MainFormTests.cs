@@ -39,7 +39,7 @@ namespace ElmeZo.Tests {
                 var t = new Timer { Interval = 150 };
                 t.Tick += delegate {
                     foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
-                        if (f != m && f.Visible) {
+                        if (f != m && f.Visible && !(f is BusySplash)) {
                             bool login = f.Controls.OfType<Label>().Any(l => l.Text == "Oturum Gerekli");
                             seen.Add(login ? "login" : f.Text); f.Close();
                         }

@@ -34,7 +34,7 @@ namespace ElmeZo.Tests
 
         static string Stubs()
         {
-            for (var d = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); d != null; d = d.Parent)
+            for (var d = new DirectoryInfo(Path.GetDirectoryName(typeof(MainForm).Assembly.Location)); d != null; d = d.Parent)
                 if (File.Exists(Path.Combine(d.FullName, "stubs", "update_server.py"))) return Path.Combine(d.FullName, "stubs", "update_server.py");
             throw new FileNotFoundException("stubs/update_server.py");
         }
@@ -128,7 +128,7 @@ namespace ElmeZo.Tests
         public void DoUpdate_SameProgramOnServer_StopsAsLatest()
         {
             Directory.CreateDirectory(Path.Combine(tmp, "build"));
-            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ElmeZo.exe"), Path.Combine(tmp, "build", "ElmeZo.exe"));
+            File.Copy(Path.Combine(Path.GetDirectoryName(typeof(MainForm).Assembly.Location), "ElmeZo.exe"), Path.Combine(tmp, "build", "ElmeZo.exe"));
             Python("pack \"" + Path.Combine(tmp, "build") + "\" \"" + www + "\" 1.0");
             var f = Form("selfupdateurl", Serve() + "ElmeZo.zip");
 
