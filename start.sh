@@ -20,10 +20,11 @@ mkdir -p "$(dirname "$ini")"; touch "$ini"
 set_key() { grep -v -i "^$1=" "$ini" > "$ini.tmp" || true; echo "$1=$2" >> "$ini.tmp"; mv "$ini.tmp" "$ini"; }
 set_key accountserverurl http://127.0.0.1:18081
 set_key smtphost 127.0.0.1; set_key smtpport 18025; set_key smtpssl 0
-set_key smtpuser elmezo@localhost; set_key smtppass stand-in; set_key adminemail admin@localhost
+set_key smtpuser elmezo@elmezo.local; set_key smtppass stand-in; set_key adminemail admin@elmezo.local
 set_key selfupdateversionurl http://127.0.0.1:18083/version.txt
 set_key selfupdateurl http://127.0.0.1:18083/ElmeZo.zip
 set_key updateurl http://127.0.0.1:18083/ElmeZo.zip
+set_key targetdir "$run/program"   # the main program's folder that updateurl fills
 set_key apkurl http://127.0.0.1:18083/ElmeZo.zip
 set_key speedtesturl "http://127.0.0.1:18084/speed?bytes=20000000"
 set_key helperappsurl http://127.0.0.1:18084/files

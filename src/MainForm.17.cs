@@ -220,7 +220,7 @@ namespace ElmeZo
 
             // Consent starts unchecked and must be given for every registration; the Create
             // handler refuses to continue without it.
-            CheckBox chkKvkk = new CheckBox(); chkKvkk.Checked = false;
+            CheckBox chkKvkk = new CheckBox(); chkKvkk.Checked = false; chkKvkk.AutoCheck = false;
             chkKvkk.BackColor = Color.Transparent; chkKvkk.Size = new Size(22, 22); chkKvkk.Location = new Point(40, y + 18); chkKvkk.Cursor = Cursors.Hand;
             // Consent can only be given through ShowKvkkDialog: clicking the box never leaves it
             // checked unless that dialog returns true.
@@ -244,6 +244,8 @@ namespace ElmeZo
             // acceptance, but never unchecks it.
             laR.Click += delegate(object s, EventArgs e) { if (ShowKvkkDialog(true)) chkKvkk.Checked = true; };
             body.Controls.Add(laR);
+            // The panel goes behind the checkbox and labels over it, which were added after it.
+            kv.SendToBack();
             // The consent panel is 120 pixels tall, plus 22 pixels of spacing before the message
             // line.
             y += 120 + 22;

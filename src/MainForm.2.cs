@@ -275,9 +275,6 @@ namespace ElmeZo
             // forced on.
             if (LoadRemember(out string rEmail, out string rPass))
             { if (emailBox != null) emailBox.Text = rEmail; if (passBox != null) passBox.Text = rPass; chk.Checked = true; }
-            // Deleting the saved data also hides the row and shrinks the step 1 panel back to 168
-            // px, undoing the 192 px set below.
-            clearLink.Click += delegate { ClearRemember(); clearRow.Visible = false; s1.Height = 168; };
             s1.Height = HasRemember() ? 192 : 168;
 
             // The authenticator-code step starts hidden and is laid out in the same stack just
@@ -305,6 +302,9 @@ namespace ElmeZo
             h.act = h.OnAction;
             actBtn.Click += h.act;
             otp.Completed += h.OnCodeComplete;
+            // Deleting the saved data also empties both boxes, unticks the option, hides the row
+            // and shrinks the step 1 panel back to 168 px.
+            clearLink.Click += h.ClearRemembered;
             Accounts.SessionRevoked = OnSessionRevoked;
 
             // Bekleyen Talepler butonunu oluştur

@@ -189,6 +189,10 @@ namespace ElmeZo
                 // Finds the line at the bottom of the visible area by sampling a point 2 px above
                 // the box's lower edge.
                 int last = txt.GetLineFromCharIndex(txt.GetCharIndexFromPosition(new Point(2, txt.ClientSize.Height - 2)));
+                // Mono's position calls ignore the scroll offset (index from a point) or add it
+                // (point of the first character), so the point is also shifted by that offset; on
+                // Windows the shifted point lies higher and never gives a later line.
+                last = Math.Max(last, txt.GetLineFromCharIndex(txt.GetCharIndexFromPosition(new Point(2, txt.ClientSize.Height - 3 + txt.GetPositionFromCharIndex(0).Y))));
                 // Example: with 200 lines and line index 49 at the bottom, the fraction is 50/200
                 // = 0.25. When the last line, 199, is visible, it is 200/200 = 1.
                 float pct = Math.Min(1f, (last + 1f) / lines);

@@ -60,14 +60,15 @@ namespace ElmeZo
 
         /// <summary>
         /// Processes running this program's exe. Under Mono they are named "mono"/"mono-sgen", so
-        /// those are matched by the exe path in their command line.
+        /// those are matched by the exe path in their command line; Mono gives every process a
+        /// zero MainWindowHandle, so there only the agents ("--browseragent") are matched.
         /// </summary>
         public static Process[] SameExeProcesses()
         {
             string exe = Application.ExecutablePath, name = Path.GetFileNameWithoutExtension(exe);
             return Process.GetProcesses().Where(p =>
             {
-                try { return string.Equals(p.ProcessName, name, StringComparison.OrdinalIgnoreCase) || (p.ProcessName.StartsWith("mono") && File.ReadAllText("/proc/" + p.Id + "/cmdline").Contains(exe)); }
+                try { return string.Equals(p.ProcessName, name, StringComparison.OrdinalIgnoreCase) || (p.ProcessName.StartsWith("mono") && File.ReadAllText("/proc/" + p.Id + "/cmdline").Contains(exe + "\0--browseragent")); }
                 catch { return false; }
             }).ToArray();
         }
