@@ -196,7 +196,7 @@ namespace ElmeZo
 
             string gw = DefaultGateway();
             long gwMs = Ping(gw);
-            long dns8 = Ping("8.8.8.8");
+            long dns8 = Ping(new Settings().PingTestHost);
             bool dnsRes = false; long dnsMs = -1;
             // Success is judged only by the absence of an exception, and the elapsed time is
             // reported as DNS latency.

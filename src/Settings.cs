@@ -78,6 +78,8 @@ namespace ElmeZo
         public string WebView2Url { get { return Get("webview2url"); } }
         public string HelperAppsUrl { get { return Get("helperappsurl"); } }
         public string ProxyTestAddress { get { return Get("proxytestaddress"); } }
+        /// <summary>The outside address the network scan pings (8.8.8.8 unless the ini names another).</summary>
+        public string PingTestHost { get { return Get("pingtesthost", "8.8.8.8"); } }
         public string ProxyTestUrl { get { return Get("proxytesturl", "http://www.msftconnecttest.com/connecttest.txt"); } }
 
         /// <summary>Turns off the fifth-day reminder of the card whose reminder name is given.</summary>
