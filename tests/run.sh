@@ -4,7 +4,7 @@
 set -uo pipefail
 cd "$(dirname "$0")/.."
 dotnet build tests/ElmeZo.Tests -c Release -nologo -v q || exit 1
-runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
+runner=$(ls "${NUGET_PACKAGES:-$HOME/.nuget/packages}"/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe) || exit 1
 dll=tests/ElmeZo.Tests/bin/Release/net48/ElmeZo.Tests.dll
 passed=0 failed=0 rc=0
 # The program keeps its settings and registry under HOME: the tests get an empty one of their own.
