@@ -33,4 +33,4 @@ set_key proxytesturl "http://127.0.0.1:18084/speed?bytes=1000"
 set_key pingtesthost 127.0.0.1
 set_key webview2url http://127.0.0.1:18084/files/MicrosoftEdgeWebview2Setup.exe
 export PATH=$root/stubs:$PATH NETSH_LOG=$run/netsh.log NETSH_STATE=$run/netsh.json CMD_LOG=$run/cmd.log
-if [ -n "${DISPLAY:-}" ]; then mono "$bin/ElmeZo.exe" "$@"; else xvfb-run -a -s "-screen 0 1366x768x24" mono "$bin/ElmeZo.exe" "$@"; fi
+if [ -n "${DISPLAY:-}" ]; then mono "$bin/ElmeZo.exe" "$@"; else xvfb-run -a -s "-screen 0 1600x1000x24" mono "$bin/ElmeZo.exe" "$@"; fi

@@ -167,7 +167,8 @@ namespace ElmeZo
             winSecChip = new SecChip { Margin = new Padding(14, 17, 0, 0) };
             cards.Controls.Add(winSecChip);
             band.Controls.Add(cards);
-            UpdateWinSecIndicator();
+            // The check's result is dropped while the window has no handle, so the first one waits for Shown.
+            if (IsHandleCreated) UpdateWinSecIndicator(); else Shown += delegate { UpdateWinSecIndicator(); };
 
             var mid = new Panel { Dock = DockStyle.Fill, AutoScroll = true, Padding = new Padding(22, 14, 22, 8), BackColor = Color.Transparent };
             var secs = new[] {
