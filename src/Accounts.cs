@@ -42,7 +42,6 @@ namespace ElmeZo
         public static string ServerUrl = new Settings().AccountServerUrl;
         public static string Token;
         public static string ChatUrl = "";
-        public static string LastTotpUri = "";
         public static Action SessionRevoked;
         static string lastError = "";
         static AuthUser current;
@@ -97,7 +96,6 @@ namespace ElmeZo
                 else { lr.Code = "ok"; lr.User = u; if (AuthStore.TakeApprovalNotice(email, out when)) lr.ApprovedAt = when; }
             }
             if (lr.Code != "ok" && lr.Code != "notfound") LastError = Message(lr.Code);
-            if (lr.User != null && !string.IsNullOrEmpty(lr.User.Secret)) LastTotpUri = Totp.ProvisionUri(Mailer.Issuer, lr.User.Email, lr.User.Secret);
             return lr;
         }
 

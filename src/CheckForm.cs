@@ -5,8 +5,9 @@
  * spinner of every running row. Each result takes its step's label as title (the checks leave it
  * empty), and one line per result goes to the log with the [✓]/[!]/[X] prefix that Log colours.
  * A row's button runs the result's Action (asking ConfirmText first); afterwards the step is
- * checked again unless SkipRefresh, in which case the action's message is shown. AutoRun results
- * run their action without a click. ProxyTestForm reuses this dialog with its own inputs on top.
+ * checked again unless SkipRefresh, in which case the action's message is shown, and the summary
+ * is counted again. AutoRun results run their action without a click. ProxyTestForm reuses this
+ * dialog with its own inputs on top.
  */
 using System;
 using System.Collections.Generic;
@@ -129,14 +130,26 @@ namespace ElmeZo
                 log(LogLine(res));
                 if (res.AutoRun && res.Action != null) await DoAction(current[i], true);
             }
-            var st = current.Select(r => r.Current.Status).ToList();
-            int fail = st.Count(x => x == CheckStatus.Fail), warn = st.Count(x => x == CheckStatus.Warn), ok = st.Count - fail - warn;
-            string text = ok + " başarılı, " + warn + " uyarı, " + fail + " sorun.";
+            ShowSummary();
+            busy = false; BtnRun.Enabled = true;
+        }
+
+        /// <summary>"3 başarılı, 1 uyarı, 0 sorun."; a clean result names no warning, so Log shows it as one.</summary>
+        internal static string SummaryText(int ok, int warn, int fail)
+        {
+            return warn + fail == 0 ? "Tümü başarılı (" + ok + ")." : ok + " başarılı, " + warn + " uyarı, " + fail + " sorun.";
+        }
+
+        /// <summary>Counts the rows as they stand now (after a run or a row's action) into the summary and the log.</summary>
+        void ShowSummary()
+        {
+            var st = rows.Select(r => r.Current.Status).ToList();
+            int fail = st.Count(x => x == CheckStatus.Fail), warn = st.Count(x => x == CheckStatus.Warn);
+            string text = SummaryText(st.Count - fail - warn, warn, fail);
             var worst = fail > 0 ? CheckStatus.Fail : warn > 0 ? CheckStatus.Warn : CheckStatus.Ok;
             summary.ForeColor = worst == CheckStatus.Fail ? Color.FromArgb(185, 28, 28) : worst == CheckStatus.Warn ? Color.FromArgb(180, 83, 9) : Color.FromArgb(21, 128, 61);
             summary.Text = (worst == CheckStatus.Ok ? "✓ " : "⚠ ") + text;
             log(Prefix(worst) + " " + title + ": " + text);
-            busy = false; BtnRun.Enabled = true;
         }
 
         /// <summary>Runs the row's action off the UI thread, then refreshes the row (see the header comment).</summary>
@@ -160,6 +173,7 @@ namespace ElmeZo
             if (row.IsDisposed) return;
             row.Set(after);
             log(LogLine(after));
+            if (!auto) ShowSummary();
         }
     }
 }

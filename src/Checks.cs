@@ -362,21 +362,19 @@ namespace ElmeZo
                 }
                 int fail = st.Count(x => x == CheckStatus.Fail), warn = st.Count(x => x == CheckStatus.Warn);
                 return new MaintOutcome(fail > 0 ? MaintStatus.Fail : warn > 0 ? MaintStatus.Warn : MaintStatus.Ok,
-                    (st.Count - fail - warn) + " başarılı, " + warn + " uyarı, " + fail + " sorun.", string.Join("\n", lines));
+                    CheckForm.SummaryText(st.Count - fail - warn, warn, fail), string.Join("\n", lines));
             });
         }
 
         /// <summary>
-        /// Share links of Google Drive and Dropbox lead to a web page, not the file: they are turned
-        /// into their direct-download form. Any other address is returned unchanged.
+        /// Share links of Google Drive lead to a web page, not the file: they are turned into their
+        /// direct-download form. Any other address is returned unchanged.
         /// </summary>
         internal static string DirectDownloadUrl(string url)
         {
             if (string.IsNullOrEmpty(url)) return url;
             var m = Regex.Match(url, @"drive\.google\.com/(?:file/d/|open\?id=|uc\?(?:.*&)?id=)([\w-]+)");
             if (m.Success) return "https://drive.google.com/uc?export=download&confirm=t&id=" + m.Groups[1].Value;
-            if (url.IndexOf("dropbox.com/", StringComparison.OrdinalIgnoreCase) >= 0)
-                return Regex.IsMatch(url, @"[?&]dl=") ? Regex.Replace(url, @"([?&])dl=0", "${1}dl=1") : url + (url.Contains("?") ? "&" : "?") + "dl=1";
             return url;
         }
     }

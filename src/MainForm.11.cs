@@ -342,12 +342,12 @@ namespace ElmeZo
 
             // kapatma yasak; "Durdur" hariç her şey kapalı (hem ana hem klon)
             dlg.FormClosing += delegate (object s, FormClosingEventArgs fe) { if (!done[0]) fe.Cancel = true; };
-            // Polls every 120 ms on the UI thread and closes the dialog once done is true, so the
-            // close always happens on the UI thread.
+            // Polls every 120 ms on the UI thread, repaints the progress the worker reported and
+            // closes the dialog once done is true, so paint and close always happen on the UI thread.
             var tick = new System.Windows.Forms.Timer { Interval = 120 };
             // Close succeeds here because done is already true, so the FormClosing handler no
             // longer cancels it.
-            tick.Tick += delegate { if (done[0]) { tick.Stop(); dlg.Close(); } };
+            tick.Tick += delegate { body.Invalidate(); if (done[0]) { tick.Stop(); dlg.Close(); } };
             // The earlier busy flag is saved so it can be restored afterwards instead of being
             // cleared.
             bool wasBusy = opBusy;
@@ -356,7 +356,7 @@ namespace ElmeZo
             dlg.Shown += delegate {
                 opBusy = true; tick.Start();
                 // A null file name is stored as an empty string.
-                Action<int, int, string> prog = delegate (int c2, int t2, string f2) { cur[0] = c2; tot[0] = t2; file[0] = f2 ?? ""; body.Invalidate(); };
+                Action<int, int, string> prog = delegate (int c2, int t2, string f2) { cur[0] = c2; tot[0] = t2; file[0] = f2 ?? ""; };
                 Func<bool> cancel = delegate () { return stop[0]; };
                 ThreadPool.QueueUserWorkItem(delegate {
                     try { result = work(prog, cancel); }

@@ -191,7 +191,7 @@ namespace ElmeZo
                         }
                         msg.ForeColor = mutedC;
                         msg.Text = "Bu e-posta kayıtlı değil, kayıt formu açılıyor…";
-                        ajr.ShowRegisterDialog(email, pass);
+                        ajr.ShowRegisterDialog(AuthStore.NeedsBootstrap(), email, pass);
                         msg.Text = "";
                         return;
                     }

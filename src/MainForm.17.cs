@@ -129,6 +129,7 @@ namespace ElmeZo
             int[] score = new int[] { 0 };
             Panel bar = new Panel(); bar.Location = new Point(28, y); bar.Size = new Size(cw - 130, 5); bar.BackColor = Color.FromArgb(230, 234, 240);
             body.Controls.Add(bar);
+            bar.Paint += new bx { score = score, bar = bar, okGreen = okGreen }.PaintStrengthBar;
             // The strength label sits 120 pixels from the right of the content area and 12 pixels
             // above the bar, so it lines up beside the bar rather than under it.
             Label strength = new Label(); strength.Text = ""; strength.AutoSize = true; strength.Location = new Point(28 + cw - 120, y - 12);
@@ -318,8 +319,7 @@ namespace ElmeZo
             dlg.CancelButton = btnCxl;
 
             dlg.BackColor = Color.White;
-            // 98 header + body content + 80 footer; content placed below y = 592 is covered by the
-            // footer.
+            // 98 header + body content + 80 footer; the body scrolls to content placed below y = 592.
             dlg.ClientSize = new Size(561, 672);
             // head and footer are added before body so they stay in front of it.
             dlg.Controls.Add(head);

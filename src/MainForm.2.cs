@@ -247,7 +247,8 @@ namespace ElmeZo
             Panel remRow = new Panel { Dock = DockStyle.Top, Height = 28, BackColor = Color.Transparent, Padding = new Padding(0, 4, 0, 0) };
             CheckBox chk = new CheckBox { Text = "Bu cihazı hatırla", AutoSize = true, Location = new Point(0, 4), ForeColor = navy, BackColor = Color.Transparent, Font = new Font("Segoe UI", 9f), Checked = true };
             LinkLabel forgot = new LinkLabel { Text = "Kullanıcı Oluştur", AutoSize = true, Font = new Font("Segoe UI Semibold", 9f), LinkColor = gold, ActiveLinkColor = goldDark, BackColor = Color.Transparent, LinkBehavior = LinkBehavior.HoverUnderline };
-            forgot.Click += delegate { ShowCreateUserDialog(); };
+            // The dialog opens once the link's click is over: registering rebuilds this page, link included.
+            forgot.Click += delegate { BeginInvoke(new Action(ShowCreateUserDialog)); };
             remRow.Resize += delegate { forgot.Left = remRow.Width - forgot.Width; };
             remRow.Controls.Add(chk); remRow.Controls.Add(forgot);
 
@@ -513,15 +514,14 @@ namespace ElmeZo
         }
         private void ShowCreateUserDialog()
         {
-            // Opens the register dialog with both arguments null, so it starts with nothing
-            // prefilled.
-            ShowRegisterDialog(null, null);
+            // Opens the register dialog with nothing prefilled.
+            ShowRegisterDialog(AuthStore.NeedsBootstrap());
         }
         /// <summary>
         /// _regForcePreview is set to 1 for a first-user preview and 0 otherwise, only for the
         /// duration of this call. The finally block puts it back to -1 even if the dialog throws.
         /// </summary>
-        internal void PreviewRegister(bool asFirst) { _regForcePreview = asFirst ? 1 : 0; try { ShowRegisterDialog(null, null); } finally { _regForcePreview = -1; } }
+        internal void PreviewRegister(bool asFirst) { _regForcePreview = asFirst ? 1 : 0; try { ShowRegisterDialog(asFirst); } finally { _regForcePreview = -1; } }
         /// <summary>
         /// Clips the form to a rounded rectangle of the given radius that covers its full size. Any
         /// failure is swallowed and the form keeps its normal rectangular shape.

@@ -84,7 +84,7 @@ namespace ElmeZo
                     foreach (string productCode in Msi.RelatedProducts(upgradeCode))
                     {
                         Status("Eski sürüm kaldırılıyor...", 15);
-                        int removeCode = await RunMsiexec("/x " + productCode + " /qn /norestart", Path.Combine(workDir, "kaldir.log"));
+                        int removeCode = (await RunCommand("msiexec.exe", "/x " + productCode + " /qn /norestart /l*v \"" + Path.Combine(workDir, "kaldir.log") + "\"")).Item1;
                         if (removeCode != 0 && removeCode != 3010 && removeCode != 1605)
                         {
                             throw new Exception("Eski sürüm kaldırılamadı (msiexec hata kodu " + removeCode + ").");
@@ -107,9 +107,9 @@ namespace ElmeZo
                     }
 
                     Status("Program kuruluyor... (birkaç dakika sürebilir)", 35);
-                    int installCode = await RunMsiexec(
-                        "/i \"" + msiPath + "\" /qn /norestart ALLUSERS=1 TARGETDIR=\"" + target + "\"",
-                        Path.Combine(workDir, "kurulum.log"));
+                    int installCode = (await RunCommand("msiexec.exe",
+                        "/i \"" + msiPath + "\" /qn /norestart ALLUSERS=1 TARGETDIR=\"" + target + "\" /l*v \"" +
+                        Path.Combine(workDir, "kurulum.log") + "\"")).Item1;
                     // Exit code 3010 is treated as success, but the outcome is downgraded to Warn
                     // and a restart hint is added.
                     bool rebootNeeded = installCode == 3010;

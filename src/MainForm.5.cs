@@ -156,7 +156,7 @@ namespace ElmeZo
                 // Kayan zaman etiketi yalnız bu kolonun içinde güncellenir (diğer bilgiler sabit kalır)
                 using (Font lf = LabelFont())
                 {
-                    TextRenderer.DrawText(g, "Oturum süresi", lf, new Rectangle(kTim.X + 11, 11, kTim.Width - 12, 18), Theme.MutedText);
+                    TextRenderer.DrawText(g, "Oturum süresi", lf, new Rectangle(kTim.X + 11, 11, kTim.Width - 12, 18), Theme.MutedText, TextFormatFlags.EndEllipsis | TextFormatFlags.NoPadding);
                     TextRenderer.DrawText(g, FmtDur(DateTime.Now - at), RefFont(), new Rectangle(kTim.X + 11, 30, kTim.Width - 12, h - 32), Theme.Text);
                 }
                 // The column total from colW is handed to EnsureWidth as a string on every paint.
@@ -188,6 +188,11 @@ namespace ElmeZo
             // The callback repaints the strip. Any exception from Invalidate, for example on an
             // already disposed panel, is swallowed.
             FetchLoginIp(() => { try { panel.Invalidate(); } catch { } });
+            // Repaints once a second so the session time moves, for as long as the strip exists.
+            var clock = new System.Windows.Forms.Timer { Interval = 1000 };
+            clock.Tick += delegate { panel.Invalidate(); };
+            panel.Disposed += delegate { clock.Dispose(); };
+            clock.Start();
             return panel;
         }
 
@@ -500,7 +505,7 @@ namespace ElmeZo
         // Yeni sürüm bulunduğunda geri sayımlı güncelleme penceresini gösterir.
         private void ShowForcedUpdate(Version newV, bool demo)
         {
-            // The flag is set before the dialog opens, so any later call returns at once.
+            // The flag is set while the dialog is open, so a call meanwhile returns at once.
             if (liveUpdating) return;
             liveUpdating = true;
             if (!demo) { ShowLiveUpdateDialog(newV); liveUpdating = false; return; }

@@ -344,6 +344,9 @@ namespace ElmeZo
                 ccRow.Controls.Add(new PictureBox { Dock = DockStyle.Left, Width = 46, SizeMode = PictureBoxSizeMode.Zoom, BackColor = Color.Transparent, Image = LoadAppLogo("ElmeZo.logo_ccproxy.png") });
 
                 var rbEylem = new RadioButton { Text = "Eylem Proxy  (C:\\Program Files\\Eylem Proxy\\EylemProxy.exe)", Dock = DockStyle.Fill, ForeColor = theme.Text, BackColor = Color.Transparent, Font = new Font("Segoe UI", 9.5F), TextAlign = ContentAlignment.MiddleLeft };
+                // The two radios sit in separate rows, so each one clears the other itself.
+                rbCc.CheckedChanged += (s, e) => { if (rbCc.Checked) rbEylem.Checked = false; };
+                rbEylem.CheckedChanged += (s, e) => { if (rbEylem.Checked) rbCc.Checked = false; };
                 var eylemRow = new Panel { Dock = DockStyle.Top, Height = 46, BackColor = Color.Transparent, Padding = new Padding(0, 2, 0, 2) };
                 eylemRow.Controls.Add(rbEylem);
                 eylemRow.Controls.Add(new PictureBox { Dock = DockStyle.Left, Width = 46, SizeMode = PictureBoxSizeMode.Zoom, BackColor = Color.Transparent, Image = LoadAppLogo("ElmeZo.logo_eylemproxy.png") });
@@ -420,7 +423,8 @@ namespace ElmeZo
         {
             // Sil + Ekle sıralı netsh komutlarını geçici bir cmd dosyasıyla çalıştırır.
             // Yöneticiysek runas ile görünür pencerede; değilsek gizli cmd ile.
-            string batPath = Path.GetTempPath() + "\\eylemcc_fw_" + Environment.TickCount + ".cmd"; int rc = -1;
+            string batPath = Path.GetTempPath() + "\\eylemcc_fw_" + Environment.TickCount + ".cmd";
+            int rc = -1;
             // The script deletes the rule with this exact name and the older name made of only the
             // prefix and port, then adds the new rule. Rerunning with the same port therefore
             // replaces the rule instead of duplicating it.

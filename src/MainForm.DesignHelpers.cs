@@ -3,8 +3,7 @@
  * DrawGlossyLock, DrawSparkle and DrawBrandLockup paint straight onto a Graphics that the caller
  * passes in. MakeFlatRoundButton and RoundInput instead attach event handlers that keep small
  * captured bool arrays as hover, press or focus state, and they repaint whenever that state
- * changes. ShowRegisterDialog hands over to ShowRegisterDialog(bool) (MainForm.17.cs), which
- * registers; the layout written after that call (no longer shown) is a header, a scrolling body of labelled RoundInput fields, a
+ * changes. ShowRegisterDialog lays out a header, a scrolling body of labelled RoundInput fields, a
  * live password-strength bar with a rule checklist, a consent box and a footer, then shows them
  * modally over this form. Every element sits at a fixed pixel offset taken from a running y value,
  * so moving one row means updating the offsets computed after it.
@@ -192,10 +191,6 @@ namespace ElmeZo
         /// </summary>
         private void ShowRegisterDialog(string prefillEmail, string prefillPw)
         {
-            // Registering is done by ShowRegisterDialog(bool) (MainForm.17.cs): the first account,
-            // made while no account is active (or in the first-user preview), is the Super Admin.
-            ShowRegisterDialog(_regForcePreview >= 0 ? _regForcePreview == 1 : AuthStore.NeedsBootstrap(), prefillEmail, prefillPw);
-            return;
             Color navy = Color.FromArgb(28, 48, 74);
             Color gold = Color.FromArgb(182, 136, 48);
             Color mutedC = Color.FromArgb(124, 126, 132);

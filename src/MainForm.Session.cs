@@ -1,10 +1,11 @@
 /*
  * The session half of MainForm that the sign-in, registration and user pages call: the pending
  * requests button, the lock state, the login IP cache, the Kullanıcılar page (one MakeUserRow per
- * account from Accounts.List, adding through ShowUserEditDialog), the sign-in page's gear
- * (DrawGear, FitCover for its background, ShowAdminTempMenu), the field builders of the register
- * and profile dialogs (AddField, Reg, Ob, Paint2 and the OB_ row heights), and the fields of the
- * closure classes bn (sign-in handlers, filled by MakeAuthPage) and cz (a session info strip).
+ * account from Accounts.List, adding through ShowUserEditDialog, requests through
+ * ShowPendingDialog), the sign-in page's gear (DrawGear, FitCover for its background,
+ * ShowAdminTempMenu), the field builders of the register and profile dialogs (AddField, Reg, Ob,
+ * Paint2 and the OB_ row heights), and the fields of the closure classes bn (sign-in handlers,
+ * filled by MakeAuthPage) and cz (a session info strip).
  */
 using System;
 using System.Collections.Generic;
@@ -18,7 +19,7 @@ namespace ElmeZo
 {
     internal partial class MainForm : Form
     {
-        Button pendingBtn;                       // Bekleyen Talepler (giriş sayfasında, Süper Admin'e)
+        Button pendingBtn;                       // Bekleyen Talepler (giriş ve Kullanıcılar sayfasında, Süper Admin'e)
         string loginPublicIp;                    // null = henüz alınmadı, "" = alınamadı
         bool loginIpFetching;
         LockOverlay lockOverlay;
@@ -56,8 +57,11 @@ namespace ElmeZo
             Label title = new Label { Text = "Kullanıcılar", AutoSize = true, Location = new Point(0, 4), Font = new Font("Segoe UI Semibold", 16f), ForeColor = Theme.Text, BackColor = Color.Transparent };
             Button add = new Button { Text = "Yeni Kullanıcı", Size = new Size(150, 34), Top = 6, FlatStyle = FlatStyle.Flat, BackColor = Color.FromArgb(182, 136, 48), ForeColor = Color.White, Font = new Font("Segoe UI Semibold", 10f), Cursor = Cursors.Hand };
             add.FlatAppearance.BorderSize = 0;
-            top.Resize += delegate { add.Left = top.Width - add.Width; };
-            top.Controls.Add(title); top.Controls.Add(add);
+            pendingBtn = new Button { Text = "Bekleyen Talepler (0)", Size = new Size(190, 34), Top = 6, FlatStyle = FlatStyle.Flat, BackColor = Color.FromArgb(28, 48, 74), ForeColor = Color.White, Font = add.Font, Cursor = Cursors.Hand };
+            pendingBtn.FlatAppearance.BorderSize = 0;
+            Button pend = pendingBtn;
+            top.Resize += delegate { add.Left = top.Width - add.Width; pend.Left = add.Left - pend.Width - 10; };
+            top.Controls.Add(title); top.Controls.Add(pend); top.Controls.Add(add);
             FlowLayoutPanel list = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true, BackColor = Theme.Background };
             Func<int> rowW = () => Math.Max(520, list.ClientSize.Width - 24);
             Action reload = null;
@@ -74,6 +78,7 @@ namespace ElmeZo
             };
             list.Resize += delegate { foreach (Control c in list.Controls) if (c is Panel) c.Width = rowW(); };
             add.Click += delegate { if (ShowUserEditDialog(null)) reload(); };
+            pend.Click += delegate { ShowPendingDialog(); reload(); };
             page.Controls.Add(list); page.Controls.Add(top);
             reload();
             return page;

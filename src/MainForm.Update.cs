@@ -100,7 +100,9 @@ namespace ElmeZo
                 {
                     phase[0] = 2; dlg.Invalidate(); dlg.Update();
                     arz.Log("Yeni sürüm kuruluyor: v" + ShortVersion(pkg.Item4));
-                    if (arz.StartSelfUpdate(pkg.Item1, pkg.Item2, pkg.Item3)) { allowClose[0] = true; Application.Exit(); return; }
+                    // The updater waits for this process to end. Application.Exit closes the windows;
+                    // under Mono this dialog's own loop takes its quit message, so the process ends here.
+                    if (arz.StartSelfUpdate(pkg.Item1, pkg.Item2, pkg.Item3)) { allowClose[0] = true; Application.Exit(); Environment.Exit(0); return; }
                 }
                 errText[0] = pkg == null ? "Yeni sürüm paketi indirilemedi." : "Güncelleme başlatılamadı.";
                 phase[0] = 3; anim.Stop(); btnOk.Visible = true; btnOk.Focus(); dlg.Invalidate();
@@ -263,20 +265,6 @@ namespace ElmeZo
                 return msi;
             }
             catch (Exception ex) { Log("[!] MSI alınamadı: " + ex.Message); return null; }
-        }
-
-        /// <summary>Runs msiexec hidden with a verbose log and returns its exit code.</summary>
-        private Task<int> RunMsiexec(string args, string logPath)
-        {
-            return Task.Run(delegate
-            {
-                Log("> msiexec " + args);
-                using (var p = Process.Start(new ProcessStartInfo("msiexec.exe", args + " /l*v \"" + logPath + "\"") { UseShellExecute = false, CreateNoWindow = true }))
-                {
-                    p.WaitForExit();
-                    return p.ExitCode;
-                }
-            });
         }
 
         /// <summary>A short pause before the .exe wizard, so Windows Installer lets go of the package.</summary>

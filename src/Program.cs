@@ -17,7 +17,6 @@ namespace ElmeZo
         {
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            Application.ThreadException += (s, e) => WriteErrorLog(e.Exception);
             if (args.Length > 0 && args[0] == "--browseragent")
             {
                 // The agent's field initialiser loads the config, so the mode is set first.

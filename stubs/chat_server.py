@@ -45,8 +45,7 @@ def phone_of(token):
             u = json.load(r)
     except Exception:
         return None
-    u = u.get("user", u) if isinstance(u, dict) else {}
-    return digits(u.get("phone") or u.get("Phone")) or None
+    return digits(u.get("phone")) or None
 
 
 def online(phone):

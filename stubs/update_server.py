@@ -3,7 +3,7 @@
 hosts). Python 3 standard library only; binds 127.0.0.1.
 
 Serve:  python3 update_server.py PORT FOLDER
-    GET/HEAD /NAME returns FOLDER/NAME (404 when missing), never a listing and nothing outside
+    GET /NAME returns FOLDER/NAME (404 when missing), never a listing and nothing outside
     FOLDER. The program reads these settings keys (settings.ini, key=value):
       selfupdateversionurl=http://127.0.0.1:PORT/version.txt   first line: version, e.g. 2.9.131
       selfupdateurl=http://127.0.0.1:PORT/ElmeZo.zip           ZIP/RAR of the program (or a bare .exe)
@@ -36,7 +36,7 @@ def serve(port, folder):
     root = os.path.realpath(folder)
 
     class Handler(http.server.BaseHTTPRequestHandler):
-        def send_file(self, body):
+        def do_GET(self):
             path = os.path.realpath(os.path.join(root, self.path.split("?")[0].lstrip("/")))
             if not path.startswith(root + os.sep) or not os.path.isfile(path):
                 self.send_error(404)
@@ -47,14 +47,7 @@ def serve(port, folder):
             self.send_header("Content-Type", "application/octet-stream")
             self.send_header("Content-Length", str(len(data)))
             self.end_headers()
-            if body:
-                self.wfile.write(data)
-
-        def do_GET(self):
-            self.send_file(True)
-
-        def do_HEAD(self):
-            self.send_file(False)
+            self.wfile.write(data)
 
     http.server.ThreadingHTTPServer(("127.0.0.1", port), Handler).serve_forever()
 

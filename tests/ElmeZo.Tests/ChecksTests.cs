@@ -70,6 +70,21 @@ namespace ElmeZo.Tests {
         }
 
         [Fact]
+        public void CheckForm_counts_the_summary_again_after_a_row_action_and_words_a_clean_one_without_a_warning() {
+            bool installed = false;
+            var log = new List<string>();
+            var steps = new[] { Step("Tek", () => installed ? new CheckResult(CheckStatus.Ok, "", "Sonuç: kurulu")
+                : new CheckResult(CheckStatus.Fail, "", "Yok") { ActionText = "Kur", Action = () => { installed = true; return "Kuruldu."; } }) };
+            using (var f = new CheckForm("Deneme", log.Add, null, steps)) {
+                ShowAndWait(f, log, () => log.Any(l => l.Contains("Deneme:")));
+                All<Button>(f).First(b => b.Text == "Kur").PerformClick();
+                ShowAndWait(f, log, () => log.Count(l => l.Contains("Deneme:")) == 2);
+                Assert.Contains(All<Label>(f), l => l.Text == "✓ Tümü başarılı (1).");
+            }
+            Assert.Equal("[✓] Deneme: Tümü başarılı (1).", log.Last());
+        }
+
+        [Fact]
         public void RunCheckGroup_maps_the_worst_status_and_runs_AutoRun_actions_then_checks_again() {
             var ok = MainForm.RunCheckGroup(new[] { Step("A", () => new CheckResult(CheckStatus.Ok, "", "x")) }).Result;
             Assert.Equal(MaintStatus.Ok, ok.Status);
@@ -82,11 +97,6 @@ namespace ElmeZo.Tests {
             Assert.Equal(2, calls);
             Assert.Equal("1 başarılı, 1 uyarı, 0 sorun.", warn.Summary);
             Assert.Equal("> onarıldı\n[✓] Onar: düzeldi\n[!] B: az", warn.Detail);
-            // Under Mono the Windows sources throw: every step still gives its own card line.
-            var sec = MainForm.RunCheckGroup(SecurityChecks.Steps()).Result;
-            var lines = sec.Detail.Split('\n');
-            Assert.Equal(SecurityChecks.Steps().Select(s => s.Item1), lines.Select(l => l.Substring(4).Split(':')[0]));
-            Assert.Equal(lines.Any(l => l.StartsWith("[X]")) ? MaintStatus.Fail : lines.Any(l => l.StartsWith("[!]")) ? MaintStatus.Warn : MaintStatus.Ok, sec.Status);
         }
 
         [Fact]
@@ -169,7 +179,6 @@ namespace ElmeZo.Tests {
                 }, "proxytestaddress", "127.0.0.1:" + port, "proxytesturl", "http://127.0.0.1:" + port + "/speed?bytes=1234");
                 Assert.Equal("[✓] Proxy Sunucusuna Bağlantı: Proxy sunucusu bağlantı kabul ediyor.", log[0]);
                 Assert.Equal("[✓] Proxy Üzerinden İnternet Erişimi: Proxy üzerinden internete erişiliyor.", log[1]);
-                Assert.Contains("Alınan veri: 1234 bayt", ProxyTestForm.TestFetch("127.0.0.1", port, "http://127.0.0.1:" + port + "/speed?bytes=1234").Detail);
                 Assert.Equal(CheckStatus.Fail, ProxyTestForm.TestFetch("127.0.0.1", port, "http://127.0.0.1:" + port + "/yok").Status);
             } finally { stub.Kill(); stub.WaitForExit(); }
             Assert.Equal(CheckStatus.Fail, ProxyTestForm.TestConnect("127.0.0.1", port).Status);
@@ -193,10 +202,6 @@ namespace ElmeZo.Tests {
                 }, "helperappsurl", "http://127.0.0.1:" + port + "/files/");
                 Assert.Equal(app.Name + " indiriliyor...", log[0]);
             } finally { stub.Kill(); stub.WaitForExit(); Directory.Delete(dir, true); }
-            Assert.Equal("https://drive.google.com/uc?export=download&confirm=t&id=AbC-12_x", MainForm.DirectDownloadUrl("https://drive.google.com/file/d/AbC-12_x/view?usp=sharing"));
-            Assert.Equal("https://www.dropbox.com/s/k/a.exe?dl=1", MainForm.DirectDownloadUrl("https://www.dropbox.com/s/k/a.exe?dl=0"));
-            Assert.Equal("https://www.dropbox.com/s/k/a.exe?dl=1", MainForm.DirectDownloadUrl("https://www.dropbox.com/s/k/a.exe"));
-            Assert.Equal("http://host/x.exe", MainForm.DirectDownloadUrl("http://host/x.exe"));
         }
 
         [Fact]

@@ -85,8 +85,9 @@ namespace ElmeZo.Tests {
             using (var stub = new NetshStub()) using (var m = new MainForm()) {
                 Assert.True(Run<bool>(() => Call(m, "DoOpenFirewallPort", "Eylem-Proxy-TCP-8080 (CCProxy)", @"C:\CCProxy\CCProxy.exe", "8080")));
                 Assert.Contains(@"advfirewall firewall add rule name=Eylem-Proxy-TCP-8080 (CCProxy) program=C:\CCProxy\CCProxy.exe dir=in action=allow protocol=tcp localport=8080", stub.Calls);
-                // netsh refuses the rule: the dialog must hear "failed", not "opened".
-                Assert.False(Run<bool>(() => Call(m, "DoOpenFirewallPort", "Eylem-Proxy-TCP-0 (CCProxy)", @"C:\CCProxy\CCProxy.exe", "0")));
+                // With no cmd or netsh to run the script, the dialog must hear "failed", not "opened".
+                Environment.SetEnvironmentVariable("PATH", "");
+                Assert.False(Run<bool>(() => Call(m, "DoOpenFirewallPort", "Eylem-Proxy-TCP-8080 (CCProxy)", @"C:\CCProxy\CCProxy.exe", "8080")));
             }
         }
 

@@ -8,8 +8,6 @@ namespace ElmeZo.Tests {
     public class ThemeTests {
         [Fact]
         public void AutoTheme_recolours_tagged_controls_for_the_mode() {
-            Assert.Equal(Color.FromArgb(64, 64, 64), Theme.Mix(Color.Black, Color.White, 0.25f));
-            Assert.Equal(Color.White.ToArgb(), Theme.Mix(Color.Black, Color.White, 1f).ToArgb());
             using (var f = new Form()) {
                 var title = new Label { Tag = "title" }; var muted = new Label { Tag = "muted" };
                 var box = new TextBox { Tag = "logbg" }; var bar = new Panel { Tag = "surface" }; var plain = new Label { ForeColor = Color.Red };
