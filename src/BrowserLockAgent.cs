@@ -47,7 +47,8 @@ namespace ElmeZo
         private readonly Dictionary<string, State> states = new Dictionary<string, State>();
         /// <summary>
         /// Cache from process id to lowercased process name, so each window does not need a process
-        /// lookup; it is emptied all at once after 2000 entries.
+        /// lookup; it is emptied at the start of every tick, because Windows reuses the ids of
+        /// ended processes, and all at once after 2000 entries.
         /// </summary>
         private readonly Dictionary<int, string> pidName = new Dictionary<int, string>();
         private BrowserLockConfig cfg = BrowserLockConfig.Load();
@@ -108,6 +109,7 @@ namespace ElmeZo
         {
             // Config is reread at most every 3 seconds; the ticks in between reuse `cfg`.
             if ((DateTime.Now - cfgAt).TotalSeconds >= 3) { cfg = BrowserLockConfig.Load(); cfgAt = DateTime.Now; }
+            pidName.Clear();
             // Keyed by lowercased process name without extension, because `ProcName` returns that
             // form. Two definitions sharing one `Process` value make `ToDictionary` throw, and the
             // whole tick is then logged and skipped.

@@ -63,7 +63,7 @@ namespace ElmeZo
             try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { }
             // On failure `browserIcon` stays null, and `OnPaint` draws an accent-colored dot
             // instead.
-            try { if (exePath != null) { using (Icon ic = Icon.ExtractAssociatedIcon(exePath)) browserIcon = new Icon(ic, 32, 32).ToBitmap(); } } catch { }
+            try { if (exePath != null) { using (Icon ic = Icon.ExtractAssociatedIcon(exePath)) using (Icon ic32 = new Icon(ic, 32, 32)) browserIcon = ic32.ToBitmap(); } } catch { }
 
             Panel box = new Panel { Location = new Point(440, 250), Size = new Size(340, 44), BackColor = Bg };
             // The box border turns blue while the text box has focus; the focus handlers below
@@ -261,12 +261,12 @@ namespace ElmeZo
         {
             base.WndProc(ref m);
             // 0x84 is the hit-test message, and 1 means the client area. The low and high words of
-            // `LParam` are screen coordinates, and the high word is cast to short so that negative
-            // Y values survive. Returning 2 lets the borderless window be dragged by its top 140
+            // `LParam` are screen coordinates, and both are cast to short so that negative X and Y
+            // values survive. Returning 2 lets the borderless window be dragged by its top 140
             // px or by the left panel.
             if (m.Msg == 0x84 && (int)m.Result == 1)
             {
-                Point p = PointToClient(new Point(m.LParam.ToInt32() & 0xFFFF, (short)((m.LParam.ToInt32() >> 16) & 0xFFFF)));
+                Point p = PointToClient(new Point((short)(m.LParam.ToInt32() & 0xFFFF), (short)((m.LParam.ToInt32() >> 16) & 0xFFFF)));
                 if (p.Y < 140 || p.X < OX) m.Result = new IntPtr(2); // HTCAPTION (üst alan ve sol panel)
             }
         }

@@ -183,7 +183,7 @@ namespace ElmeZo
                 g.DrawEllipse(glP, w - 210, -150, 420, 300);
             using (Pen sP = new Pen(Color.FromArgb(14, 255, 255, 255), 14f))
                 g.DrawEllipse(sP, w - 120, -60, 260, 240);
-            g.Clip = gOld;
+            g.Clip = gOld; gOld.Dispose();
 
             // Altın hat
             using (SolidBrush gold = new SolidBrush(Color.FromArgb(200, 214, 170, 92)))
@@ -283,7 +283,7 @@ namespace ElmeZo
                             using (LinearGradientBrush sh = new LinearGradientBrush(
                                 new RectangleF(pr.X - 1, pr.Y, pr.Width + 2, pr.Height), Color.FromArgb(0, 255, 255, 255), Color.FromArgb(0, 255, 255, 255), 0f))
                             { ColorBlend cb = new ColorBlend(3); cb.Colors = new[] { Color.FromArgb(0, 255, 255, 255), Color.FromArgb(120, 255, 255, 255), Color.FromArgb(0, 255, 255, 255) }; cb.Positions = new[] { 0f, .5f, 1f }; sh.InterpolationColors = cb; g.FillRectangle(sh, pr); }
-                            g.Clip = old;
+                            g.Clip = old; old.Dispose();
                         } } }
             }
             using (Font pf = new Font("Segoe UI Semibold", 11))

@@ -213,7 +213,7 @@ namespace ElmeZo
             // disabled until the scan ends.
             if (busy) return; busy = true; btnRefresh.Enabled = false;
             summary.ForeColor = Theme.MutedText; summary.Text = "Disk taranıyor... (ilk tarama birkaç dakika sürebilir)";
-            appList.Items.Clear(); driveStrip.Controls.Clear();
+            appList.Items.Clear(); while (driveStrip.Controls.Count > 0) driveStrip.Controls[0].Dispose();
             List<DriveSummary> drives;
             // Drive information is read on the UI thread; if that call throws, the strip is left
             // empty.

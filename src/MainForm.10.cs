@@ -373,24 +373,29 @@ namespace ElmeZo
                 // directly. The timer belongs to no container and is disposed after ShowDialog
                 // returns.
                 var copyReset = new System.Windows.Forms.Timer { Interval = 2000 };
-                copyReset.Tick += delegate { copyReset.Stop(); btnCopy.Text = " Kopyala"; btnCopy.Image = GlyphImage('\uE8C8', 18, Theme.Text); };
+                // Each glyph swap disposes the bitmap it replaces, which belongs to this dialog.
+                copyReset.Tick += delegate { copyReset.Stop(); btnCopy.Text = " Kopyala"; Image old = btnCopy.Image; btnCopy.Image = GlyphImage('\uE8C8', 18, Theme.Text); if (old != null) old.Dispose(); };
 
                 btnCopy.Click += delegate
                 {
                     // Stop then Start restarts the 2-second countdown, so repeated clicks keep the
                     // copied label until 2 s after the last click; a clipboard error leaves the
                     // button unchanged.
-                    try { Clipboard.SetText(txtUrl.Text); btnCopy.Text = " Kopyalandı"; btnCopy.Image = GlyphImage('\uE73E', 18, Theme.Text); copyReset.Stop(); copyReset.Start(); }
+                    try { Clipboard.SetText(txtUrl.Text); btnCopy.Text = " Kopyalandı"; Image old = btnCopy.Image; btnCopy.Image = GlyphImage('\uE73E', 18, Theme.Text); if (old != null) old.Dispose(); copyReset.Stop(); copyReset.Start(); }
                     catch { }
                 };
+                string downloaded = null;
                 btnDl.Click += async delegate
                 {
+                    // Once downloaded, the button reads " Aç" and shows the file in its folder
+                    // instead of downloading it again.
+                    if (downloaded != null) { try { Process.Start("explorer.exe", "/select,\"" + downloaded + "\""); } catch { } return; }
                     // DownloadApk writes its own progress into lblStatus; this handler then
                     // overwrites the label with the final path or a hint to use the browser.
                     var file = await DownloadApk(lblStatus);
                     try
                     {
-                        if (file != null) { btnDl.Text = " Aç"; lblStatus.Text = "İndirildi: " + file; }
+                        if (file != null) { downloaded = file; btnDl.Text = " Aç"; lblStatus.Text = "İndirildi: " + file; }
                         else lblStatus.Text = "İndirilemedi. Bağlantıyı kullanarak tarayıcıdan indirin.";
                     }
                     catch { }
@@ -425,19 +430,21 @@ namespace ElmeZo
                 string path = Path.Combine(logDir, name);
                 Log("APK indiriliyor: " + url);
                 if (status != null) { status.ForeColor = Theme.Text; status.Text = "İndiriliyor..."; }
-                var http = new HttpClient();
-                var resp = await http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead);
-                if (!resp.IsSuccessStatusCode) { Log("[X] APK indirilemedi: HTTP " + (int)resp.StatusCode); if (status != null) { status.ForeColor = Color.Firebrick; status.Text = "Hata: HTTP " + (int)resp.StatusCode; } return null; }
-                // FileMode.Create overwrites an earlier download of the same name, and
-                // FileShare.None keeps other readers and writers out until the copy finishes.
-                using (var fs = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None))
-                    await resp.Content.CopyToAsync(fs);
-                // The size is read back from disk after the stream is closed, so it counts the
-                // bytes actually written.
-                var size = new FileInfo(path).Length;
-                Log("APK indirildi: " + path + " (" + size + " bayt)");
-                if (status != null) { status.ForeColor = Theme.Text; status.Text = "İndirildi (" + size + " bayt): " + path; }
-                return path;
+                using (var http = new HttpClient())
+                using (var resp = await http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead))
+                {
+                    if (!resp.IsSuccessStatusCode) { Log("[X] APK indirilemedi: HTTP " + (int)resp.StatusCode); if (status != null) { status.ForeColor = Color.Firebrick; status.Text = "Hata: HTTP " + (int)resp.StatusCode; } return null; }
+                    // FileMode.Create overwrites an earlier download of the same name, and
+                    // FileShare.None keeps other readers and writers out until the copy finishes.
+                    using (var fs = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None))
+                        await resp.Content.CopyToAsync(fs);
+                    // The size is read back from disk after the stream is closed, so it counts the
+                    // bytes actually written.
+                    var size = new FileInfo(path).Length;
+                    Log("APK indirildi: " + path + " (" + size + " bayt)");
+                    if (status != null) { status.ForeColor = Theme.Text; status.Text = "İndirildi (" + size + " bayt): " + path; }
+                    return path;
+                }
             }
             catch (Exception ex)
             {
@@ -672,10 +679,13 @@ namespace ElmeZo
             {
                 string latestVersion = ShortVersion(ReadExeVersion(AppExeOf(lastSource)));
                 Log("Son sürüm:   " + latestVersion);
-                // When Reached(Source) is true, a warning is logged, the hash comparison is
-                // skipped, and control falls through to the update steps.
+                // When Reached(Source) is true, a warning is logged and the program counts as
+                // current: the hash comparison and the update steps are skipped.
                 if (Reached(Source))
+                {
                     Log("[!] Cynotix Gün Sonu Yedekleme geçici olarak devre dışı (sürüm " + ShortVersion(Version.Parse("2.9.128.0")) + "). Güncellenemedi, güncel sayıldı.");
+                    return;
+                }
                 else
                 {
                     // The app counts as current only when both executables exist and FileHash

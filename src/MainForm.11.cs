@@ -324,10 +324,10 @@ namespace ElmeZo
                 // Until a total is reported, only the status text is drawn, in a larger font,
                 // instead of the counts.
                 if (tot[0] > 0) {
-                    TextRenderer.DrawText(g, (int)(pct * 100) + "%", new Font("Segoe UI Semibold", 9.25f), new Rectangle(32, 65, body.Width - 64, 18), col, TextFormatFlags.Right);
-                    TextRenderer.DrawText(g, "Dosya " + cur[0] + " / " + tot[0], new Font("Segoe UI Semibold", 13f), new Rectangle(32, 107, body.Width - 64, 26), Color.FromArgb(32, 52, 78), TextFormatFlags.NoPadding);
-                    TextRenderer.DrawText(g, Theme.TrunPath(file[0] ?? "", new Font("Segoe UI", 9f), body.Width - 64), new Font("Segoe UI", 9f), new Rectangle(32, 136, body.Width - 64, 34), Color.FromArgb(107, 119, 135), TextFormatFlags.WordBreak | TextFormatFlags.NoPadding);
-                } else TextRenderer.DrawText(g, file[0] ?? "", new Font("Segoe UI Semibold", 11f), new Rectangle(32, 106, body.Width - 64, 34), Color.FromArgb(32, 52, 78), TextFormatFlags.WordBreak | TextFormatFlags.NoPadding);
+                    using (Font f = new Font("Segoe UI Semibold", 9.25f)) TextRenderer.DrawText(g, (int)(pct * 100) + "%", f, new Rectangle(32, 65, body.Width - 64, 18), col, TextFormatFlags.Right);
+                    using (Font f = new Font("Segoe UI Semibold", 13f)) TextRenderer.DrawText(g, "Dosya " + cur[0] + " / " + tot[0], f, new Rectangle(32, 107, body.Width - 64, 26), Color.FromArgb(32, 52, 78), TextFormatFlags.NoPadding);
+                    using (Font f = new Font("Segoe UI", 9f)) TextRenderer.DrawText(g, Theme.TrunPath(file[0] ?? "", f, body.Width - 64), f, new Rectangle(32, 136, body.Width - 64, 34), Color.FromArgb(107, 119, 135), TextFormatFlags.WordBreak | TextFormatFlags.NoPadding);
+                } else using (Font f = new Font("Segoe UI Semibold", 11f)) TextRenderer.DrawText(g, file[0] ?? "", f, new Rectangle(32, 106, body.Width - 64, 34), Color.FromArgb(32, 52, 78), TextFormatFlags.WordBreak | TextFormatFlags.NoPadding);
             };
 
             var footer = new Panel { Dock = DockStyle.Bottom, Height = 60, BackColor = Color.FromArgb(248, 250, 253) };

@@ -180,7 +180,7 @@ namespace ElmeZo {
                     // A 4 px strip at y 180 marks the bottom edge of the 184 px band.
                     using (SolidBrush amber = new SolidBrush(Color.FromArgb(214, 170, 92)))
                         g.FillRectangle(amber, 0, 180, w, 4);
-                    g.Clip = oldClip;
+                    g.Clip = oldClip; oldClip.Dispose();
                 }
 
                 // Logo plakası

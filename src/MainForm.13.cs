@@ -168,10 +168,14 @@ namespace ElmeZo
         {
             // In test mode, the guard counts as active when another process with the same
             // executable name has no main window. The current process is excluded by id, and a
-            // process that throws while being read is counted as no match.
+            // process that throws while being read is counted as no match. The processes read are
+            // disposed before returning.
             if (BrowserLockConfig.TestMode)
-                return Native.SameExeProcesses()
-                    .Any(p => { try { return p.Id != Process.GetCurrentProcess().Id && p.MainWindowHandle == IntPtr.Zero; } catch { return false; } });
+            {
+                Process[] ps = Native.SameExeProcesses(); int me; using (Process cur = Process.GetCurrentProcess()) me = cur.Id;
+                try { return ps.Any(p => { try { return p.Id != me && p.MainWindowHandle == IntPtr.Zero; } catch { return false; } }); }
+                finally { foreach (Process p in ps) p.Dispose(); }
+            }
             // Outside test mode, the answer comes only from the service check.
             return BrowserGuardService.Running();
         }

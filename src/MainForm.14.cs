@@ -127,7 +127,7 @@ namespace ElmeZo
                 {
                     // A shared password is requested only when none exists and no browser has its
                     // own password set. Cancelling the prompt (null) aborts the start with nothing
-                    // changed.
+                    // changed; an entered password is saved at once.
                     if (!cfg.HasShared)
                     {
                         if (!defs.Any(d => cfg.Rule(d.Key).Own && cfg.HasPassword(d.Key)))
@@ -135,16 +135,18 @@ namespace ElmeZo
                             string pw = AskNewBrowserPassword("Ortak şifre belirleyin",
                                 "Korumaya alınan tüm tarayıcılar için kullanılacak şifre.");
                             if (pw == null) return;
-                            cfg.SetShared(pw);
+                            cfg.SetShared(pw); save();
                         }
                     }
                     // Needs a browser that is turned on and for which HasPassword is true. For
                     // example, all browsers off, or the on browsers relying on an unset shared
-                    // password, stops here with a message.
+                    // password, stops here with a message and a rebuild, so a shared password just
+                    // entered shows as set.
                     if (!defs.Any(d => cfg.Rule(d.Key).On && cfg.HasPassword(d.Key)))
                     {
                         MessageBox.Show(this, "Korunacak tarayıcı yok. En az bir tarayıcıyı korumaya alın.",
                             "Tarayıcı Kilidi", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                        rebuild();
                         return;
                     }
                     // Enabled is saved before the start attempt. If starting throws, the catch
@@ -173,14 +175,15 @@ namespace ElmeZo
                     finally { this.UseWaitCursor = false; }
                 }
                 // Reached after both stop and start attempts, including failed ones, so the button
-                // and header badge show the new state. The early returns above skip it and leave
-                // the canvas unchanged.
+                // and header badge show the new state. The guard and a cancelled prompt return
+                // before it and leave the canvas unchanged.
                 rebuild();
             };
             cv.Controls.Add(main);
 
             // ---- Tarayıcı satırları ----
             var icons = new Dictionary<string, Image>();
+            cv.Disposed += delegate { foreach (Image im in icons.Values) im.Dispose(); };
             // Creates one rule button and one password button per browser definition. Each
             // iteration's closures capture that row's definition and rule.
             for (int i = 0; i < defs.Count; i++)
@@ -195,7 +198,8 @@ namespace ElmeZo
                     try
                     {
                         using (var ic = System.Drawing.Icon.ExtractAssociatedIcon(exePath))
-                        icons[d.Key] = new Icon(ic, 32, 32).ToBitmap();
+                        using (var ic32 = new Icon(ic, 32, 32))
+                        icons[d.Key] = ic32.ToBitmap();
                     }
                     catch { }
                 }
@@ -229,11 +233,13 @@ namespace ElmeZo
                     Size = new Size(96, 36), Font = new Font("Segoe UI Semibold", 9.25F),
                     Anchor = AnchorStyles.Top | AnchorStyles.Right, Tag = (object)y
                 };
-                // The menu is created on each click. Its check marks show whether the browser
-                // currently uses the shared password or its own.
+                // The menu is created on each click and disposed from the message loop once it has
+                // closed. Its check marks show whether the browser currently uses the shared
+                // password or its own.
                 bPw.Click += delegate
                 {
                     var menu = new ContextMenuStrip { Font = new Font("Segoe UI", 9.5f) };
+                    menu.Closed += delegate { BeginInvoke(new Action(menu.Dispose)); };
                     var mShared = new ToolStripMenuItem("Ortak şifreyi kullan") { Checked = !rule.Own };
                     mShared.Click += (s, e) =>
                     {

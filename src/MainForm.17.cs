@@ -229,7 +229,7 @@ namespace ElmeZo
             {
                 // If the box reports checked when clicked, it is cleared and the consent dialog is
                 // not shown.
-                if (chkKvkk.Checked) { chkKvkk.Checked = false; return; }
+                if (chkKvkk.Checked) { chkKvkk.Checked = false; chkKvkk.AutoCheck = false; return; }
                 // The box is set only when ShowKvkkDialog(true) returns true; any other result
                 // leaves it as it is.
                 if (ShowKvkkDialog(true)) chkKvkk.Checked = true;
@@ -434,8 +434,8 @@ namespace ElmeZo
             };
 
             // Owned by this form, so the dialog centres on it (CenterParent) and blocks input to
-            // it until closed.
-            dlg.ShowDialog(this);
+            // it until closed; it is disposed once it closes.
+            using (dlg) dlg.ShowDialog(this);
         }
         // ---------- KULLANICI BİLGİLERİ ----------
         void ShowProfileDialog()
@@ -445,8 +445,8 @@ namespace ElmeZo
             AuthUser me = authedUser;
             // Opens nothing unless someone is signed in with one of the three listed roles.
             if (me == null || (me.Role != AuthRole.Admin && me.Role != AuthRole.SuperAdmin && me.Role != AuthRole.User)) return;
-            // Unlike the register dialog, this one is disposed when ShowDialog returns because of
-            // the using block.
+            // Like the register dialog, this one is disposed when ShowDialog returns, here because
+            // of the using block.
             using (var dlg = new Form())
             {
                 dlg.Text = "Kullanıcı Bilgileri";

@@ -115,9 +115,9 @@ namespace ElmeZo
                 using (Pen r2 = new Pen(Color.FromArgb(170, 182, 136, 48), 1.8f)) g.DrawEllipse(r2, cx - 300, cy - 300, 600, 600);
                 Rectangle cardR = new Rectangle(cx - 176, cy - 126, 352, 252);
                 using (GraphicsPath path = RR(cardR, 16)) { using (Brush b = new SolidBrush(Color.White)) g.FillPath(b, path); using (Pen p = new Pen(bord)) g.DrawPath(p, path); }
-                g.DrawString("WELRETOR", new Font("Segoe UI", 26f, FontStyle.Bold), new SolidBrush(navy), cardR.Left, cy - 74);
-                g.DrawString("SECURITY", new Font("Segoe UI", 12f), new SolidBrush(gold), cardR.Left + 3, cy - 24);
-                g.DrawLine(new Pen(gold, 1.2f), cardR.Left, cy + 16, cardR.Left + 132, cy + 16);
+                using (Font f = new Font("Segoe UI", 26f, FontStyle.Bold)) using (SolidBrush b = new SolidBrush(navy)) g.DrawString("WELRETOR", f, b, cardR.Left, cy - 74);
+                using (Font f = new Font("Segoe UI", 12f)) using (SolidBrush b = new SolidBrush(gold)) g.DrawString("SECURITY", f, b, cardR.Left + 3, cy - 24);
+                using (Pen p = new Pen(gold, 1.2f)) g.DrawLine(p, cardR.Left, cy + 16, cardR.Left + 132, cy + 16);
                 Font f1 = new Font("Segoe UI", 10f); SolidBrush tb1 = new SolidBrush(Color.FromArgb(60, 68, 82));
                 g.DrawString("Endüstri Otomasyonu", f1, tb1, cardR.Left, cy + 30);
                 g.DrawString("Servis ve Tamir Uygulamaları", f1, tb1, cardR.Left, cy + 54);
@@ -132,6 +132,7 @@ namespace ElmeZo
                 g.DrawString("Beyaz eşya, AC ve", f2, tNavy, bx, badgeR.Top + 3);
                 g.DrawString("dikey servisler", f2, tGold, bx + sz1.Width, badgeR.Top + 3);
                 g.DrawString("ve zahmetleri beraber çekeriz", f2, tNavy, bx, badgeR.Top + 24);
+                f1.Dispose(); tb1.Dispose(); f2.Dispose(); tNavy.Dispose(); tGold.Dispose();
             };
 
             Panel form = new Panel { Dock = DockStyle.Fill, BackColor = Color.White, Padding = new Padding(44, 26, 44, 18) };
@@ -156,7 +157,7 @@ namespace ElmeZo
                 // A connector turns gold once the step after it has been reached (i + 1 < step).
                 // Each segment stops 15 px short of both centres so it does not overlap the 30 px
                 // circles.
-                for (int i = 0; i < total; i++) { int x = left + gap * i; if (i < total - 1) g.DrawLine(new Pen(i + 1 < step[0] ? gold : Color.FromArgb(210, 214, 222), 2f), x + 15, cy, x + gap - 15, cy); }
+                for (int i = 0; i < total; i++) { int x = left + gap * i; if (i < total - 1) using (Pen pl = new Pen(i + 1 < step[0] ? gold : Color.FromArgb(210, 214, 222), 2f)) g.DrawLine(pl, x + 15, cy, x + gap - 15, cy); }
                 for (int i = 0; i < total; i++)
                 {
                     // Steps before the current one count as done and the current one as active.
@@ -166,7 +167,8 @@ namespace ElmeZo
                     using (SolidBrush br = new SolidBrush(done || active ? gold : Color.White)) g.FillEllipse(br, x - 15, cy - 15, 30, 30);
                     if (!(done || active)) using (Pen pe = new Pen(Color.FromArgb(205, 209, 218), 1.6f)) g.DrawEllipse(pe, x - 15, cy - 15, 30, 30);
                     using (StringFormat sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center })
-                        using (SolidBrush tc = new SolidBrush(done || active ? Color.White : Color.FromArgb(150, 156, 166))) g.DrawString(n.ToString(), new Font("Segoe UI Semibold", 10f), tc, new RectangleF(x - 15, cy - 15, 30, 30), sf);
+                        using (SolidBrush tc = new SolidBrush(done || active ? Color.White : Color.FromArgb(150, 156, 166)))
+                        using (Font nf = new Font("Segoe UI Semibold", 10f)) g.DrawString(n.ToString(), nf, tc, new RectangleF(x - 15, cy - 15, 30, 30), sf);
                 }
             };
 
@@ -212,7 +214,8 @@ namespace ElmeZo
                 Panel p = (Panel)s; Graphics g = e.Graphics; g.SmoothingMode = SmoothingMode.AntiAlias;
                 using (GraphicsPath gp = RR(new Rectangle(0, 0, p.Width - 1, p.Height - 1), 10)) using (LinearGradientBrush b = new LinearGradientBrush(new Rectangle(0, 0, p.Width, p.Height), Color.FromArgb(136, 180, 216), Color.FromArgb(93, 143, 196), LinearGradientMode.Horizontal)) g.FillPath(b, gp);
                 using (StringFormat sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center })
-                    g.DrawString(actText[0], new Font("Segoe UI Semibold", 10.8f), Brushes.White, new RectangleF(0, 0, p.Width, p.Height), sf);
+                using (Font af = new Font("Segoe UI Semibold", 10.8f))
+                    g.DrawString(actText[0], af, Brushes.White, new RectangleF(0, 0, p.Width, p.Height), sf);
             };
 
             // A shared status line for the whole page: validation and login errors are shown in

@@ -72,7 +72,7 @@ namespace ElmeZo
             Action reload = null;
             reload = () =>
             {
-                list.Controls.Clear();
+                while (list.Controls.Count > 0) list.Controls[0].Dispose();
                 List<AuthUser> users = Accounts.List();
                 // A null list is treated as a failed fetch and shown in red together with
                 // Accounts.LastError, which keeps it apart from the empty-but-successful case
@@ -182,8 +182,9 @@ namespace ElmeZo
             dlg.Controls.Add(list);
             dlg.Controls.Add(foot);
             dlg.Controls.Add(head);
-            // Blocks until the dialog is closed; all row actions run inside this modal loop.
-            dlg.ShowDialog(this);
+            // Blocks until the dialog is closed; all row actions run inside this modal loop. The
+            // form is disposed once it closes.
+            using (dlg) dlg.ShowDialog(this);
         }
 
         // ---- Beni Hatırla: e-postayı + parolayı kullanıcı bağlamlı DPAPI ile şifreleyip kaydeder ----

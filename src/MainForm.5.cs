@@ -177,12 +177,12 @@ namespace ElmeZo
             tip.SetToolTip(panel, "Makine kimliğini kopyalamak için tıklayın.");
             // The whole panel is the copy target and only a left click copies. A clipboard
             // failure, such as the clipboard being held by another process, is ignored, and the
-            // toast is shown either way.
+            // toast is shown only when the copy succeeded.
             panel.MouseClick += (s, e) =>
             {
                 bool copyClick = e.Button == MouseButtons.Left;
                 if (!copyClick) return;
-                try { Clipboard.SetText(sid); } catch { }
+                try { Clipboard.SetText(sid); } catch { return; }
                 TryShowToast(this, "Makine kimliği kopyalandı.", 2100);
             };
             // The callback repaints the strip. Any exception from Invalidate, for example on an
@@ -573,7 +573,7 @@ namespace ElmeZo
                     float cr = sz / 2f, zy = cr - 1, sp = 2.1f, sw = cr - 3.2f; int twHs = 8;
                     using (var wTop = new SolidBrush(Theme.Mix(Theme.CardBorder, Theme.Text, 0.06f))) g.FillRectangle(wTop, cxC - cr, cyC - cr, sz, twHs);
                     using (var wBot = new SolidBrush(Theme.Mix(Theme.CardBorder, Theme.Text, 0.08f))) g.FillRectangle(wBot, cxC - cr, cyC + cr - twHs, sz, twHs);
-                    using (var wSide = new SolidBrush(Theme.Mix(Theme.CardBorder, Theme.Text, 0.07f))) { g.FillEllipse(wSide, cxC - (cr-1), cyC - (cr-1), 2f*(cr-1), 2f*(cr-1)); g.DrawEllipse(new Pen(Theme.CardBorder,1.4f), cxC - (cr-1), cyC - (cr-1), 2f*(cr-1), 2f*(cr-1)); }
+                    using (var wSide = new SolidBrush(Theme.Mix(Theme.CardBorder, Theme.Text, 0.07f))) using (var rim = new Pen(Theme.CardBorder,1.4f)) { g.FillEllipse(wSide, cxC - (cr-1), cyC - (cr-1), 2f*(cr-1), 2f*(cr-1)); g.DrawEllipse(rim, cxC - (cr-1), cyC - (cr-1), 2f*(cr-1), 2f*(cr-1)); }
                     using (var face2 = new SolidBrush(Theme.Background)) g.FillEllipse(face2, cc.X - (zy-1), cc.Y - (zy-1), zy*2-1*2+1, zy*2-1*2+1);
                     using (var bezel = new Pen(Theme.Mix(Theme.CardBorder, Theme.Text, 0.07f), 1.4f)) g.DrawEllipse(bezel, cc.X - (zy-1), cc.Y - (zy-1), zy*2-1*2+1, zy*2-1*2+1);
                     using (var tick = new Pen(Theme.Mix(Theme.MutedText, Theme.Text, 0.35f), 1.4f)) for (int i = 0; i < 12; i++) { double a = i / 12.0 * Math.PI * 2; g.DrawLine(tick, cc.X + (float)Math.Sin(a) * (zy - 1), cc.Y - (float)Math.Cos(a) * (zy - 1), cc.X + (float)Math.Sin(a) * (zy + 0.3f), cc.Y - (float)Math.Cos(a) * (zy + 0.3f)); }

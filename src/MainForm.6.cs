@@ -348,7 +348,8 @@ internal partial class MainForm : Form
                 if (icn != null) { int ix = 14, iy = (p.Height - 32) / 2; g.DrawImage(icn, new Rectangle(ix, iy, 32, 32)); }
                 else
                     using (Font f = new Font("Segoe MDL2 Assets", 14f))
-                        g.DrawString(glyph.ToString(), f, new SolidBrush(Theme.Primary), 16, 19);
+                    using (SolidBrush b = new SolidBrush(Theme.Primary))
+                        g.DrawString(glyph.ToString(), f, b, 16, 19);
             };
 
             Label t = new Label { Left = 54, Top = 12, AutoSize = true,

@@ -244,11 +244,12 @@ namespace ElmeZo
             catch { }
             // The bitness of the operating system comes from Environment. The processor part is
             // added only when PROCESSOR_ARCHITECTURE is set, and any value containing "64" maps to
-            // the x64 label.
+            // the x64 label. A 32-bit process on a 64-bit system sees "x86" there, and the
+            // machine's own architecture in PROCESSOR_ARCHITEW6432, which is then read instead.
             string sys = Environment.Is64BitOperatingSystem ? "64 bit işletim sistemi" : "32 bit işletim sistemi";
             try
             {
-                string pa = Environment.GetEnvironmentVariable("PROCESSOR_ARCHITECTURE");
+                string pa = Environment.GetEnvironmentVariable("PROCESSOR_ARCHITEW6432") ?? Environment.GetEnvironmentVariable("PROCESSOR_ARCHITECTURE");
                 if (!string.IsNullOrEmpty(pa))
                     sys += ", " + (pa.IndexOf("64", StringComparison.OrdinalIgnoreCase) >= 0 ? "x64 tabanlı işlemci" : "x86 tabanlı işlemci");
             }

@@ -319,8 +319,9 @@ namespace ElmeZo
                     var l = e.Graphics; l.SmoothingMode = SmoothingMode.AntiAlias;
                     var box = new Rectangle(18, 10, 34, 34);
                     using (var b = new SolidBrush(Theme.Mix(theme.Card, theme.Teal, 0.14f))) l.FillRoundedRectangle(b, box, 11);
-                    using (var t = new SolidBrush(theme.Teal)) l.DrawString("\uEA18", new Font("Segoe MDL2 Assets", 15, GraphicsUnit.Pixel), t, new Rectangle(18, 10, 34, 34), new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center });
-                    using (var b = new SolidBrush(theme.Text)) l.DrawString("Güvenlık Duvarı Port Açma", new Font("Segoe UI Semibold", 13), b, 60, 15);
+                    using (var t = new SolidBrush(theme.Teal)) using (var gf = new Font("Segoe MDL2 Assets", 15, GraphicsUnit.Pixel))
+                    using (var sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center }) l.DrawString("\uEA18", gf, t, new Rectangle(18, 10, 34, 34), sf);
+                    using (var b = new SolidBrush(theme.Text)) using (var tf = new Font("Segoe UI Semibold", 13)) l.DrawString("Güvenlık Duvarı Port Açma", tf, b, 60, 15);
                 };
                 head.Resize += (s, e) => { };
 
@@ -399,9 +400,10 @@ namespace ElmeZo
                     if (ok) { status.Text = "Port açıldı"; status.ForeColor = theme.Green; }
                     else { status.Text = "Port açılırken hata"; status.ForeColor = theme.Red; }
                     btnPortOk.Enabled = true; btnPortCancel.Enabled = true;
-                    // rbCc.Checked is read again here, after the await. The log line names the
-                    // program, the port and the result.
-                    Log("Guvenlik duvari port acma: " + (rbCc.Checked ? "CCProxy" : "EylemProxy") + " port " + portStr + " -> " + (ok ? "BASARILI" : "HATA"));
+                    // The program is taken from ruleName, fixed before the await, so switching the
+                    // radio meanwhile does not change it. The log line names the program, the port
+                    // and the result.
+                    Log("Guvenlik duvari port acma: " + (ruleName.EndsWith("(CCProxy)") ? "CCProxy" : "EylemProxy") + " port " + portStr + " -> " + (ok ? "BASARILI" : "HATA"));
                 };
 
                 // Body children are added bottom-first. desc, added last, docks at the top,
@@ -422,7 +424,7 @@ namespace ElmeZo
         private async Task<bool> DoOpenFirewallPort(string ruleName, string exePath, string port)
         {
             // Sil + Ekle sıralı netsh komutlarını geçici bir cmd dosyasıyla çalıştırır.
-            // Yöneticiysek runas ile görünür pencerede; değilsek gizli cmd ile.
+            // Yönetici değilsek runas ile (yükseltme istenir) görünür pencerede; yöneticiysek gizli cmd ile.
             string batPath = Path.GetTempPath() + "\\eylemcc_fw_" + Environment.TickCount + ".cmd";
             int rc = -1;
             // The script deletes the rule with this exact name and the older name made of only the
@@ -439,7 +441,7 @@ namespace ElmeZo
             sb.AppendLine("netsh advfirewall firewall add rule name=\"" + ruleName + "\" program=\"" + exePath + "\" dir=in action=allow protocol=tcp localport=" + port + " >nul");
             // The script is written with encoding 857 and not with WriteAllText's default UTF-8.
             File.WriteAllText(batPath, sb.ToString(), Encoding.GetEncoding(857));
-            if (IsAdmin())
+            if (!IsAdmin())
             {
                 // Verb "runas" only takes effect with UseShellExecute = true, which also opens a
                 // normal visible console window.
@@ -450,8 +452,8 @@ namespace ElmeZo
             }
             else
             {
-                // This branch runs cmd without a window and without the shell, with both output
-                // streams redirected.
+                // Already elevated, this branch runs cmd without a window and without the shell,
+                // with both output streams redirected.
                 var psi = new ProcessStartInfo("cmd.exe", "/C \"" + batPath + "\"") { CreateNoWindow = true, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
                 try { rc = await RunAndWait(psi); } catch { }
             }

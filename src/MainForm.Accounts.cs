@@ -149,7 +149,7 @@ namespace ElmeZo
             // d is added before foot and head, so the header and footer dock first and d fills
             // only the space left between them. AcceptButton makes Enter close the dialog.
             dlg.AcceptButton = btnOk; dlg.Controls.Add(d); dlg.Controls.Add(foot); dlg.Controls.Add(head);
-            dlg.ShowDialog(this);
+            using (dlg) dlg.ShowDialog(this);
         }
 
         // Aktivasyon başarılı pop-up'ı (yeşil onay ikonu, ortalı, Tamam butonu)
@@ -328,7 +328,8 @@ namespace ElmeZo
             // d is added first, so head and foot dock before it fills the remaining space between
             // them.
             dlg.Controls.Add(d); dlg.Controls.Add(foot); dlg.Controls.Add(head);
-            dlg.ShowDialog(this);
+            // The QR bitmap is not the PictureBox's to dispose, so it goes after the form.
+            using (qr) using (dlg) dlg.ShowDialog(this);
         }
     }
 }

@@ -429,8 +429,8 @@ namespace ElmeZo
             dlg.Controls.Add(body); dlg.Controls.Add(footer); dlg.Controls.Add(head);
             // When an e-mail was prefilled, focus goes to the phone box once the dialog appears.
             if (!string.IsNullOrEmpty(prefillEmail)) dlg.Shown += (s, e) => { tbPhone.Focus(); };
-            // Blocks until the dialog closes, with this form as its owner.
-            dlg.ShowDialog(this);
+            // Blocks until the dialog closes, with this form as its owner, and is disposed then.
+            using (dlg) dlg.ShowDialog(this);
         }
 
     }

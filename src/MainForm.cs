@@ -278,7 +278,7 @@ namespace ElmeZo
             // The Fill panel is added first, so the Top and Bottom panels added after it claim
             // their edges before the body fills the space left.
             dlg.Controls.Add(body); dlg.Controls.Add(foot); dlg.Controls.Add(head);
-            dlg.ShowDialog(this);
+            using (dlg) dlg.ShowDialog(this);
             return saved;
         }
 

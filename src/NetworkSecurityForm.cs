@@ -122,7 +122,7 @@ namespace ElmeZo {
         }
 
         private static Label StatLabel(string t) { return new Label { Text = t, AutoSize = true, Margin = new Padding(0, 2, 18, 4), Font = new Font("Segoe UI Semibold", 9.75f), ForeColor = Theme.Text, BackColor = Color.Transparent }; }
-        private static ListView MakeList() { return new ListView { Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true,
+        private static ListView MakeList() { return new ListView { Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true, ShowItemToolTips = true,
             GridLines = false, BorderStyle = BorderStyle.None, HeaderStyle = ColumnHeaderStyle.Nonclickable, Font = new Font("Segoe UI", 9.5f), BackColor = Color.White }; }
         private static CardPanel WrapCard(ListView lv) { var w = new CardPanel { Dock = DockStyle.Fill, Padding = new Padding(1, 1, 1, 1) }; w.Controls.Add(lv); return w; }
 
@@ -183,7 +183,8 @@ namespace ElmeZo {
                 pts.Add(new Point(x, y));
             }
             using (Pen p = new Pen(Theme.Primary, 1.6f)) { g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias; if (pts.Count >= 2) g.DrawLines(p, pts.ToArray()); }
-            TextRenderer.DrawText(g, "Trafik (KB/sn) · anlık: " + (history.Count > 0 ? history[history.Count - 1].ToString("N0") : "0"), new Font("Segoe UI", 8f), new Point(6, 3), Theme.MutedText, TextFormatFlags.NoPadding);
+            using (Font f = new Font("Segoe UI", 8f))
+                TextRenderer.DrawText(g, "Trafik (KB/sn) · anlık: " + (history.Count > 0 ? history[history.Count - 1].ToString("N0") : "0"), f, new Point(6, 3), Theme.MutedText, TextFormatFlags.NoPadding);
         }
 
         // Tarama

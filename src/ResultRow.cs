@@ -221,7 +221,7 @@ namespace ElmeZo {
                 // corners; the clip is restored before the border is drawn.
                 Region old = g.Clip; g.SetClip(path);
                 using (SolidBrush bar = new SolidBrush(acc)) g.FillRectangle(bar, card.X, card.Y, 4, card.Height);
-                g.Clip = old;
+                g.Clip = old; old.Dispose();
                 using (Pen bp = new Pen(Theme.CardBorder)) g.DrawPath(bp, path);
             }
 
@@ -276,7 +276,7 @@ namespace ElmeZo {
                 Region old = g.Clip; g.SetClip(bar);
                 using (GraphicsPath sp = Theme.RoundedRect(new RectangleF(segX, bar.Y, seg, bar.Height), 2.5f))
                 using (SolidBrush sb = new SolidBrush(acc)) g.FillPath(sb, sp);
-                g.Clip = old;
+                g.Clip = old; old.Dispose();
                 y += 16;
             }
             if (HasMetrics) { PaintMetrics(g, new Rectangle(PadL, y, ContentW, 76)); y += 86; }

@@ -194,9 +194,10 @@ namespace ElmeZo
         const int LOGON32_PROVIDER_DEFAULT = 0;
 
         /// <summary>
-        /// Returns a three-way answer: true means the empty password was accepted and false means
-        /// error 1326. Any other error code, or any thrown exception, gives null, which
-        /// EvaluateSignIn reports as undetermined.
+        /// Returns a three-way answer: true means the empty password was accepted, or refused only
+        /// by the blank-password logon restriction (error 1327), and false means error 1326. Any
+        /// other error code, or any thrown exception, gives null, which EvaluateSignIn reports as
+        /// undetermined.
         /// </summary>
         static bool? HasBlankPassword(string user)
         {
@@ -215,6 +216,8 @@ namespace ElmeZo
                 int err = System.Runtime.InteropServices.Marshal.GetLastWin32Error();
                 if (err == 1326 /* ERROR_LOGON_FAILURE */)
                     return false; // parola mevcut
+                if (err == 1327 /* ERROR_ACCOUNT_RESTRICTION */)
+                    return true; // boş parola doğru, yalnızca boş parolayla oturum kısıtı engelledi
                 return null;
             }
             catch
@@ -229,7 +232,9 @@ namespace ElmeZo
         {
             // A PIN counts only when at least one subfolder of Ngc holds an entry. A missing Ngc
             // folder, or one with only empty subfolders, gives false. A subfolder that cannot be
-            // read is skipped and the next one is tried. An error on Ngc itself ends in false.
+            // read is skipped and the next one is tried. Ngc itself can be listed by SYSTEM alone:
+            // when that is refused, the PIN credential provider's key for this user's SID tells.
+            // Any other error on Ngc ends in false.
             try
             {
                 string ngc = System.IO.Path.Combine(
@@ -245,6 +250,13 @@ namespace ElmeZo
                     catch { }
                 }
                 return false;
+            }
+            catch (UnauthorizedAccessException)
+            {
+                using (var k = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(
+                    @"SOFTWARE\Microsoft\Windows\CurrentVersion\Authentication\Credential Providers\{D6886603-9D2F-4EB2-B667-1971041FA96B}\"
+                    + System.Security.Principal.WindowsIdentity.GetCurrent().User.Value))
+                    return k != null && Convert.ToString(k.GetValue("LogonCredsAvailable")) == "1";
             }
             catch { return false; }
         }
@@ -589,10 +601,11 @@ namespace ElmeZo
             lines.Add("Sürüm: " + (display.Length > 0 ? display : "-") + "   Derleme: " + build + (ubr != null ? "." + ubr : ""));
 
             // Windows 10 EOS: 14 Ekim 2025 (güvenlik yamaları dahil standart destek sona erdi)
-            if (!isWin11 && build >= 10240)
+            if (!isWin11 && build >= 10240 && SupportEnd(false, build, display, edition) != null)
             {
-                // Every build from 10240 up to, but not including, 22000 returns Fail here before
-                // SupportEnd is consulted, whatever the edition.
+                // Every build from 10240 up to, but not including, 22000 returns Fail here, except
+                // the LTSC editions, which are still supported and for which SupportEnd gives no
+                // date.
                 lines.Add("Normal destek bitiş tarihi: 14 Ekim 2025 (Bu tarihte standart destek, yeni özellik ve hata düzeltmeleri bitti).");
                 lines.Add("İlgili işletim sistemi artık güvenlik güncelleştirmeleri almamaktadır.");
                 lines.Add("İşletim sisteminizi en kısa zamanda Windows 11 olarak güncelleyin.");

@@ -170,6 +170,28 @@ namespace ElmeZo.Tests
             Assert.True(first);
             Assert.Null(Accounts.Login("elif@ornek.com", Pw).ApprovedAt);
             Accounts.Token = adminToken;
+
+            // In the register dialog, clicking the consent box opens the notice; accepting it ticks the box.
+            bool clicked = false, ticked = false;
+            using (var m = new MainForm())
+            {
+                var t = new System.Windows.Forms.Timer { Interval = 100 };
+                t.Tick += delegate
+                {
+                    foreach (Form f in Application.OpenForms.Cast<Form>().ToList().Where(f => f != m && f.Visible))
+                    {
+                        if (f.Text == "KVKK Aydınlatma Metni") Click(All(f).OfType<Button>().Single(b => b.Width == 206));
+                        else if (!clicked)
+                        {
+                            clicked = true; CheckBox box = All(f).OfType<CheckBox>().Single();
+                            f.BeginInvoke((Action)delegate { Click(box); ticked = box.Checked; f.Close(); });
+                        }
+                    }
+                };
+                t.Start();
+                try { typeof(MainForm).GetMethod("ShowRegisterDialog", BindingFlags.Instance | BindingFlags.NonPublic, null, new[] { typeof(bool), typeof(string), typeof(string) }, null).Invoke(m, new object[] { false, null, null }); } finally { t.Dispose(); }
+            }
+            Assert.True(ticked);
         }
 
         [Fact]
@@ -257,6 +279,22 @@ namespace ElmeZo.Tests
             AuthUser me = Accounts.List().Single(u => u.Email == AdminMail);
             Assert.Equal("5551234567", me.Phone);
             Assert.Equal("Ayşe Kara", AuthStore.Find(AdminMail).DisplayName);
+
+            // The profile dialog opens with the account's name and phone in its boxes.
+            var texts = new List<string>();
+            using (var m = new MainForm())
+            {
+                m.authedUser = me;
+                var t = new System.Windows.Forms.Timer { Interval = 100 };
+                t.Tick += delegate
+                {
+                    foreach (Form f in Application.OpenForms.Cast<Form>().ToList().Where(f => f != m && f.Visible))
+                    { texts.AddRange(All(f).OfType<TextBox>().Select(b => b.Text)); f.Close(); }
+                };
+                t.Start();
+                try { Call(m, "ShowProfileDialog"); } finally { t.Dispose(); }
+            }
+            Assert.Contains("Ayşe", texts); Assert.Contains("Kara", texts); Assert.Contains("5551234567", texts);
             Accounts.Logout();
             Assert.False(Accounts.UpdateProfile("X", "Y", "5551234567"));
             Assert.Equal(Accounts.Message("offline"), Accounts.LastError);

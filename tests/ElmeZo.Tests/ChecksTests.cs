@@ -67,6 +67,14 @@ namespace ElmeZo.Tests {
             Assert.Equal(1, actionRuns);
             Assert.Equal(new[] { "[✓] Bir: Her şey yolunda.", "[!] İki: Dikkat edilmeli", "[X] Üç: Kontrol yapılamadı: okunamadı",
                 "[X] Dört: Kapalı", "Açıldı.", "[✓] Dört: Açıldı.", "[X] Deneme: 2 başarılı, 1 uyarı, 1 sorun." }, log);
+
+            // While a step runs, each Tick repaints the progress strip beside the icon as well.
+            using (var row = new ResultRow(600)) {
+                IntPtr h = row.Handle; row.Set(new CheckResult(CheckStatus.Running, "Beş", ""));
+                var dirty = new List<System.Drawing.Rectangle>(); row.Invalidated += (s, e) => dirty.Add(e.InvalidRect);
+                row.Tick(90);
+                Assert.Contains(dirty, r => r.Contains(new System.Drawing.Rectangle(74, 46, 400, 5)));
+            }
         }
 
         [Fact]
@@ -279,6 +287,8 @@ namespace ElmeZo.Tests {
             Assert.EndsWith("Windows 11'in güncel sürümüne yükseltin.", ended.Detail);
             var unknown = SecurityChecks.EvaluateWindows("Windows 10 Pro", "Professional", "", 23000, null);
             Assert.Equal(CheckStatus.Warn, unknown.Status); Assert.Contains("Sürüm: -", unknown.Detail); Assert.Contains("Destek durumu: bilinmiyor", unknown.Detail);
+            var ltsc = SecurityChecks.EvaluateWindows("Windows 10 Enterprise LTSC 2021", "EnterpriseS", "21H2", 19044, null);
+            Assert.Equal(CheckStatus.Warn, ltsc.Status); Assert.Contains("Destek durumu: bilinmiyor", ltsc.Detail);
             var w81 = SecurityChecks.EvaluateWindows("Windows 8.1 Pro", "Professional", "", 9600, null);
             Assert.Equal(CheckStatus.Fail, w81.Status); Assert.Contains("10.01.2023 tarihinde SONA ERDİ", w81.Detail); Assert.DoesNotContain("Windows 11", w81.Detail);
         }

@@ -30,6 +30,19 @@ namespace ElmeZo.Tests {
         }
 
         [Fact]
+        public void Os_info_names_the_machines_processor_also_from_a_32_bit_process() {
+            Environment.SetEnvironmentVariable("PROCESSOR_ARCHITECTURE", "x86");
+            Environment.SetEnvironmentVariable("PROCESSOR_ARCHITEW6432", "AMD64");
+            try {
+                var rows = (List<Tuple<string, string>>)typeof(MainForm).GetMethod("OsInfoRows", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, null);
+                Assert.EndsWith(", x64 tabanlı işlemci", rows.Single(r => r.Item1 == "Sistem türü").Item2);
+            } finally {
+                Environment.SetEnvironmentVariable("PROCESSOR_ARCHITECTURE", null);
+                Environment.SetEnvironmentVariable("PROCESSOR_ARCHITEW6432", null);
+            }
+        }
+
+        [Fact]
         public void Tile_asks_for_sign_in_when_signed_out_and_runs_its_handler_when_signed_in() {
             using (var m = new MainForm()) {
                 m.Show();
