@@ -229,7 +229,7 @@ namespace ElmeZo
             {
                 // If the box reports checked when clicked, it is cleared and the consent dialog is
                 // not shown.
-                if (chkKvkk.Checked) { chkKvkk.Checked = false; chkKvkk.AutoCheck = false; return; }
+                if (chkKvkk.Checked) { chkKvkk.Checked = false; return; }
                 // The box is set only when ShowKvkkDialog(true) returns true; any other result
                 // leaves it as it is.
                 if (ShowKvkkDialog(true)) chkKvkk.Checked = true;
