@@ -1,6 +1,6 @@
 /*
  * The program's settings: one per-user key=value ini file (UserIniPath). Each key is the name of
- * the member that reads it, in lower case; unknown lines are kept when the file is written back.
+ * the member that reads it, in lower case; keys no member reads are kept when the file is written back.
  * The account server, the SMTP account that Mailer sends through, and the update addresses all
  * come from here.
  */
