@@ -28,7 +28,7 @@ internal partial class MainForm : Form
 
         private sealed partial class cz
         {
-            public void aqf(object s, PaintEventArgs e)
+            public void PaintStrip(object s, PaintEventArgs e)
             {
                 Graphics graphics = e.Graphics;
                 graphics.SmoothingMode = SmoothingMode.AntiAlias;
@@ -97,13 +97,13 @@ internal partial class MainForm : Form
                 }
             }
 
-            public void aqg(object s, MouseEventArgs e)
+            public void StripMouseMove(object s, MouseEventArgs e)
             {
                 int colWidth = this.colW.Invoke();
                 bool overMachineId = e.X > colWidth && e.X < colWidth * 2;
                 this.p.Cursor = overMachineId ? Cursors.Hand : Cursors.Default;
             }
-            public void aqh(object s, MouseEventArgs e)
+            public void StripMouseClick(object s, MouseEventArgs e)
             {
                 int colWidth = this.colW.Invoke();
                 if (e.X <= colWidth || e.X >= colWidth * 2 || this.mid == "Alınamadı")
@@ -134,7 +134,7 @@ internal partial class MainForm : Form
                 });
                 timer.Start();
             }
-            public void aqi()
+            public void RepaintStrip()
             {
                 if (!this.p.IsDisposed)
                 {
@@ -232,7 +232,7 @@ internal partial class MainForm : Form
             return null;
         }
 
-        private sealed partial class dp
+        private sealed partial class LiveUpdateDialogHandlers
         {
             public Color navy;
 
@@ -246,7 +246,7 @@ internal partial class MainForm : Form
 
             public Color red;
 
-            public string vtxt;
+            public string versionText;
 
             public Form dlg;
 
@@ -268,23 +268,23 @@ internal partial class MainForm : Form
 
             public bool[] started;
 
-            public MainForm arz;
+            public MainForm owner;
 
             public bool demo;
 
-            public void asa(object s, EventArgs e)
+            public void OkClick(object s, EventArgs e)
             {
                 this.allowClose[0] = true;
                 this.dlg.Close();
             }
-            public void asb(object s, FormClosingEventArgs e)
+            public void DialogClosing(object s, FormClosingEventArgs e)
             {
                 if (!this.allowClose[0] && e.CloseReason != CloseReason.WindowsShutDown)
                 {
                     e.Cancel = true;
                 }
             }
-            public void asc(object s, PaintEventArgs e)
+            public void DialogPaint(object s, PaintEventArgs e)
             {
                 Graphics graphics = e.Graphics;
                 graphics.SmoothingMode = SmoothingMode.AntiAlias;
@@ -299,11 +299,11 @@ internal partial class MainForm : Form
                     graphics.FillRectangle(goldBrush, 0, 63, this.CW, 3);
                 }
                 MainForm.DrawBrandLockup(graphics, 20, 32);
-                if (this.vtxt.Length > 0)
+                if (this.versionText.Length > 0)
                 {
                     using (Font badgeFont = new Font("Segoe UI Semibold", 8.5f))
                     {
-                        Size badgeSize = TextRenderer.MeasureText(graphics, this.vtxt, badgeFont, Size.Empty, TextFormatFlags.NoPadding);
+                        Size badgeSize = TextRenderer.MeasureText(graphics, this.versionText, badgeFont, Size.Empty, TextFormatFlags.NoPadding);
                         Rectangle badgeRect = new Rectangle(this.CW - badgeSize.Width - 40, 20, badgeSize.Width + 20, 24);
                         using (GraphicsPath badgePath = Theme.RoundedRect(badgeRect, 12f))
                         {
@@ -316,7 +316,7 @@ internal partial class MainForm : Form
                                 graphics.DrawPath(badgePen, badgePath);
                             }
                         }
-                        TextRenderer.DrawText(graphics, this.vtxt, badgeFont, new System.Drawing.Point(badgeRect.X + 10, badgeRect.Y + (badgeRect.Height - badgeSize.Height) / 2), Color.White, TextFormatFlags.NoPadding);
+                        TextRenderer.DrawText(graphics, this.versionText, badgeFont, new System.Drawing.Point(badgeRect.X + 10, badgeRect.Y + (badgeRect.Height - badgeSize.Height) / 2), Color.White, TextFormatFlags.NoPadding);
                     }
                 }
                 int centerX = this.CW / 2;
@@ -393,7 +393,7 @@ internal partial class MainForm : Form
                     message = string.Concat(new object[]
                     {
                         "WELRETOR Security ",
-                        this.vtxt,
+                        this.versionText,
                         " yayınlandı. Program ",
                         (int)Math.Ceiling((double)Math.Max(0f, this.remain[0])),
                         " saniye içinde kendini otomatik güncelleyecektir."

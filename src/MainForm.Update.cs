@@ -1,7 +1,7 @@
 /*
  * The update and maintenance plumbing. At start the splash runs CheckSelfUpdate and then the live
  * watch starts (every three minutes); a newer version found by the watch opens the forced-update
- * dialog, whose countdown ends in DownloadLiveUpdate and StartSelfUpdate (closure class dp).
+ * dialog, whose countdown ends in DownloadLiveUpdate and StartSelfUpdate (LiveUpdateDialogHandlers).
  * Version files and packages come over HTTP from a primary address, then from its backup; archives
  * (ZIP, RAR, with or without password) are opened with SharpCompress. The self-updater is a small
  * .cmd script that waits for this process to exit and copies the new files over the old. The main
@@ -55,11 +55,11 @@ namespace ElmeZo
         /// on failure the dialog shows the error and closes only with "Tamam".</summary>
         private void ShowLiveUpdateDialog(Version newV)
         {
-            var d = new dp
+            var d = new LiveUpdateDialogHandlers
             {
-                arz = this, navy = Color.FromArgb(21, 58, 102), blue = Color.FromArgb(21, 101, 192), gold = Color.FromArgb(214, 170, 92),
+                owner = this, navy = Color.FromArgb(21, 58, 102), blue = Color.FromArgb(21, 101, 192), gold = Color.FromArgb(214, 170, 92),
                 amber = Color.FromArgb(230, 140, 0), green = Color.FromArgb(22, 163, 74), red = Color.FromArgb(205, 50, 50),
-                vtxt = newV != null ? "v" + ShortVersion(newV) : "", phase = new int[1], remain = new[] { 10f }, spin = new float[1],
+                versionText = newV != null ? "v" + ShortVersion(newV) : "", phase = new int[1], remain = new[] { 10f }, spin = new float[1],
                 allowClose = new bool[1], errText = new[] { "" }, started = new bool[1]
             };
             d.dlg = new Form { FormBorderStyle = FormBorderStyle.None, StartPosition = FormStartPosition.CenterScreen, ClientSize = new Size(500, 430),
@@ -70,12 +70,12 @@ namespace ElmeZo
             d.btnOk = new Button { Size = new Size(160, 44), Cursor = Cursors.Hand, Font = new Font("Segoe UI Semibold", 10.5f), Visible = false };
             MakeFlatRoundButton(d.btnOk, 11, Color.White, d.blue, Color.FromArgb(33, 112, 205), Color.FromArgb(18, 88, 170), d.blue, 0f, Color.White, "Tamam", '\uE73E', 14);
             d.btnOk.Location = new Point((d.CW - d.btnOk.Width) / 2, 362);
-            d.btnOk.Click += d.asa;
+            d.btnOk.Click += d.OkClick;
             d.dlg.Controls.Add(d.btnOk);
-            d.dlg.FormClosing += d.asb;
-            d.dlg.Paint += d.asc;
+            d.dlg.FormClosing += d.DialogClosing;
+            d.dlg.Paint += d.DialogPaint;
             d.anim = new System.Windows.Forms.Timer { Interval = 30 };
-            d.anim.Tick += d.asd;
+            d.anim.Tick += d.AnimationTick;
             d.dlg.Shown += delegate { d.anim.Start(); };
             d.dlg.FormClosed += delegate { d.anim.Stop(); d.anim.Dispose(); };
             try { if (WindowState == FormWindowState.Minimized) WindowState = FormWindowState.Normal; Activate(); } catch { }
@@ -83,11 +83,11 @@ namespace ElmeZo
             d.dlg.Dispose();
         }
 
-        private sealed partial class dp
+        private sealed partial class LiveUpdateDialogHandlers
         {
             /// <summary>Animation tick: phase 0 counts ten seconds down; then the package is downloaded
             /// (phase 1) and started (phase 2), which exits the program; a failure shows phase 3.</summary>
-            public async void asd(object s, EventArgs e)
+            public async void AnimationTick(object s, EventArgs e)
             {
                 spin[0] = (spin[0] + 6f) % 360f;
                 if (phase[0] == 0 && (remain[0] -= 0.03f) > 0f) { dlg.Invalidate(); return; }
@@ -95,14 +95,14 @@ namespace ElmeZo
                 if (started[0]) return;
                 started[0] = true;
                 remain[0] = 0f; phase[0] = 1;
-                var pkg = await arz.DownloadLiveUpdate();
+                var pkg = await owner.DownloadLiveUpdate();
                 if (pkg != null)
                 {
                     phase[0] = 2; dlg.Invalidate(); dlg.Update();
-                    arz.Log("Yeni sürüm kuruluyor: v" + ShortVersion(pkg.Item4));
+                    owner.Log("Yeni sürüm kuruluyor: v" + ShortVersion(pkg.Item4));
                     // The updater waits for this process to end. Application.Exit closes the windows;
                     // under Mono this dialog's own loop takes its quit message, so the process ends here.
-                    if (arz.StartSelfUpdate(pkg.Item1, pkg.Item2, pkg.Item3)) { allowClose[0] = true; Application.Exit(); Environment.Exit(0); return; }
+                    if (owner.StartSelfUpdate(pkg.Item1, pkg.Item2, pkg.Item3)) { allowClose[0] = true; Application.Exit(); Environment.Exit(0); return; }
                 }
                 errText[0] = pkg == null ? "Yeni sürüm paketi indirilemedi." : "Güncelleme başlatılamadı.";
                 phase[0] = 3; anim.Stop(); btnOk.Visible = true; btnOk.Focus(); dlg.Invalidate();
