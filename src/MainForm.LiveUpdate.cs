@@ -33,37 +33,37 @@ internal partial class MainForm : Form
                 Graphics graphics = e.Graphics;
                 graphics.SmoothingMode = SmoothingMode.AntiAlias;
                 graphics.TextRenderingHint = TextRenderingHint.ClearTypeGridFit;
-                using (GraphicsPath cardPath = MainForm.RR(new System.Drawing.Rectangle(0, 0, this.p.Width - 1, this.p.Height - 1), 12))
+                using (GraphicsPath cardPath = MainForm.RR(new Rectangle(0, 0, this.p.Width - 1, this.p.Height - 1), 12))
                 {
                     using (SolidBrush cardBrush = new SolidBrush(Theme.Card))
                     {
                         graphics.FillPath(cardBrush, cardPath);
                     }
-                    using (System.Drawing.Pen borderPen = new System.Drawing.Pen(Theme.CardBorder))
+                    using (Pen borderPen = new Pen(Theme.CardBorder))
                     {
                         graphics.DrawPath(borderPen, cardPath);
                     }
                 }
-                int colWidth = this.colW.Invoke();
+                int colWidth = this.colW();
                 string ipText = (this.aqd.loginPublicIp == null) ? "alınıyor…" : ((this.aqd.loginPublicIp.Length > 0) ? this.aqd.loginPublicIp : "alınamadı");
                 string ipLabel = "Giriş IP Adresi" + ((this.lip.Length > 0) ? ("  ·  yerel " + this.lip) : "");
-                var rows = new System.Tuple<char, Color, string, string>[]
+                var rows = new Tuple<char, Color, string, string>[]
                 {
-                    System.Tuple.Create<char, System.Drawing.Color, string, string>('\uE774', Color.FromArgb(0, 137, 123), ipLabel, ipText),
-                    Tuple.Create<char, System.Drawing.Color, string, string>('\uE977', Color.FromArgb(103, 58, 183), "Makine Kimliği  ·  " + this.pc, this.copied[0] ? "Kopyalandı ✓" : this.mid),
-                    Tuple.Create<char, System.Drawing.Color, string, string>('\uE823', Color.FromArgb(30, 100, 200), "Giriş Zamanı", this.at.ToString("dd.MM.yyyy  HH:mm"))
+                    Tuple.Create('\uE774', Color.FromArgb(0, 137, 123), ipLabel, ipText),
+                    Tuple.Create('\uE977', Color.FromArgb(103, 58, 183), "Makine Kimliği  ·  " + this.pc, this.copied[0] ? "Kopyalandı ✓" : this.mid),
+                    Tuple.Create('\uE823', Color.FromArgb(30, 100, 200), "Giriş Zamanı", this.at.ToString("dd.MM.yyyy  HH:mm"))
                 };
                 for (int col = 0; col < 3; col++)
                 {
                     int left = 1 + col * colWidth;
                     if (col > 0)
                     {
-                        using (System.Drawing.Pen sep = new System.Drawing.Pen(Theme.CardBorder))
+                        using (Pen sep = new Pen(Theme.CardBorder))
                         {
                             graphics.DrawLine(sep, left, 14, left, this.p.Height - 14);
                         }
                     }
-                    Rectangle iconRect = new System.Drawing.Rectangle(left + 16, (this.p.Height - 34) / 2, 34, 34);
+                    Rectangle iconRect = new Rectangle(left + 16, (this.p.Height - 34) / 2, 34, 34);
                     Color accent = rows[col].Item2;
                     using (GraphicsPath iconPath = MainForm.RR(iconRect, 9))
                     {
@@ -72,24 +72,24 @@ internal partial class MainForm : Form
                             graphics.FillPath(iconBrush, iconPath);
                         }
                     }
-                    using (System.Drawing.Font iconFont = new System.Drawing.Font("Segoe MDL2 Assets", 15f, GraphicsUnit.Pixel))
+                    using (Font iconFont = new Font("Segoe MDL2 Assets", 15f, GraphicsUnit.Pixel))
                     {
-                        TextRenderer.DrawText(graphics, rows[col].Item1.ToString(), iconFont, iconRect, Theme.Dark ? Theme.Mix(accent, System.Drawing.Color.White, 0.35f) : accent, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+                        TextRenderer.DrawText(graphics, rows[col].Item1.ToString(), iconFont, iconRect, Theme.Dark ? Theme.Mix(accent, Color.White, 0.35f) : accent, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
                     }
                     int textLeft = iconRect.Right + 12;
                     int textWidth = (colWidth - (textLeft - left)) - 12;
-                    using (System.Drawing.Font labelFont = new System.Drawing.Font("Segoe UI", 8.25f))
+                    using (Font labelFont = new Font("Segoe UI", 8.25f))
                     {
-                        TextRenderer.DrawText(graphics, rows[col].Item3, labelFont, new System.Drawing.Rectangle(textLeft, 13, textWidth, 18), Theme.MutedText, (TextFormatFlags.EndEllipsis | TextFormatFlags.NoPadding));
+                        TextRenderer.DrawText(graphics, rows[col].Item3, labelFont, new Rectangle(textLeft, 13, textWidth, 18), Theme.MutedText, (TextFormatFlags.EndEllipsis | TextFormatFlags.NoPadding));
                     }
                     bool isMachineId = col == 1;
-                    using (System.Drawing.Font valueFont = new System.Drawing.Font(isMachineId ? "Consolas" : "Segoe UI Semibold", isMachineId ? 9.5f : 10.5f, isMachineId ? FontStyle.Bold : FontStyle.Regular))
+                    using (Font valueFont = new Font(isMachineId ? "Consolas" : "Segoe UI Semibold", isMachineId ? 9.5f : 10.5f, isMachineId ? FontStyle.Bold : FontStyle.Regular))
                     {
-                        TextRenderer.DrawText(graphics, rows[col].Item4, valueFont, new System.Drawing.Rectangle(textLeft, 33, textWidth - (isMachineId ? 22 : 0), 22), (isMachineId && this.copied[0]) ? Color.FromArgb(22, 150, 80) : Theme.Text, (TextFormatFlags.EndEllipsis | TextFormatFlags.NoPadding));
+                        TextRenderer.DrawText(graphics, rows[col].Item4, valueFont, new Rectangle(textLeft, 33, textWidth - (isMachineId ? 22 : 0), 22), (isMachineId && this.copied[0]) ? Color.FromArgb(22, 150, 80) : Theme.Text, (TextFormatFlags.EndEllipsis | TextFormatFlags.NoPadding));
                     }
                     if (isMachineId && !this.copied[0])
                     {
-                        using (System.Drawing.Font copyFont = new System.Drawing.Font("Segoe MDL2 Assets", 12f, GraphicsUnit.Pixel))
+                        using (Font copyFont = new Font("Segoe MDL2 Assets", 12f, GraphicsUnit.Pixel))
                         {
                             TextRenderer.DrawText(graphics, '\uE8C8'.ToString(), copyFont, new Rectangle(left + colWidth - 30, 34, 18, 18), Theme.MutedText, (TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter));
                         }
@@ -99,13 +99,13 @@ internal partial class MainForm : Form
 
             public void StripMouseMove(object s, MouseEventArgs e)
             {
-                int colWidth = this.colW.Invoke();
+                int colWidth = this.colW();
                 bool overMachineId = e.X > colWidth && e.X < colWidth * 2;
                 this.p.Cursor = overMachineId ? Cursors.Hand : Cursors.Default;
             }
             public void StripMouseClick(object s, MouseEventArgs e)
             {
-                int colWidth = this.colW.Invoke();
+                int colWidth = this.colW();
                 if (e.X <= colWidth || e.X >= colWidth * 2 || this.mid == "Alınamadı")
                 {
                     return;
@@ -122,7 +122,7 @@ internal partial class MainForm : Form
                 this.p.Invalidate();
                 Timer timer = new Timer();
                 timer.Interval = 1600;
-                timer.Tick += new System.EventHandler((object s2, System.EventArgs e2) =>
+                timer.Tick += (s2, e2) =>
                 {
                     timer.Stop();
                     timer.Dispose();
@@ -131,7 +131,7 @@ internal partial class MainForm : Form
                     {
                         this.p.Invalidate();
                     }
-                });
+                };
                 timer.Start();
             }
             public void RepaintStrip()
@@ -311,31 +311,31 @@ internal partial class MainForm : Form
                             {
                                 graphics.FillPath(badgeBrush, badgePath);
                             }
-                            using (System.Drawing.Pen badgePen = new System.Drawing.Pen(Color.FromArgb(70, 255, 255, 255)))
+                            using (Pen badgePen = new Pen(Color.FromArgb(70, 255, 255, 255)))
                             {
                                 graphics.DrawPath(badgePen, badgePath);
                             }
                         }
-                        TextRenderer.DrawText(graphics, this.versionText, badgeFont, new System.Drawing.Point(badgeRect.X + 10, badgeRect.Y + (badgeRect.Height - badgeSize.Height) / 2), Color.White, TextFormatFlags.NoPadding);
+                        TextRenderer.DrawText(graphics, this.versionText, badgeFont, new Point(badgeRect.X + 10, badgeRect.Y + (badgeRect.Height - badgeSize.Height) / 2), Color.White, TextFormatFlags.NoPadding);
                     }
                 }
                 int centerX = this.CW / 2;
                 int centerY = 158;
                 int radius = 58;
-                RectangleF ring = new RectangleF((float)(centerX - radius), (float)(centerY - radius), (float)(radius * 2), (float)(radius * 2));
+                RectangleF ring = new RectangleF(centerX - radius, centerY - radius, radius * 2, radius * 2);
                 Color accent = (this.phase[0] == 3) ? this.red : ((this.phase[0] == 0) ? ((this.remain[0] <= 3.05f) ? this.amber : this.blue) : ((this.phase[0] == 2) ? this.green : this.blue));
                 using (SolidBrush haloBrush = new SolidBrush(Color.FromArgb(18, accent)))
                 {
                     graphics.FillEllipse(haloBrush, centerX - radius - 14, centerY - radius - 14, (radius + 14) * 2, (radius + 14) * 2);
                 }
-                using (System.Drawing.Pen trackPen = new System.Drawing.Pen(Color.FromArgb(40, accent), 9f))
+                using (Pen trackPen = new Pen(Color.FromArgb(40, accent), 9f))
                 {
                     graphics.DrawEllipse(trackPen, ring);
                 }
                 if (this.phase[0] == 0)
                 {
-                    float sweep = 360f * (float)Math.Max(0f, this.remain[0]) / 10f;
-                    using (System.Drawing.Pen arcPen = new System.Drawing.Pen(accent, 9f)
+                    float sweep = 360f * Math.Max(0f, this.remain[0]) / 10f;
+                    using (Pen arcPen = new Pen(accent, 9f)
                     {
                         StartCap = LineCap.Round,
                         EndCap = LineCap.Round
@@ -346,7 +346,7 @@ internal partial class MainForm : Form
                             graphics.DrawArc(arcPen, ring, -90f, sweep);
                         }
                     }
-                    int seconds = (int)Math.Ceiling((double)Math.Max(0f, this.remain[0]));
+                    int seconds = (int)Math.Ceiling(Math.Max(0f, this.remain[0]));
                     using (Font countFont = new Font("Segoe UI Semibold", 34f))
                     {
                         TextRenderer.DrawText(graphics, seconds.ToString(), countFont, new Rectangle(centerX - radius, centerY - radius - 6, radius * 2, radius * 2), Theme.Mix(accent, Color.Black, 0.15f), (TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter));
@@ -358,7 +358,7 @@ internal partial class MainForm : Form
                 }
                 else if (this.phase[0] == 3)
                 {
-                    using (System.Drawing.Pen markPen = new System.Drawing.Pen(this.red, 6f)
+                    using (Pen markPen = new Pen(this.red, 6f)
                     {
                         StartCap = LineCap.Round,
                         EndCap = LineCap.Round
@@ -368,12 +368,12 @@ internal partial class MainForm : Form
                     }
                     using (SolidBrush dotBrush = new SolidBrush(this.red))
                     {
-                        graphics.FillEllipse(dotBrush, (float)centerX - 4.5f, (float)(centerY + 15), 9f, 9f);
+                        graphics.FillEllipse(dotBrush, centerX - 4.5f, centerY + 15, 9f, 9f);
                     }
                 }
                 else
                 {
-                    using (System.Drawing.Pen spinPen = new System.Drawing.Pen(accent, 9f)
+                    using (Pen spinPen = new Pen(accent, 9f)
                     {
                         StartCap = LineCap.Round,
                         EndCap = LineCap.Round
@@ -395,7 +395,7 @@ internal partial class MainForm : Form
                         "WELRETOR Security ",
                         this.versionText,
                         " yayınlandı. Program ",
-                        (int)Math.Ceiling((double)Math.Max(0f, this.remain[0])),
+                        (int)Math.Ceiling(Math.Max(0f, this.remain[0])),
                         " saniye içinde kendini otomatik güncelleyecektir."
                     });
                 }
@@ -429,7 +429,7 @@ internal partial class MainForm : Form
                     {
                         graphics.FillRectangle(footerBrush, footer);
                     }
-                    using (System.Drawing.Pen footerPen = new System.Drawing.Pen(Color.FromArgb(226, 231, 238)))
+                    using (Pen footerPen = new Pen(Color.FromArgb(226, 231, 238)))
                     {
                         graphics.DrawLine(footerPen, 0, footer.Y, this.CW, footer.Y);
                     }
@@ -442,7 +442,7 @@ internal partial class MainForm : Form
                         TextRenderer.DrawText(graphics, "Lütfen açık işlerinizi kaydedin. Güncelleme tamamlanana kadar bu pencere kapatılamaz.", noteFont, new Rectangle(46, footer.Y, this.CW - 62, footer.Height), Color.FromArgb(80, 90, 106), (TextFormatFlags.VerticalCenter | TextFormatFlags.WordBreak));
                     }
                 }
-                using (System.Drawing.Pen framePen = new System.Drawing.Pen(Color.FromArgb(214, 220, 229)))
+                using (Pen framePen = new Pen(Color.FromArgb(214, 220, 229)))
                 {
                     graphics.DrawRectangle(framePen, 0, 0, this.CW - 1, height - 1);
                 }
