@@ -180,21 +180,21 @@ namespace ElmeZo
             // Each tool form gets Log as its output callback and the main icon. AutoTheme runs
             // before ShowDialog so the form opens already themed, and using disposes it after it
             // closes.
-            using (HelperAppsForm dlg = new HelperAppsForm(new Action<string>(Log), Icon)) { Theme.AutoTheme(dlg); dlg.ShowDialog(this); }
+            using (HelperAppsForm dlg = new HelperAppsForm(Log, Icon)) { Theme.AutoTheme(dlg); dlg.ShowDialog(this); }
         }
 
         private void SpeedTestClick(object s, EventArgs e) { ShowChecks("Hız Testi", SpeedTest.Steps()); }
         private void ApkClick(object s, EventArgs e) { ShowApkDialog(); }
         private void ProxyTestClick(object s, EventArgs e)
         {
-            using (ProxyTestForm dlg = new ProxyTestForm(new Action<string>(Log), Icon)) { Theme.AutoTheme(dlg); dlg.ShowDialog(this); }
+            using (ProxyTestForm dlg = new ProxyTestForm(Log, Icon)) { Theme.AutoTheme(dlg); dlg.ShowDialog(this); }
         }
 
         private void FirewallPortClick(object s, EventArgs e) { ShowFirewallPortDialog(); }
         private void LocalIpClick(object s, EventArgs e) { ShowLocalIpDialog(); }
         private void NetworkSecurityClick(object s, EventArgs e)
         {
-            using (NetworkSecurityForm dlg = new NetworkSecurityForm(new Action<string>(Log), Icon)) { Theme.AutoTheme(dlg); dlg.ShowDialog(this); }
+            using (NetworkSecurityForm dlg = new NetworkSecurityForm(Log, Icon)) { Theme.AutoTheme(dlg); dlg.ShowDialog(this); }
         }
 
         private void SecurityChecksClick(object s, EventArgs e) { ShowChecks("Windows Güvenlik Kontrolü", SecurityChecks.Steps()); }
@@ -209,20 +209,20 @@ namespace ElmeZo
 
         private void ResourceUsageClick(object s, EventArgs e)
         {
-            using (ResourceUsageForm dlg = new ResourceUsageForm(new Action<string>(Log), Icon)) { Theme.AutoTheme(dlg); dlg.ShowDialog(this); }
+            using (ResourceUsageForm dlg = new ResourceUsageForm(Log, Icon)) { Theme.AutoTheme(dlg); dlg.ShowDialog(this); }
         }
         private void PortSecurityClick(object s, EventArgs e)
         {
-            using (PortSecurityForm dlg = new PortSecurityForm(new Action<string>(Log), Icon)) { Theme.AutoTheme(dlg); dlg.ShowDialog(this); }
+            using (PortSecurityForm dlg = new PortSecurityForm(Log, Icon)) { Theme.AutoTheme(dlg); dlg.ShowDialog(this); }
         }
 
         private void StartupCheckClick(object s, EventArgs e)
         {
-            using (StartupCheckForm dlg = new StartupCheckForm(new Action<string>(Log), Icon)) { Theme.AutoTheme(dlg); dlg.ShowDialog(this); }
+            using (StartupCheckForm dlg = new StartupCheckForm(Log, Icon)) { Theme.AutoTheme(dlg); dlg.ShowDialog(this); }
         }
         private void DiskAnalysisClick(object s, EventArgs e)
         {
-            using (DiskAnalysisForm dlg = new DiskAnalysisForm(new Action<string>(Log), Icon)) { Theme.AutoTheme(dlg); dlg.ShowDialog(this); }
+            using (DiskAnalysisForm dlg = new DiskAnalysisForm(Log, Icon)) { Theme.AutoTheme(dlg); dlg.ShowDialog(this); }
         }
         private void HtmlAgilityValue0Click(object s, EventArgs e) { SetHtmlAgilityValue(0); }
         private void HtmlAgilityValue1Click(object s, EventArgs e) { SetHtmlAgilityValue(1); }
