@@ -206,7 +206,7 @@ namespace ElmeZo
             }
 
             // Merkez logo dolgusu: gövdeyi gizleyip yalnız şeridin altından çıksın
-            int lo = 36, lcy = BandH + 0;
+            int lo = 36, lcy = BandH;
             // A disc the body color, 8 px wider in radius than the logo, cuts a notch into the
             // band so the logo circle seems to sit in it.
             using (SolidBrush body = new SolidBrush(Bg))
