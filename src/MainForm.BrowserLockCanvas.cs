@@ -471,29 +471,29 @@ namespace ElmeZo
                 using (Font f = new Font("Segoe UI Semibold", 17F))
                     TextRenderer.DrawText(g, "Tarayıcı Kilidi", f, new Point(64, 8), Theme.Text, TextFormatFlags.NoPadding);
                 // — Etkin durum rozeti (canlı durum) —
-                string libel; Color dotClr;
+                string stateText; Color dotClr;
                 // Three states: running (green); enabled in cfg but guard not active (amber,
                 // asking for a restart); disabled (muted). The label text keeps the muted color
                 // except when running.
                 if (on)
                 {
-                    libel = "Koruma açık · " + (BrowserLockConfig.TestMode ? "test ajanı çalışıyor" : "arka plan hizmeti çalışıyor");
+                    stateText = "Koruma açık · " + (BrowserLockConfig.TestMode ? "test ajanı çalışıyor" : "arka plan hizmeti çalışıyor");
                     dotClr = FlGreen;
                 }
                 else if (cfg.Enabled)
                 {
-                    libel = "Koruma açık görünüyor ama hizmet çalışmıyor — yeniden başlatın";
+                    stateText = "Koruma açık görünüyor ama hizmet çalışmıyor — yeniden başlatın";
                     dotClr = FlAmber;
                 }
                 else
                 {
-                    libel = "Koruma kapalı · tarayıcılar şifresiz açılıyor";
+                    stateText = "Koruma kapalı · tarayıcılar şifresiz açılıyor";
                     dotClr = Theme.MutedText;
                 }
                 using (var sb = new SolidBrush(dotClr))
                     g.FillEllipse(sb, 65, 44, 8, 8);
                 using (Font f = new Font("Segoe UI", 9.25f))
-                    TextRenderer.DrawText(g, libel, f, new Point(79, 40), on ? dotClr : Theme.MutedText, TextFormatFlags.NoPadding);
+                    TextRenderer.DrawText(g, stateText, f, new Point(79, 40), on ? dotClr : Theme.MutedText, TextFormatFlags.NoPadding);
                 // Shown only when writes are refused, matching the guard's warning.
                 if (!canWrite)
                     using (Font f = new Font("Segoe UI", 8.5f))
