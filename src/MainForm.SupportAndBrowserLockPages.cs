@@ -138,8 +138,8 @@ namespace ElmeZo
                         // The smaller of the two ratios fits the whole image inside the panel with
                         // 18 pixels free on each side and keeps its aspect ratio. The image is
                         // then centred.
-                        float max = Math.Min((card.Width - 36) / img.Width, (card.Height - 36) / img.Height);
-                        float iw = img.Width * max, ih = img.Height * max;
+                        float scale = Math.Min((card.Width - 36) / img.Width, (card.Height - 36) / img.Height);
+                        float iw = img.Width * scale, ih = img.Height * scale;
                         g.InterpolationMode = InterpolationMode.HighQualityBicubic;
                         g.DrawImage(img, card.X + (card.Width - iw) / 2, card.Y + (card.Height - ih) / 2, iw, ih);
                     }
