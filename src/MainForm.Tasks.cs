@@ -61,15 +61,15 @@ namespace ElmeZo
                 head.Paint += delegate(object s, PaintEventArgs pe)
                 {
                     Rectangle r = new Rectangle(0, 0, head.Width, head.Height);
-                    using (var g = new LinearGradientBrush(r, teal, green, 0F))
+                    using (var brush = new LinearGradientBrush(r, teal, green, 0F))
                     {
                         // The blend pins teal at 0 and green at 1, which gives a plain linear
                         // ramp; the brush angle of 0 makes it run left to right.
                         ColorBlend cb = new ColorBlend(2);
                         cb.Colors = new Color[] { teal, green };
                         cb.Positions = new float[] { 0F, 1F };
-                        g.InterpolationColors = cb;
-                        pe.Graphics.FillRectangle(g, r);
+                        brush.InterpolationColors = cb;
+                        pe.Graphics.FillRectangle(brush, r);
                     }
                 };
                 // Invalidating on resize makes the gradient repaint across the new width rather
@@ -247,13 +247,13 @@ namespace ElmeZo
                 // invalid-mask message, and the first dotted number that follows it is captured.
                 if (o.Item1 != 0)
                 {
-                    string sm = System.Text.RegularExpressions.Regex.Match(o.Item2 ?? "",
+                    string suggestedMask = System.Text.RegularExpressions.Regex.Match(o.Item2 ?? "",
                         @"Subnet\s+mask\s+is\s+invalid[\s\.]*Valid\s+subnet\s+masks\s+are[^0-9]*([\d\.]+)",
                         System.Text.RegularExpressions.RegexOptions.IgnoreCase).Groups[1].Value;
                     // The captured text is used only if it looks like four dotted groups of one to
                     // three digits; otherwise InferMaskFromGateway supplies a mask. An empty
                     // result means no retry, and the first failure stands.
-                    string mask2 = System.Text.RegularExpressions.Regex.IsMatch(sm, @"^\d{1,3}\.\d{1,3}\.\d{1,3}\.\d{1,3}$") ? sm : InferMaskFromGateway(gw);
+                    string mask2 = System.Text.RegularExpressions.Regex.IsMatch(suggestedMask, @"^\d{1,3}\.\d{1,3}\.\d{1,3}\.\d{1,3}$") ? suggestedMask : InferMaskFromGateway(gw);
                     if (!string.IsNullOrEmpty(mask2))
                     {
                         Log("[!] Maske " + ip + " / " + mask + " olarak reddedildi, " + ip + " / " + mask2 + " ile yeniden deneniyor...");
@@ -580,8 +580,8 @@ namespace ElmeZo
             if (opBusy) { MessageBox.Show(this, "Devam eden bir işlem var.", "Bilgi", MessageBoxButtons.OK, MessageBoxIcon.Information); return; }
             // A non-null name means this card's reminder is on. Answering Yes passes that name to
             // settings.SetPolicyOsk, and either answer goes on to run the task.
-            string os = TryGetSecondRunName(name);
-            if (os != null)
+            string reminderName = TryGetSecondRunName(name);
+            if (reminderName != null)
             {
                 if (MessageBox.Show(this, "Bu kartın 5. gün hatırlatıcısı AÇIK. Açık tutulan hatırlatıcı, sizi tekrarlayan "
                         + "ikaz mesajlarıyla rahatsız edebilir. Bu kartın hatırlatıcısını kapatmak ister misiniz?\r\n\r\n"
@@ -589,7 +589,7 @@ namespace ElmeZo
                         + "Hatırlatıcıyı açık tutmak için; \"Hayır\" deyin.",
                     "Hatırlatıcı — " + name, MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
                 {
-                    settings.SetPolicyOsk(os);
+                    settings.SetPolicyOsk(reminderName);
                 }
             }
             // SetBusy(true) runs before the first await, so the buttons are locked before any work
