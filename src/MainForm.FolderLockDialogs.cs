@@ -121,10 +121,10 @@ namespace ElmeZo
             // between them without being covered.
             dlg.Controls.Add(body); body.BringToFront();
             Color cap = Color.FromArgb(32, 52, 78), muted = Color.FromArgb(110, 118, 130);
-            // L adds a caption label at x 26 and the given y, all in the same caption style.
-            Action<int, string> L = delegate (int y, string t) { body.Controls.Add(new Label { Text = t, Location = new Point(26, y), AutoSize = true, Font = new Font("Segoe UI Semibold", 9.5f), ForeColor = cap, BackColor = Color.White }); };
+            // addCaption adds a caption label at x 26 and the given y, all in the same caption style.
+            Action<int, string> addCaption = delegate (int y, string t) { body.Controls.Add(new Label { Text = t, Location = new Point(26, y), AutoSize = true, Font = new Font("Segoe UI Semibold", 9.5f), ForeColor = cap, BackColor = Color.White }); };
 
-            L(14, "Klasör");
+            addCaption(14, "Klasör");
             // Read-only, so the path can only come from the folder picker.
             var tbPath = RoundInput(body, 26, 38, 420, 42, false, 14); tbPath.ReadOnly = true; tbPath.BackColor = Color.White;
             var bBrowse = new Button { Size = new Size(100, 42), Location = new Point(454, 38), Cursor = Cursors.Hand, Font = new Font("Segoe UI", 9.5f) };
@@ -135,7 +135,7 @@ namespace ElmeZo
             var pathMsg = new Label { Location = new Point(26, 84), Size = new Size(528, 18), Font = new Font("Segoe UI", 8.5f), ForeColor = FlRed, BackColor = Color.White };
             body.Controls.Add(pathMsg);
 
-            L(108, "Koruma yöntemi");
+            addCaption(108, "Koruma yöntemi");
             // One-element array, so the card paint and click handlers share and change the chosen
             // mode; it holds "acl" or "enc".
             string[] sel = new string[] { "acl" };
@@ -170,7 +170,7 @@ namespace ElmeZo
             var cAcl = mkCard(26, "acl", "Erişim kilidi", "Anında kilitlenir, dosyalara dokunulmaz.", '\uE72E');
             var cEnc = mkCard(294, "enc", "Şifreleme (AES-256)", "En güçlü koruma; büyük klasörde zaman alır.", '\uE8D7');
 
-            L(218, "Şifre");
+            addCaption(218, "Şifre");
             body.Controls.Add(new Label { Text = "Şifre tekrar", Location = new Point(294, 218), AutoSize = true, Font = new Font("Segoe UI Semibold", 9.5f), ForeColor = cap, BackColor = Color.White });
             var tbPw = RoundInput(body, 26, 242, 260, 42, true, 14);
             var tbPw2 = RoundInput(body, 294, 242, 260, 42, true, 14);
