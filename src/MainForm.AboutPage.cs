@@ -89,14 +89,14 @@ namespace ElmeZo {
             cv.BackColor = Theme.Background;
             cv.Height = 686;
 
-            string win, id;
-            WindowsInfo(out win, out id);
+            string osEdition, osDetail;
+            WindowsInfo(out osEdition, out osDetail);
             // Each tuple holds the glyph, the label, the value text and the accent colour. The OS
             // value adds the separator and id only when id is non-empty.
             var tiles = new[] {
                 Tuple.Create('\uE8EC', "Sürüm", AppVersion, Color.FromArgb(37, 99, 235)),
                 Tuple.Create('\uE787', "Derleme tarihi", BuildDateText(), Color.FromArgb(0, 137, 123)),
-                Tuple.Create('\uE770', "İşletim sistemi", win + (string.IsNullOrEmpty(id) ? "" : " · " + id), Color.FromArgb(103, 58, 183)),
+                Tuple.Create('\uE770', "İşletim sistemi", osEdition + (string.IsNullOrEmpty(osDetail) ? "" : " · " + osDetail), Color.FromArgb(103, 58, 183)),
                 Tuple.Create('\uE7F8', "Bilgisayar", Environment.MachineName, Color.FromArgb(226, 98, 28))};
             // Each tuple holds the title, the glyph, the description and the accent colour. The
             // title is also the navigation target passed on click, so renaming one changes where
