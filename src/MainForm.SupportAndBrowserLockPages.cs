@@ -152,7 +152,7 @@ namespace ElmeZo
             return root;
         }
 
-        // ==================== 10: BROWSER GUARD ====================
+        // ==================== BROWSER GUARD ====================
 
         static bool IsElevated()
         {
