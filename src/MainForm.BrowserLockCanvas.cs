@@ -216,7 +216,7 @@ namespace ElmeZo
                     Size = new Size(150, 36),
                     Font = new Font("Segoe UI Semibold", 9.25F),
                     Anchor = AnchorStyles.Top | AnchorStyles.Right,
-                    Tag = (object)y
+                    Tag = y
                 };
                 // Flips protection for this browser only, saves at once and rebuilds so the
                 // caption and status badge update.
@@ -231,7 +231,7 @@ namespace ElmeZo
                 {
                     Text = "Şifre ▾", Primary = false,
                     Size = new Size(96, 36), Font = new Font("Segoe UI Semibold", 9.25F),
-                    Anchor = AnchorStyles.Top | AnchorStyles.Right, Tag = (object)y
+                    Anchor = AnchorStyles.Top | AnchorStyles.Right, Tag = y
                 };
                 // The menu is created on each click and disposed from the message loop once it has
                 // closed. Its check marks show whether the browser currently uses the shared
