@@ -27,7 +27,7 @@ namespace ElmeZo {
             using (SolidBrush br = new SolidBrush(Theme.Mix(Theme.Card, accent, Theme.Dark ? 0.22f : 0.12f)))
                 g.FillPath(br, p);
             using (Font f = new Font("Segoe MDL2 Assets", glyphPx, GraphicsUnit.Pixel))
-                TextRenderer.DrawText((IDeviceContext)g, glyph.ToString(), f, Rectangle.Round(r), accent,
+                TextRenderer.DrawText(g, glyph.ToString(), f, Rectangle.Round(r), accent,
                     TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
         }
 
@@ -202,11 +202,11 @@ namespace ElmeZo {
                 }
 
                 using (Font f1 = new Font("Segoe UI Semibold", 22f))
-                    TextRenderer.DrawText((IDeviceContext)g, AuthIssuer, f1, new Point(206, 34), Color.White, TextFormatFlags.NoPadding);
+                    TextRenderer.DrawText(g, AuthIssuer, f1, new Point(206, 34), Color.White, TextFormatFlags.NoPadding);
                 using (Font f2 = new Font("Segoe UI", 10.5f))
-                    TextRenderer.DrawText((IDeviceContext)g, "Dijital Dünyada Güvendesiniz.", f2, new Point(208, 80), Color.FromArgb(226, 190, 120), TextFormatFlags.NoPadding);
+                    TextRenderer.DrawText(g, "Dijital Dünyada Güvendesiniz.", f2, new Point(208, 80), Color.FromArgb(226, 190, 120), TextFormatFlags.NoPadding);
                 using (Font f3 = new Font("Segoe UI", 9.5f))
-                    TextRenderer.DrawText((IDeviceContext)g, "Sistem bakımı, kontrolü, kurulum ve güvenlik aracı",
+                    TextRenderer.DrawText(g, "Sistem bakımı, kontrolü, kurulum ve güvenlik aracı",
                         f3, new Point(208, 104), Color.FromArgb(200, 218, 244), TextFormatFlags.NoPadding);
                 // The x position of the next chip, which advances by each chip's width plus a 10
                 // px gap.
@@ -214,7 +214,7 @@ namespace ElmeZo {
                 using (Font cf = new Font("Segoe UI Semibold", 8.75f)) {
                     var chips = new[] { Tuple.Create('\uE73E', "Sürüm 2.9.130"), Tuple.Create('\uE895', "Otomatik güncelleme"), Tuple.Create('\uE72E', "Yerel ve şifreli veri") };
                     foreach (var ch in chips) {
-                        Size ts = TextRenderer.MeasureText((IDeviceContext)g, ch.Item2, cf, Size.Empty, TextFormatFlags.NoPadding);
+                        Size ts = TextRenderer.MeasureText(g, ch.Item2, cf, Size.Empty, TextFormatFlags.NoPadding);
                         // Each chip is its measured text width plus 40: the glyph sits in a 16 px
                         // slot at x+9 and the text starts at x+28, vertically centred in the 28 px
                         // height.
@@ -224,9 +224,9 @@ namespace ElmeZo {
                             using (Pen pe = new Pen(Color.FromArgb(60, 255, 255, 255))) g.DrawPath(pe, p);
                         }
                         using (Font gf = new Font("Segoe MDL2 Assets", 11, GraphicsUnit.Pixel))
-                            TextRenderer.DrawText((IDeviceContext)g, ch.Item1.ToString(), gf, new Rectangle((int)r.X + 9, (int)r.Y, 16, (int)r.Height),
+                            TextRenderer.DrawText(g, ch.Item1.ToString(), gf, new Rectangle((int)r.X + 9, (int)r.Y, 16, (int)r.Height),
                                 Color.White, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
-                        TextRenderer.DrawText((IDeviceContext)g, ch.Item2, cf, new Point((int)r.X + 28, (int)r.Y + (28 - ts.Height) / 2),
+                        TextRenderer.DrawText(g, ch.Item2, cf, new Point((int)r.X + 28, (int)r.Y + (28 - ts.Height) / 2),
                             Color.White, TextFormatFlags.NoPadding);
                         px += (int)r.Width + 10;
                     }
@@ -245,9 +245,9 @@ namespace ElmeZo {
                     PaintCard(g, r, Theme.Card, Theme.CardBorder, 12);
                     PaintGlyphTile(g, new RectangleF(r.X + 16, r.Y + 21, 44, 44), t.Item4, t.Item1, 19f, 11f);
                     using (Font lf = new Font("Segoe UI", 8.75f))
-                        TextRenderer.DrawText((IDeviceContext)g, t.Item2, lf, new Point((int)r.X + 74, (int)r.Y + 22), Theme.MutedText, TextFormatFlags.NoPadding);
+                        TextRenderer.DrawText(g, t.Item2, lf, new Point((int)r.X + 74, (int)r.Y + 22), Theme.MutedText, TextFormatFlags.NoPadding);
                     using (Font vf = new Font("Segoe UI Semibold", 10.5f))
-                        TextRenderer.DrawText((IDeviceContext)g, t.Item3, vf, new Rectangle((int)r.X + 74, (int)r.Y + 42, (int)r.Width - 84, 24),
+                        TextRenderer.DrawText(g, t.Item3, vf, new Rectangle((int)r.X + 74, (int)r.Y + 42, (int)r.Width - 84, 24),
                             Theme.Text, TextFormatFlags.EndEllipsis | TextFormatFlags.NoPadding);
                 }
 
@@ -255,7 +255,7 @@ namespace ElmeZo {
                 RectangleF panel = new RectangleF(0.5f, 302.5f, w - 1.5f, 291);
                 PaintCard(g, panel, Theme.Card, Theme.CardBorder, 14);
                 using (Font hf = new Font("Segoe UI Semibold", 11.0f))
-                    TextRenderer.DrawText((IDeviceContext)g, "Neler yapabilir?", hf, new Point(22, 320), Theme.Text, TextFormatFlags.NoPadding);
+                    TextRenderer.DrawText(g, "Neler yapabilir?", hf, new Point(22, 320), Theme.Text, TextFormatFlags.NoPadding);
                 for (int i = 0; i < feats.Length; i++) {
                     var f = feats[i];
                     Rectangle r = featRects[i];
@@ -266,15 +266,15 @@ namespace ElmeZo {
                         hot[0] == i ? Theme.Mix(Theme.Card, f.Item4, 0.45f) : Theme.CardBorder, 11);
                     PaintGlyphTile(g, new RectangleF(r.X + 12, r.Y + 13, 42, 42), f.Item4, f.Item2, 18f, 10f);
                     using (Font tf = new Font("Segoe UI Semibold", 9.75f))
-                        TextRenderer.DrawText((IDeviceContext)g, f.Item1, tf, new Rectangle(r.X + 66, r.Y + 14, r.Width - 96, 20),
+                        TextRenderer.DrawText(g, f.Item1, tf, new Rectangle(r.X + 66, r.Y + 14, r.Width - 96, 20),
                             Theme.Text, TextFormatFlags.EndEllipsis | TextFormatFlags.NoPadding);
                     using (Font df = new Font("Segoe UI", 8.5f))
-                        TextRenderer.DrawText((IDeviceContext)g, f.Item3, df, new Rectangle(r.X + 66, r.Y + 36, r.Width - 80, 18),
+                        TextRenderer.DrawText(g, f.Item3, df, new Rectangle(r.X + 66, r.Y + 36, r.Width - 80, 18),
                             Theme.MutedText, TextFormatFlags.EndEllipsis | TextFormatFlags.NoPadding);
                     // A small arrow glyph at the card's right edge takes the card's accent colour
                     // only while that card is hovered.
                     using (Font af = new Font("Segoe MDL2 Assets", 10, GraphicsUnit.Pixel))
-                        TextRenderer.DrawText((IDeviceContext)g, "\uE76C", af, new Rectangle(r.Right - 28, r.Y + 14, 16, 20),
+                        TextRenderer.DrawText(g, "\uE76C", af, new Rectangle(r.Right - 28, r.Y + 14, 16, 20),
                             hot[0] == i ? f.Item4 : Theme.MutedText, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
                 }
 
@@ -285,10 +285,10 @@ namespace ElmeZo {
                 using (Font cr2 = new Font("Segoe UI", 8.75f)) {
                     string c1 = "Copyright © 2026 WELRETOR Security";
                     string c2 = "www.segatasecurity.com · admin@segatasecurity.com";
-                    Size z1 = TextRenderer.MeasureText((IDeviceContext)g, c1, cr2, Size.Empty, TextFormatFlags.NoPadding);
-                    Size z2 = TextRenderer.MeasureText((IDeviceContext)g, c2, cr2, Size.Empty, TextFormatFlags.NoPadding);
-                    TextRenderer.DrawText((IDeviceContext)g, c1, cr2, new Point(w - 22 - z1.Width, 627), Theme.Text, TextFormatFlags.NoPadding);
-                    TextRenderer.DrawText((IDeviceContext)g, c2, cr2, new Point(w - 22 - z2.Width, 648), Theme.MutedText, TextFormatFlags.NoPadding);
+                    Size z1 = TextRenderer.MeasureText(g, c1, cr2, Size.Empty, TextFormatFlags.NoPadding);
+                    Size z2 = TextRenderer.MeasureText(g, c2, cr2, Size.Empty, TextFormatFlags.NoPadding);
+                    TextRenderer.DrawText(g, c1, cr2, new Point(w - 22 - z1.Width, 627), Theme.Text, TextFormatFlags.NoPadding);
+                    TextRenderer.DrawText(g, c2, cr2, new Point(w - 22 - z2.Width, 648), Theme.MutedText, TextFormatFlags.NoPadding);
                 }
             };
 
