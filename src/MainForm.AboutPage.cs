@@ -282,13 +282,13 @@ namespace ElmeZo {
                 PaintCard(g, new RectangleF(0.5f, 610.5f, w - 1.5f, 71), Theme.Card, Theme.CardBorder, 14);
                 // Both footer lines are measured first so that they can be right-aligned 22 px
                 // from the canvas edge, keeping the left side free for the buttons at y 626.
-                using (Font cr2 = new Font("Segoe UI", 8.75f)) {
+                using (Font footerFont = new Font("Segoe UI", 8.75f)) {
                     string c1 = "Copyright © 2026 WELRETOR Security";
                     string c2 = "www.segatasecurity.com · admin@segatasecurity.com";
-                    Size z1 = TextRenderer.MeasureText(g, c1, cr2, Size.Empty, TextFormatFlags.NoPadding);
-                    Size z2 = TextRenderer.MeasureText(g, c2, cr2, Size.Empty, TextFormatFlags.NoPadding);
-                    TextRenderer.DrawText(g, c1, cr2, new Point(w - 22 - z1.Width, 627), Theme.Text, TextFormatFlags.NoPadding);
-                    TextRenderer.DrawText(g, c2, cr2, new Point(w - 22 - z2.Width, 648), Theme.MutedText, TextFormatFlags.NoPadding);
+                    Size z1 = TextRenderer.MeasureText(g, c1, footerFont, Size.Empty, TextFormatFlags.NoPadding);
+                    Size z2 = TextRenderer.MeasureText(g, c2, footerFont, Size.Empty, TextFormatFlags.NoPadding);
+                    TextRenderer.DrawText(g, c1, footerFont, new Point(w - 22 - z1.Width, 627), Theme.Text, TextFormatFlags.NoPadding);
+                    TextRenderer.DrawText(g, c2, footerFont, new Point(w - 22 - z2.Width, 648), Theme.MutedText, TextFormatFlags.NoPadding);
                 }
             };
 
