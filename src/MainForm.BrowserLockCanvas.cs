@@ -566,27 +566,27 @@ namespace ElmeZo
                         TextRenderer.DrawText(g, pwNote, f, new Point((int)(W * 0.36) + 22, yTop + 25),
                             hasPw ? Theme.Text : FlAmber, TextFormatFlags.NoPadding);
                     // Koruma durumu rozeti
-                    string sl = rule.On ? (hasPw ? "Korunuyor" : "Şifre gerekli") : "Koruma dışı";
+                    string badgeText = rule.On ? (hasPw ? "Korunuyor" : "Şifre gerekli") : "Koruma dışı";
                     // Badge rule: on with a password is green, on without one is amber, and off is
                     // muted.
-                    Color sc = rule.On ? (hasPw ? FlGreen : FlAmber) : Theme.MutedText;
+                    Color badgeColor = rule.On ? (hasPw ? FlGreen : FlAmber) : Theme.MutedText;
                     using (Font f = new Font("Segoe UI Semibold", 8.75f))
                     {
-                        Size sz = TextRenderer.MeasureText(g, sl, f, Size.Empty, TextFormatFlags.NoPadding);
+                        Size sz = TextRenderer.MeasureText(g, badgeText, f, Size.Empty, TextFormatFlags.NoPadding);
                         // Pill width grows with the measured label. The icon column starts 8 px in
                         // and is 16 px wide, the text starts at 26, and trailing padding makes the
                         // width text + 34.
                         var pill = new Rectangle((int)(W * 0.52), yTop + rowH / 2 - 13, sz.Width + 34, 26);
                         using (var rr = Theme.RoundedRect(pill, 13f))
-                        using (var b = new SolidBrush(Theme.Mix(Theme.Card, sc, 0.13f))) g.FillPath(b, rr);
+                        using (var b = new SolidBrush(Theme.Mix(Theme.Card, badgeColor, 0.13f))) g.FillPath(b, rr);
                         using (Font fi = new Font("Segoe MDL2 Assets", 11F, GraphicsUnit.Pixel))
-                            TextRenderer.DrawText(g, rule.On ? "\uE72E" : "\uE785", fi, new Rectangle(pill.X + 8, pill.Y, 16, pill.Height), sc,
+                            TextRenderer.DrawText(g, rule.On ? "\uE72E" : "\uE785", fi, new Rectangle(pill.X + 8, pill.Y, 16, pill.Height), badgeColor,
                                 TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
                         // The text is centred vertically in the 26 px pill. Its color is the
                         // status color moved 30% toward white on the dark theme, or 20% toward
                         // black otherwise.
-                        TextRenderer.DrawText(g, sl, f, new Point(pill.X + 26, pill.Y + (pill.Height - sz.Height) / 2),
-                            Theme.Dark ? Theme.Mix(sc, Color.White, 0.3f) : Theme.Mix(sc, Color.Black, 0.2f), TextFormatFlags.NoPadding);
+                        TextRenderer.DrawText(g, badgeText, f, new Point(pill.X + 26, pill.Y + (pill.Height - sz.Height) / 2),
+                            Theme.Dark ? Theme.Mix(badgeColor, Color.White, 0.3f) : Theme.Mix(badgeColor, Color.Black, 0.2f), TextFormatFlags.NoPadding);
                     }
                 }
 
