@@ -85,8 +85,7 @@ namespace ElmeZo {
             bodyHost.Controls.Add(cardEvt); bodyHost.Controls.Add(cardSusp); bodyHost.Controls.Add(cardMod);
 
             var tabs = new TabBar(new[] { "Kontroller", "Şüpheli Bağlantılar", "Olaylar" }) { Dock = DockStyle.Top };
-            TabBar tb = tabs;
-            tb.SelectedChanged += i => { cardMod.Visible = (i == 0); cardSusp.Visible = (i == 1); cardEvt.Visible = (i == 2); };
+            tabs.SelectedChanged += i => { cardMod.Visible = (i == 0); cardSusp.Visible = (i == 1); cardEvt.Visible = (i == 2); };
             var body = new Panel { Dock = DockStyle.Fill, Padding = new Padding(16, 4, 16, 6), BackColor = Color.Transparent };
             // tabs is added last, so it docks to the top first and bodyHost fills the space below
             // it.
