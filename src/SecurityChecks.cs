@@ -346,9 +346,9 @@ namespace ElmeZo
             {
                 // Both pause values are read, and the later of the two parsed dates is kept as
                 // pausedUntil.
-                foreach (string promptName in new[] { "PauseUpdatesExpiryTime", "PauseQualityUpdatesEndTime" })
+                foreach (string valueName in new[] { "PauseUpdatesExpiryTime", "PauseQualityUpdatesEndTime" })
                 {
-                    object v = ux == null ? null : ux.GetValue(promptName);
+                    object v = ux == null ? null : ux.GetValue(valueName);
                     DateTime dt;
                     // Values that DateTime.TryParse rejects are skipped. AdjustToUniversal turns
                     // parsed strings that carry an offset into UTC so they can be compared with
@@ -432,7 +432,7 @@ namespace ElmeZo
             var inspected = new List<string>();
 
             // Windows güvenlik duvarı (HNetCfg.FwPolicy2)
-            var ranges = new[] { Tuple.Create(1, "Etki alanı"), Tuple.Create(2, "Özel"), Tuple.Create(4, "Genel") };
+            var profiles = new[] { Tuple.Create(1, "Etki alanı"), Tuple.Create(2, "Özel"), Tuple.Create(4, "Genel") };
             var perProfile = new List<string>();
             bool anyEnabled = false, anyDisabled = false;
             Type t = Type.GetTypeFromProgID("HNetCfg.FwPolicy2");
@@ -440,18 +440,18 @@ namespace ElmeZo
             // CurrentProfileTypes is a bitmask over the flags 1, 2 and 4 listed above. For
             // example, 6 means the private and public profiles are both active.
             int activeProfiles = (int)t.InvokeMember("CurrentProfileTypes", BindingFlags.GetProperty, null, m, null);
-            foreach (var rng in ranges)
+            foreach (var profile in profiles)
             {
                 // FirewallEnabled is an indexed property, so the profile flag is passed as its
                 // argument.
-                bool on = (bool)t.InvokeMember("FirewallEnabled", BindingFlags.GetProperty, null, m, new object[] { rng.Item1 });
+                bool on = (bool)t.InvokeMember("FirewallEnabled", BindingFlags.GetProperty, null, m, new object[] { profile.Item1 });
                 if (!on) anyDisabled = true;
                 // anyDisabled is set by any profile that is off, even one that is not active.
                 // anyEnabled needs a profile that is both on and active. For example, with active
                 // mask 4, domain off and public on, both flags end up true.
-                if (on && (activeProfiles & rng.Item1) != 0) anyEnabled = true;
-                perProfile.Add(rng.Item2 + ": " + (on ? "Açık" : "Kapalı") +
-                    ((activeProfiles & rng.Item1) != 0 ? " (kullanımda)" : ""));
+                if (on && (activeProfiles & profile.Item1) != 0) anyEnabled = true;
+                perProfile.Add(profile.Item2 + ": " + (on ? "Açık" : "Kapalı") +
+                    ((activeProfiles & profile.Item1) != 0 ? " (kullanımda)" : ""));
             }
             inspected.Add("Windows Güvenlik Duvarı → " + string.Join(", ", perProfile));
 
