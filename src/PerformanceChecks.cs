@@ -159,14 +159,14 @@ namespace ElmeZo
             string name = Regex.Replace(cpuName, @"\((R|TM|tm|r)\)", "");
 
             // En uzun model adı önce denenir.
-            var opts = CpuScores.Select(e => e.Split('|')).OrderByDescending(p => p[0].Length);
+            var entries = CpuScores.Select(e => e.Split('|')).OrderByDescending(p => p[0].Length);
             // Two passes: the name is tried as read first, and only when no key matches is the F
             // or KF suffix removed and the table scanned again.
-            foreach (bool stripE in new[] { false, true })
+            foreach (bool stripSuffix in new[] { false, true })
             {
                 // İkinci turda "12400F" / "13700KF" gibi adlardaki F / KF eki atılır.
-                string n = stripE ? Regex.Replace(name, @"(\d)K?F\b", "$1") : name;
-                foreach (var parts in opts)
+                string n = stripSuffix ? Regex.Replace(name, @"(\d)K?F\b", "$1") : name;
+                foreach (var parts in entries)
                 {
                     if (Regex.IsMatch(n, @"(?<![\w-])" + Regex.Escape(parts[0]) + @"(?![\w])", RegexOptions.IgnoreCase))
                     { score = int.Parse(parts[1]); return true; }
@@ -648,10 +648,10 @@ namespace ElmeZo
             // anySsd looks at every disk, so a single SSD gives OK even when Windows sits on an
             // HDD; sysOnSsd only changes the wording.
             bool anySsd = disks.Values.Any(v => v.Item2);
-            int dSysDisk;
+            int sysDisk;
             // False when the system letter has no partition entry or its disk number wasn't
             // listed.
-            bool sysOnSsd = driveDisk.TryGetValue(sysLetter, out dSysDisk) && disks.ContainsKey(dSysDisk) && disks[dSysDisk].Item2;
+            bool sysOnSsd = driveDisk.TryGetValue(sysLetter, out sysDisk) && disks.ContainsKey(sysDisk) && disks[sysDisk].Item2;
             CheckStatus status;
             // Low space on the system drive fails the check before the SSD test is considered.
             if (criticalStorageExceeded)
