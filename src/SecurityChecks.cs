@@ -436,15 +436,15 @@ namespace ElmeZo
             var perProfile = new List<string>();
             bool anyEnabled = false, anyDisabled = false;
             Type t = Type.GetTypeFromProgID("HNetCfg.FwPolicy2");
-            object m = Activator.CreateInstance(t);
+            object policy = Activator.CreateInstance(t);
             // CurrentProfileTypes is a bitmask over the flags 1, 2 and 4 listed above. For
             // example, 6 means the private and public profiles are both active.
-            int activeProfiles = (int)t.InvokeMember("CurrentProfileTypes", BindingFlags.GetProperty, null, m, null);
+            int activeProfiles = (int)t.InvokeMember("CurrentProfileTypes", BindingFlags.GetProperty, null, policy, null);
             foreach (var profile in profiles)
             {
                 // FirewallEnabled is an indexed property, so the profile flag is passed as its
                 // argument.
-                bool on = (bool)t.InvokeMember("FirewallEnabled", BindingFlags.GetProperty, null, m, new object[] { profile.Item1 });
+                bool on = (bool)t.InvokeMember("FirewallEnabled", BindingFlags.GetProperty, null, policy, new object[] { profile.Item1 });
                 if (!on) anyDisabled = true;
                 // anyDisabled is set by any profile that is off, even one that is not active.
                 // anyEnabled needs a profile that is both on and active. For example, with active
