@@ -196,21 +196,21 @@ namespace ElmeZo
 
             string gw = DefaultGateway();
             long gwMs = Ping(gw);
-            long dns8 = Ping(new Settings().PingTestHost);
+            long extPingMs = Ping(new Settings().PingTestHost);
             bool dnsRes = false; long dnsMs = -1;
             // Success is judged only by the absence of an exception, and the elapsed time is
             // reported as DNS latency.
             try { var sw = Stopwatch.StartNew(); Dns.GetHostAddresses("www.google.com"); sw.Stop(); dnsRes = true; dnsMs = sw.ElapsedMilliseconds; } catch { }
             // Online if either the external ping or the name lookup works, so a network that
             // blocks ICMP still counts as online.
-            bool online = dns8 >= 0 || dnsRes;
+            bool online = extPingMs >= 0 || dnsRes;
             r.Online = online;
 
             // ── 1. İnternet bağlantısı izleme ──
             var sb1 = new StringBuilder();
             sb1.AppendLine("İnternet erişimi: " + (online ? "VAR" : "YOK"));
             sb1.AppendLine("Ağ geçidi (" + (gw == null ? "-" : gw) + "): " + (gwMs >= 0 ? gwMs + " ms" : "yanıt yok"));
-            sb1.AppendLine("Dış erişim (8.8.8.8): " + (dns8 >= 0 ? dns8 + " ms" : "yanıt yok"));
+            sb1.AppendLine("Dış erişim (8.8.8.8): " + (extPingMs >= 0 ? extPingMs + " ms" : "yanıt yok"));
             sb1.AppendLine("DNS çözümleme: " + (dnsRes ? "çalışıyor (" + dnsMs + " ms)" : "BAŞARISIZ"));
             // Fail when offline; Warn when online but the gateway is silent or DNS fails;
             // otherwise Ok.
@@ -321,15 +321,15 @@ namespace ElmeZo
             r.Modules.Add(Res("6. Program ve İşlem İzleme", CheckStatus.Ok, sb6.ToString()));
 
             // ── 7. Zararlı aktivite (Defender + şüpheli davranış) ──
-            bool defOn; bool defEnabled = DefenderRealtime(out defOn);
+            bool defOn; bool defStatusKnown = DefenderRealtime(out defOn);
             int malSus = r.Suspicious.Count;
             var sb7 = new StringBuilder();
-            sb7.AppendLine("Windows Defender gerçek zamanlı koruma: " + (defEnabled ? (defOn ? "AÇIK" : "KAPALI") : "bilinmiyor"));
+            sb7.AppendLine("Windows Defender gerçek zamanlı koruma: " + (defStatusKnown ? (defOn ? "AÇIK" : "KAPALI") : "bilinmiyor"));
             sb7.AppendLine("Şüpheli ağ davranışı: " + (malSus > 0 ? malSus + " adet" : "yok"));
             // Fail only when the status was read and protection is off. An unreadable status falls
             // through to the suspicious count from module 3, so module 3 must run first.
-            var st7 = (defEnabled && !defOn) ? CheckStatus.Fail : (malSus > 0 ? CheckStatus.Warn : CheckStatus.Ok);
-            if (defEnabled && !defOn) Add(r, now, "-", CheckStatus.Fail, "Defender gerçek zamanlı koruma kapalı.");
+            var st7 = (defStatusKnown && !defOn) ? CheckStatus.Fail : (malSus > 0 ? CheckStatus.Warn : CheckStatus.Ok);
+            if (defStatusKnown && !defOn) Add(r, now, "-", CheckStatus.Fail, "Defender gerçek zamanlı koruma kapalı.");
             r.Modules.Add(Res("7. Zararlı Aktivite Kontrolü", st7, sb7.ToString()));
 
             // ── 8. Güvenlik duvarı ──
