@@ -142,8 +142,8 @@ namespace ElmeZo {
             } catch { }
             // Boyutlar paralel taranir; hepsi bitince siralanir.
             List<string> paths = work.Select(t => t.Item1).ToList();
-            // sizes[i] and info[i] describe work[i], because paths keeps the same order.
-            bool[] info; long[] sizes = DirSizesParallel(paths, progress, out info);
+            // sizes[i] and partial[i] describe work[i], because paths keeps the same order.
+            bool[] partial; long[] sizes = DirSizesParallel(paths, progress, out partial);
             List<DiskItem> items = new List<DiskItem>();
             // Zero-size folders are dropped. This also removes reparse-point roots, which
             // DirSizesParallel never scans and leaves at 0.
@@ -151,7 +151,7 @@ namespace ElmeZo {
                 if (sizes[i] > 0)
                     items.Add(new DiskItem { Name = Path.GetFileName(work[i].Item1.TrimEnd('\\')),
                                              Path = work[i].Item1, Size = sizes[i], Extra = work[i].Item2,
-                                             Partial = info[i] });
+                                             Partial = partial[i] });
             return items.OrderByDescending(x => x.Size).ToList();
         }
 
@@ -162,14 +162,14 @@ namespace ElmeZo {
             // If the folder cannot be listed, the result is an empty list.
             try { dirs = Directory.GetDirectories(root); }
             catch { return items; } // erisilemez klasor — bos liste
-            bool[] info;
-            long[] sizes = DirSizesParallel(dirs, progress, out info); // paralel
+            bool[] partial;
+            long[] sizes = DirSizesParallel(dirs, progress, out partial); // paralel
             // Unlike LargestFolders, zero-size subfolders are kept, so every child of root
             // appears.
             for (int i = 0; i < dirs.Length; i++)
                 items.Add(new DiskItem { Name = Path.GetFileName(dirs[i].TrimEnd('\\')),
                                          Path = dirs[i], Size = sizes[i],
-                                         Extra = root.TrimEnd('\\'), Partial = info[i] });
+                                         Extra = root.TrimEnd('\\'), Partial = partial[i] });
             try {
                 long fileBytes = 0;
                 // Only files directly in root are summed. A file whose length cannot be read is
