@@ -335,12 +335,12 @@ namespace ElmeZo {
                             work.PushRange(bulk);
                         }
                         Interlocked.Decrement(ref pending);
-                        int scrCount = Interlocked.Increment(ref scanned);
+                        int scannedSoFar = Interlocked.Increment(ref scanned);
                         // The mask 0x3FF makes a report appear on every 1024th folder: 1024, 2048,
                         // and so on. Reports are made from worker threads, not from the caller's
                         // thread.
-                        if (progress != null && (scrCount & 0x3FF) == 0)
-                            progress.Report("Taranıyor… " + scrCount.ToString("N0") + " klasör");
+                        if (progress != null && (scannedSoFar & 0x3FF) == 0)
+                            progress.Report("Taranıyor… " + scannedSoFar.ToString("N0") + " klasör");
                     }
                 });
                 ts[t].IsBackground = true;
