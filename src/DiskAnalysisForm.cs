@@ -252,7 +252,7 @@ namespace ElmeZo
             long biggest = folders.Count > 0 ? folders[0].Size : 0;
             summary.ForeColor = Color.FromArgb(21, 128, 61);
             summary.Text = "✓ " + folders.Count + " klasör, " + appCount + " uygulama listelendi" + (biggest > 0 ? "  ·  En büyük: " + folders[0].Name + " (" + DiskAnalysis.Human(biggest) + ")" : "") + ".";
-            log.Invoke("Disk Analizi: " + folders.Count + " klasör, " + appCount + " uygulama listelendi.");
+            log("Disk Analizi: " + folders.Count + " klasör, " + appCount + " uygulama listelendi.");
             busy = false; btnRefresh.Enabled = true;
         }
 
