@@ -25,8 +25,7 @@ namespace ElmeZo
             MaximizeBox = false;
             MinimizeBox = false;
 
-            int height = 700;
-            ClientSize = new Size(660, height);
+            ClientSize = new Size(660, 700);
             BackColor = Theme.Background;
 
             // --- başlık bandı ---
