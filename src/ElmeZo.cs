@@ -410,8 +410,8 @@ namespace ElmeZo
             {
                 using (var k = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\SharedAccess\Parameters\FirewallPolicy\" + profile))
                 {
-                    // Only an integer EnableFirewall value of 0 yields false; a value of 1 yields
-                    // true.
+                    // An integer EnableFirewall value yields true only when it is 1; 0 or any other
+                    // number yields false.
                     if (k != null) { object v = k.GetValue("EnableFirewall"); if (v is int) return (int)v == 1; }
                 }
             }
