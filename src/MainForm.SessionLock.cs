@@ -198,14 +198,14 @@ namespace ElmeZo
             {
                 // No extra entropy is passed, so only the current Windows user's DPAPI keys can
                 // decrypt the value.
-                byte[] e1 = ProtectedData.Protect(System.Text.Encoding.UTF8.GetBytes(email ?? ""), null, DataProtectionScope.CurrentUser);
-                byte[] p1 = ProtectedData.Protect(System.Text.Encoding.UTF8.GetBytes(pw ?? ""), null, DataProtectionScope.CurrentUser);
+                byte[] emailBytes = ProtectedData.Protect(System.Text.Encoding.UTF8.GetBytes(email ?? ""), null, DataProtectionScope.CurrentUser);
+                byte[] passBytes = ProtectedData.Protect(System.Text.Encoding.UTF8.GetBytes(pw ?? ""), null, DataProtectionScope.CurrentUser);
                 // CreateSubKey opens the key if it exists, otherwise creates it, so repeated saves
                 // overwrite both values.
                 using (RegistryKey k = Registry.CurrentUser.CreateSubKey(@"Software\ElmeZo"))
                 {
-                    k.SetValue("RememberEmail", Convert.ToBase64String(e1));
-                    k.SetValue("RememberPass", Convert.ToBase64String(p1));
+                    k.SetValue("RememberEmail", Convert.ToBase64String(emailBytes));
+                    k.SetValue("RememberPass", Convert.ToBase64String(passBytes));
                 }
             }
             catch { }
@@ -221,19 +221,19 @@ namespace ElmeZo
                 using (RegistryKey k = Registry.CurrentUser.OpenSubKey(@"Software\ElmeZo"))
                 {
                     if (k == null) return false;
-                    string e1 = k.GetValue("RememberEmail") as string;
-                    string p1 = k.GetValue("RememberPass") as string;
+                    string emailB64 = k.GetValue("RememberEmail") as string;
+                    string passB64 = k.GetValue("RememberPass") as string;
                     // An email value is required, but a missing password still counts as
                     // remembered, with pw left empty.
-                    if (string.IsNullOrEmpty(e1)) return false;
+                    if (string.IsNullOrEmpty(emailB64)) return false;
                     // Unprotect throws for data written by another Windows user or another
                     // machine, and FromBase64String throws on malformed text; either case ends in
                     // the catch and returns false.
                     email = System.Text.Encoding.UTF8.GetString(
-                        ProtectedData.Unprotect(Convert.FromBase64String(e1), null, DataProtectionScope.CurrentUser));
-                    if (!string.IsNullOrEmpty(p1))
+                        ProtectedData.Unprotect(Convert.FromBase64String(emailB64), null, DataProtectionScope.CurrentUser));
+                    if (!string.IsNullOrEmpty(passB64))
                         pw = System.Text.Encoding.UTF8.GetString(
-                            ProtectedData.Unprotect(Convert.FromBase64String(p1), null, DataProtectionScope.CurrentUser));
+                            ProtectedData.Unprotect(Convert.FromBase64String(passB64), null, DataProtectionScope.CurrentUser));
                     return true;
                 }
             }
