@@ -68,10 +68,10 @@ internal partial class MainForm : Form
             };
             // Docked right, this button takes the full 68 px header height at 50 px wide. Its
             // Cancel result closes the dialog without navigating.
-            Button btnXX = new Button { Text = "✕", Dock = DockStyle.Right, Width = 50, FlatStyle = FlatStyle.Flat,
+            Button btnHeaderClose = new Button { Text = "✕", Dock = DockStyle.Right, Width = 50, FlatStyle = FlatStyle.Flat,
                 BackColor = Color.Transparent, ForeColor = Color.White, Font = new Font("Segoe UI", 11f), Cursor = Cursors.Hand, DialogResult = DialogResult.Cancel };
-            btnXX.FlatAppearance.BorderSize = 0; btnXX.FlatAppearance.MouseOverBackColor = Color.FromArgb(40, 255, 255, 255);
-            header.Controls.Add(btnXX);
+            btnHeaderClose.FlatAppearance.BorderSize = 0; btnHeaderClose.FlatAppearance.MouseOverBackColor = Color.FromArgb(40, 255, 255, 255);
+            header.Controls.Add(btnHeaderClose);
 
             // icon: soft circles + glossy lock
             Panel iconPan = new Panel { Size = new Size(134, 134), Location = new Point((W - 134) / 2, 84), BackColor = Color.Transparent };
