@@ -66,8 +66,8 @@ namespace ElmeZo
                     TextRenderer.DrawText(g, "KVKK Aydınlatma Metni", f, new Point(20, 11), Color.White, TextFormatFlags.NoPadding);
                 // The subtitle depends on requireRead: it tells the user to scroll to the end when
                 // reading is required, and otherwise names the law.
-                using (Font F = new Font("Segoe UI", 8.75f))
-                    TextRenderer.DrawText(g, requireRead ? "Devam etmek için metni sonuna kadar okuyun." : "6698 sayılı Kişisel Verilerin Korunması Kanunu", F, new Point(21, 34), Color.FromArgb(200, 214, 236), TextFormatFlags.NoPadding);
+                using (Font subFont = new Font("Segoe UI", 8.75f))
+                    TextRenderer.DrawText(g, requireRead ? "Devam etmek için metni sonuna kadar okuyun." : "6698 sayılı Kişisel Verilerin Korunması Kanunu", subFont, new Point(21, 34), Color.FromArgb(200, 214, 236), TextFormatFlags.NoPadding);
             };
 
             // Metin kutusu
@@ -365,7 +365,7 @@ namespace ElmeZo
                         g.DrawLines(flap, new Point[] { new Point(env.X + 6, env.Y + 7), new Point(env.X + env.Width / 2, env.Y + 20), new Point(env.Right - 6, env.Y + 7) });
                     // 6 haneli kod rozeti (küçük, yaldız)
                     Rectangle bdg = new Rectangle(60, 22, 20, 20);
-                    using (SolidBrush right = new SolidBrush(Color.White)) g.FillEllipse(right, bdg.X - 2, bdg.Y - 2, bdg.Width + 4, bdg.Height + 4);
+                    using (SolidBrush ring = new SolidBrush(Color.White)) g.FillEllipse(ring, bdg.X - 2, bdg.Y - 2, bdg.Width + 4, bdg.Height + 4);
                     using (SolidBrush dot = new SolidBrush(gold)) g.FillEllipse(dot, bdg);
                     using (Font f = new Font("Segoe UI Semibold", 8.5f))
                         TextRenderer.DrawText(g, "6", f, bdg, Color.White, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
