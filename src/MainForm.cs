@@ -229,7 +229,7 @@ namespace ElmeZo
 
             // Turns the displayed Turkish status back into the stored value. Pasif, like anything
             // unmatched, becomes "Rejected".
-            Func<string, string> statusEnum = delegate(string d) {
+            Func<string, string> statusFromDisplay = delegate(string d) {
                 if (d == "Aktif") return "Active"; if (d == "Beklemede") return "Pending"; return "Rejected";
             };
 
@@ -249,7 +249,7 @@ namespace ElmeZo
                 if (isNew && tbPass.Text.Length < 8) { lMsg.Text = "Şifre en az 8 karakter olmalı."; tbPass.Focus(); return; }
 
                 AuthRole role = AuthRoles.Parse((string)cmbRole.SelectedItem);
-                string stat = statusEnum((string)cmbStat.SelectedItem);
+                string stat = statusFromDisplay((string)cmbStat.SelectedItem);
 
                 if (isNew)
                 {
