@@ -220,7 +220,7 @@ internal partial class MainForm : Form
             col.Controls.Add(infoS);
 
             // mascot, top-right (shown only when there's space; otherwise hidden)
-            Control mascot = (RobotImage() != null) ? (Control)MakeMascot() : null;
+            Control mascot = (RobotImage() != null) ? MakeMascot() : null;
             // The mascot is a direct child of root, not of the flowing column, so fitWide can
             // place it freely. BringToFront keeps it above the column.
             if (mascot != null) { root.Controls.Add(mascot); mascot.BringToFront(); }
