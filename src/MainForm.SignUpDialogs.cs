@@ -98,7 +98,7 @@ namespace ElmeZo
             footer.BackColor = Color.FromArgb(247, 245, 240);
             // A one-element array that holds the highest read fraction (0 to 1) seen so far. The
             // timer tick writes it and the footer paint handler reads it.
-            float[] readPct = new float[1];
+            float[] readFraction = new float[1];
             footer.Paint += delegate(object s, PaintEventArgs e)
             {
                 Graphics g = e.Graphics;
@@ -110,13 +110,13 @@ namespace ElmeZo
                 if (!requireRead) return;
                 // The bar counts as full at 0.999 or more. Because the tick clamps the fraction to
                 // 1, this in practice means the last line has come into view.
-                bool full = readPct[0] >= 0.999f;
+                bool full = readFraction[0] >= 0.999f;
                 Rectangle track = new Rectangle(20, 38, 200, 6);
                 using (GraphicsPath tp = Theme.RoundedRect(track, 3))
                 using (SolidBrush tb = new SolidBrush(Color.FromArgb(226, 222, 212))) g.FillPath(tb, tp);
                 // Example: a fraction of 0.25 gives a fill 200 × 0.25 = 50 px wide, and the label
                 // reads "Okunan: %25".
-                int w = (int)(track.Width * Math.Max(0, Math.Min(1, readPct[0])));
+                int w = (int)(track.Width * Math.Max(0, Math.Min(1, readFraction[0])));
                 // The fill is drawn only when it is wider than 3 px, so no sliver narrower than
                 // the corner radius of 3 is drawn.
                 if (w > 3)
@@ -125,7 +125,7 @@ namespace ElmeZo
                     using (SolidBrush fb = new SolidBrush(full ? Color.FromArgb(22, 163, 74) : gold)) g.FillPath(fb, fp);
                 }
                 using (Font f = new Font("Segoe UI", 8.75f))
-                    TextRenderer.DrawText(g, full ? "✓ Metin okundu" : ("Okunan: %" + (int)(readPct[0] * 100) + "  ·  sonuna kadar kaydırın"),
+                    TextRenderer.DrawText(g, full ? "✓ Metin okundu" : ("Okunan: %" + (int)(readFraction[0] * 100) + "  ·  sonuna kadar kaydırın"),
                         f, new Point(20, 16), full ? Color.FromArgb(22, 140, 70) : muted, TextFormatFlags.NoPadding);
             };
 
@@ -195,11 +195,11 @@ namespace ElmeZo
                 last = Math.Max(last, txt.GetLineFromCharIndex(txt.GetCharIndexFromPosition(new Point(2, txt.ClientSize.Height - 3 + txt.GetPositionFromCharIndex(0).Y))));
                 // Example: with 200 lines and line index 49 at the bottom, the fraction is 50/200
                 // = 0.25. When the last line, 199, is visible, it is 200/200 = 1.
-                float pct = Math.Min(1f, (last + 1f) / lines);
+                float fraction = Math.Min(1f, (last + 1f) / lines);
                 // The stored fraction only ever rises, so scrolling back up does not shrink the
                 // bar. The footer is repainted only when the value changes.
-                if (pct > readPct[0]) { readPct[0] = pct; footer.Invalidate(); }
-                if (readPct[0] >= 0.999f && !btnAccept.Enabled) { btnAccept.Enabled = true; btnAccept.Invalidate(); }
+                if (fraction > readFraction[0]) { readFraction[0] = fraction; footer.Invalidate(); }
+                if (readFraction[0] >= 0.999f && !btnAccept.Enabled) { btnAccept.Enabled = true; btnAccept.Invalidate(); }
             };
             // Starting the timer on Shown means its first tick runs once the dialog and its text
             // box are on screen.
