@@ -122,13 +122,13 @@ namespace ElmeZo
             }
 
             // 2. satır: güvenlik uyarısı
-            var anydeskRow = new Panel { Dock = DockStyle.Top, Height = 22, BackColor = Color.Transparent };
+            var warningRow = new Panel { Dock = DockStyle.Top, Height = 22, BackColor = Color.Transparent };
             // AutoEllipsis cuts the long warning with "…" instead of wrapping when the 22 px row
             // is too narrow. The full text is not available anywhere else in this bar.
-            anydeskRow.Controls.Add(new Label { Text = "Güvenliğiniz için, resmî destek numaralarımız dışında hiç kimseye bilgisayarınıza dosya yükletmeyin ve uzaktan bağlantı kodunuzu kesinlikle paylaşmayın.", Dock = DockStyle.Fill, Font = new Font("Segoe UI Semibold", 9f), ForeColor = Color.FromArgb(197, 48, 48), BackColor = Color.Transparent, TextAlign = ContentAlignment.MiddleLeft, Padding = new Padding(26, 0, 0, 0), AutoEllipsis = true });
+            warningRow.Controls.Add(new Label { Text = "Güvenliğiniz için, resmî destek numaralarımız dışında hiç kimseye bilgisayarınıza dosya yükletmeyin ve uzaktan bağlantı kodunuzu kesinlikle paylaşmayın.", Dock = DockStyle.Fill, Font = new Font("Segoe UI Semibold", 9f), ForeColor = Color.FromArgb(197, 48, 48), BackColor = Color.Transparent, TextAlign = ContentAlignment.MiddleLeft, Padding = new Padding(26, 0, 0, 0), AutoEllipsis = true });
             // Added after the label, so this icon docks first at the left and the warning label
             // fills the rest of the row.
-            anydeskRow.Controls.Add(new PictureBox { Dock = DockStyle.Left, Width = 26, BackColor = Color.Transparent, SizeMode = PictureBoxSizeMode.CenterImage, Image = GlyphImage('\uEA18', 15, Color.FromArgb(197, 48, 48)) });
+            warningRow.Controls.Add(new PictureBox { Dock = DockStyle.Left, Width = 26, BackColor = Color.Transparent, SizeMode = PictureBoxSizeMode.CenterImage, Image = GlyphImage('\uEA18', 15, Color.FromArgb(197, 48, 48)) });
 
             // 3. satır: AnyDesk notu
             var anydeskNoteRow = new Panel { Dock = DockStyle.Top, Height = 22, BackColor = Color.Transparent };
@@ -138,7 +138,7 @@ namespace ElmeZo
             // The Top-docked rows stack in reverse order of adding. The phones row, added last,
             // lands at the top, then the note row, then the warning row. This gives 34 + 22 + 22 =
             // 78 px inside the 96 px bar.
-            bar.Controls.Add(anydeskRow);
+            bar.Controls.Add(warningRow);
             bar.Controls.Add(anydeskNoteRow);
             bar.Controls.Add(phones);
             return bar;
@@ -200,15 +200,15 @@ namespace ElmeZo
             winWrap.Controls.Add(lblWinSec); winWrap.Controls.Add(icoWinSec);
             securityRow.Controls.Add(winWrap);
 
-            // uyari1 is the full warning, shown only in the tooltip. cmp1 is the shorter text that
+            // fullWarning is shown only in the tooltip. shortWarning is the shorter text that
             // is actually displayed, and AutoEllipsis trims it further when space runs out.
-            const string uyari1 = "Güvenliğiniz için resmî destek numaralarımız dışında kimseye bilgisayarınıza dosya yükletmeyin ve uzaktan bağlantı kodunuzu paylaşmayın. Uzaktan destek için AnyDesk programını hazır bulundurun.";
-            const string cmp1 = "Güvenliğiniz için resmî numaralarımız dışında kimseye dosya yükletmeyin, uzaktan bağlantı kodunuzu paylaşmayın.";
+            const string fullWarning = "Güvenliğiniz için resmî destek numaralarımız dışında kimseye bilgisayarınıza dosya yükletmeyin ve uzaktan bağlantı kodunuzu paylaşmayın. Uzaktan destek için AnyDesk programını hazır bulundurun.";
+            const string shortWarning = "Güvenliğiniz için resmî numaralarımız dışında kimseye dosya yükletmeyin, uzaktan bağlantı kodunuzu paylaşmayın.";
             var redRow = new Panel { Dock = DockStyle.Fill, BackColor = Color.Transparent, Padding = new Padding(0, 3, 0, 0) };
-            var redText = new Label { Dock = DockStyle.Fill, BackColor = Color.Transparent, Text = cmp1, Font = new Font("Segoe UI", 8.75f), ForeColor = Color.FromArgb(120, 72, 72), TextAlign = ContentAlignment.MiddleLeft, Padding = new Padding(4, 0, 0, 0), AutoEllipsis = true };
+            var redText = new Label { Dock = DockStyle.Fill, BackColor = Color.Transparent, Text = shortWarning, Font = new Font("Segoe UI", 8.75f), ForeColor = Color.FromArgb(120, 72, 72), TextAlign = ContentAlignment.MiddleLeft, Padding = new Padding(4, 0, 0, 0), AutoEllipsis = true };
             // The tooltip appears after 300 ms and stays up to 20 s, long enough to read the full
             // warning. The instance is not stored anywhere.
-            new ToolTip { AutoPopDelay = 20000, InitialDelay = 300, ReshowDelay = 100 }.SetToolTip(redText, uyari1);
+            new ToolTip { AutoPopDelay = 20000, InitialDelay = 300, ReshowDelay = 100 }.SetToolTip(redText, fullWarning);
             redRow.Controls.Add(redText);
             // Added after the label, so the warning icon docks first at the left.
             redRow.Controls.Add(new PictureBox { Dock = DockStyle.Left, Width = 24, BackColor = Color.Transparent, SizeMode = PictureBoxSizeMode.CenterImage, Image = GlyphImage('\uE7BA', 16, Color.FromArgb(197, 48, 48)) });
@@ -316,12 +316,12 @@ namespace ElmeZo
                 // The header is painted by hand: a rounded tinted box at (18, 10), a glyph centred
                 // in it, and the title drawn at x 60.
                 head.Paint += (s, e) => {
-                    var l = e.Graphics; l.SmoothingMode = SmoothingMode.AntiAlias;
+                    var g = e.Graphics; g.SmoothingMode = SmoothingMode.AntiAlias;
                     var box = new Rectangle(18, 10, 34, 34);
-                    using (var b = new SolidBrush(Theme.Mix(theme.Card, theme.Teal, 0.14f))) l.FillRoundedRectangle(b, box, 11);
+                    using (var b = new SolidBrush(Theme.Mix(theme.Card, theme.Teal, 0.14f))) g.FillRoundedRectangle(b, box, 11);
                     using (var t = new SolidBrush(theme.Teal)) using (var gf = new Font("Segoe MDL2 Assets", 15, GraphicsUnit.Pixel))
-                    using (var sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center }) l.DrawString("\uEA18", gf, t, new Rectangle(18, 10, 34, 34), sf);
-                    using (var b = new SolidBrush(theme.Text)) using (var tf = new Font("Segoe UI Semibold", 13)) l.DrawString("Güvenlık Duvarı Port Açma", tf, b, 60, 15);
+                    using (var sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center }) g.DrawString("\uEA18", gf, t, new Rectangle(18, 10, 34, 34), sf);
+                    using (var b = new SolidBrush(theme.Text)) using (var tf = new Font("Segoe UI Semibold", 13)) g.DrawString("Güvenlık Duvarı Port Açma", tf, b, 60, 15);
                 };
                 head.Resize += (s, e) => { };
 
@@ -370,10 +370,10 @@ namespace ElmeZo
                 // up at the far right, then the 8 px spacer, then Port Aç to its left.
                 var btnPortOk = new Button { Dock = DockStyle.Right, Width = 120, Height = 34, Text = "Port Aç", Font = new Font("Segoe UI Semibold", 10) };
                 var btnPortCancel = new Button { Dock = DockStyle.Right, Width = 92, Height = 34, Text = "Kapat", Font = new Font("Segoe UI", 10), Margin = new Padding(0, 0, 8, 0) };
-                var sep2 = new Panel { Dock = DockStyle.Right, Width = 8, BackColor = Color.Transparent };
+                var spacer = new Panel { Dock = DockStyle.Right, Width = 8, BackColor = Color.Transparent };
                 UiFx.StyleButton(btnPortOk, true); UiFx.StyleButton(btnPortCancel, false);
                 btnPortCancel.Click += (s, e) => dlg.Close();
-                footer.Controls.Add(btnPortOk); footer.Controls.Add(sep2); footer.Controls.Add(btnPortCancel);
+                footer.Controls.Add(btnPortOk); footer.Controls.Add(spacer); footer.Controls.Add(btnPortCancel);
 
                 btnPortOk.Click += async (s, e) => {
                     // The text is trimmed before parsing, so " 8080 " is accepted. "70000" parses
