@@ -256,7 +256,7 @@ namespace ElmeZo
             catch { }
             // The build and the UBR are joined with a dot. For example, build "22631" with UBR
             // 3447 gives "22631.3447", and a UBR of 0 leaves just "22631".
-            string isBuild = build + (ubr > 0 ? "." + ubr : "");
+            string osBuild = build + (ubr > 0 ? "." + ubr : "");
             // The row order here is the order shown in the dialog, and each tuple is a label and
             // its value.
             rows.Add(Tuple.Create("Cihaz adı", Environment.MachineName));
@@ -264,7 +264,7 @@ namespace ElmeZo
             rows.Add(Tuple.Create("Edisyon", string.IsNullOrEmpty(edition) ? "-" : edition));
             rows.Add(Tuple.Create("Sürüm", string.IsNullOrEmpty(display) ? "-" : display));
             rows.Add(Tuple.Create("Yüklenme tarihi", string.IsNullOrEmpty(installed) ? "-" : installed));
-            rows.Add(Tuple.Create("İS derlemesi", string.IsNullOrEmpty(isBuild) ? "-" : isBuild));
+            rows.Add(Tuple.Create("İS derlemesi", string.IsNullOrEmpty(osBuild) ? "-" : osBuild));
             return rows;
         }
 
