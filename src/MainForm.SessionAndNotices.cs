@@ -32,7 +32,7 @@ namespace ElmeZo
         {
             // The window background colour is passed to both buttons as their surrounding colour,
             // so the rounded corners blend into the window.
-            Color form = Theme.Background;
+            Color windowBack = Theme.Background;
 
             // The 368 px width is derived from the buttons: the lock button starts at x=2 and is
             // 150 wide, so it ends at 152; a 10 px gap puts logout at 162, and 162+206 = 368, so
@@ -51,7 +51,7 @@ namespace ElmeZo
             // Hover is a lighter shade and pressed a darker shade of the same navy fill, so the
             // button keeps one solid colour family in every state.
             Color lockFill = Color.FromArgb(21, 58, 102), lockHover = Color.FromArgb(32, 76, 128), lockPressed = Color.FromArgb(16, 46, 84);
-            MakeFlatRoundButton(btnLock, 10, form, lockFill, lockHover, lockPressed, Color.FromArgb(21, 58, 102), 0f, Color.White, "Girişi Kilitle", '\uE72E', 15);
+            MakeFlatRoundButton(btnLock, 10, windowBack, lockFill, lockHover, lockPressed, Color.FromArgb(21, 58, 102), 0f, Color.White, "Girişi Kilitle", '\uE72E', 15);
             btnLock.Click += (s, e) => LockSession();
 
             // Sağ: kırmızı / kenarlık (güvenli çıkış)
@@ -66,7 +66,7 @@ namespace ElmeZo
             // Hover and pressed tint the card colour 7% and 14% toward red, and the next colour is
             // a 55% mix. The button therefore starts neutral and reddens as the pointer interacts.
             // In the dark theme the text uses a lighter red so it stays readable on the card.
-            MakeFlatRoundButton(btnLogout, 10, form, logoutFill,
+            MakeFlatRoundButton(btnLogout, 10, windowBack, logoutFill,
                 Theme.Mix(logoutFill, rd, 0.07f), Theme.Mix(logoutFill, rd, 0.14f), Theme.Mix(logoutFill, rd, 0.55f), 1.3f,
                 Theme.Dark ? Color.FromArgb(255, 125, 125) : rd, "Oturumu Güvenli Kapat", '\uE7E8', 14);
             btnLogout.Click += (s, e) => SecureLogout("");
