@@ -314,9 +314,9 @@ namespace ElmeZo
         // Kod kutucukları dolunca kodu kısa bir gecikmeyle doğrular; sonuca göre başarı veya hata gösterir.
         private void RunCodeCheck(CodeBoxes cb, Func<string, bool> verify, Action onOk, Action onFail, Action onOkStart)
         {
-            // A non-zero State means a check is running or a result is showing. New input is
-            // ignored until CodeBoxes returns to 0.
-            if (cb.State != 0) return; // (doğrulanıyor/doğru/yanlış) tekrar girmesin
+            // A State other than Idle means a check is running or a result is showing. New input is
+            // ignored until CodeBoxes returns to Idle.
+            if (cb.State != CodeBoxes.S.Idle) return; // (doğrulanıyor/doğru/yanlış) tekrar girmesin
             // The code is read before the delay, so edits made during the delay do not change what
             // gets verified.
             string code = cb.Code;
