@@ -566,7 +566,7 @@ namespace ElmeZo
                     using (var arc = new Pen(Color.FromArgb(218, 228, 245), 7f) { DashStyle = DashStyle.Solid })
                         g.DrawArc(arc, cxC - r, cyC - r, r * 2, r * 2, 0, 360);
                     using (var arc = new Pen(Color.FromArgb(218, 228, 245), 7f) { DashStyle = DashStyle.Solid, StartCap = LineCap.Round, EndCap = LineCap.Round })
-                        g.DrawArc(arc, cxC - r, cyC - r, r * 2, r * 2, (float)(270 + spin[0]), 324f); // 324° ≈ %90
+                        g.DrawArc(arc, cxC - r, cyC - r, r * 2, r * 2, 270 + spin[0], 324f); // 324° ≈ %90
                     // Merkezde küçük saat
                     float sz = r * 2 + 6;
                     PointF cc = new PointF(cxC, cyC);
@@ -612,7 +612,7 @@ namespace ElmeZo
                     using (var f1 = new Font("Segoe UI", 10f)) TextRenderer.DrawText(g, dm, f1, new Rectangle(0, 236, (int)W, 20), Color.FromArgb(96, 104, 118), TextFormatFlags.HorizontalCenter);
                     using (var f2 = new Font("Segoe UI Semibold", 12f)) TextRenderer.DrawText(g, "Bu işlem yalnızca yöneticiye dönük.", f2, new Rectangle(0, 268, (int)W, 24), red, TextFormatFlags.HorizontalCenter);
                     string bodyText = errText[0];
-                    int bodyTop = phase[0] == 0 ? 292 : 292;
+                    int bodyTop = 292;
                     using (var f3 = new Font("Segoe UI", 11f)) TextRenderer.DrawText(g, bodyText, f3, new Rectangle(18, bodyTop, (int)W - 36, 90), Color.FromArgb(56, 62, 72), TextFormatFlags.HorizontalCenter | TextFormatFlags.WordBreak | TextFormatFlags.NoPadding);
                 }
                 using (var bd = new Pen(Color.FromArgb(214, 220, 229))) g.DrawRectangle(bd, 0, 0, (int)W - 1, dlg.ClientSize.Height - 1);
