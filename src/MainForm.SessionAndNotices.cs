@@ -110,8 +110,8 @@ namespace ElmeZo
                 // rounded shape shifted 4 px down, with alpha 70 in the dark theme and 26 in the
                 // light one.
                 Rectangle card = new Rectangle(0, 7, panel.Width - 1, h - 13);
-                using (var ShB = new SolidBrush(Color.FromArgb(Theme.Dark ? 70 : 26, 8, 26, 60)))
-                using (GraphicsPath shp = RR(new Rectangle(card.X, card.Y + 4, card.Width, card.Height), 13)) g.FillPath(ShB, shp);
+                using (var shadowBrush = new SolidBrush(Color.FromArgb(Theme.Dark ? 70 : 26, 8, 26, 60)))
+                using (GraphicsPath shp = RR(new Rectangle(card.X, card.Y + 4, card.Width, card.Height), 13)) g.FillPath(shadowBrush, shp);
                 using (GraphicsPath cp = RR(card, 13))
                 {
                     using (SolidBrush cb = new SolidBrush(Theme.Card)) g.FillPath(cb, cp);
