@@ -250,7 +250,7 @@ namespace ElmeZo
                 using (Font glyphFont = new Font("Segoe MDL2 Assets", 13, GraphicsUnit.Pixel))
                 using (var glyphBrush = new SolidBrush(iconGreen))
                 using (var fmt = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center })
-                    g.DrawString("\uE717".ToString(), glyphFont, glyphBrush, bubbleRect, fmt);
+                    g.DrawString("\uE717", glyphFont, glyphBrush, bubbleRect, fmt);
             };
 
             var textWrap = new Panel { Dock = DockStyle.Fill, BackColor = Color.Transparent };
@@ -380,7 +380,6 @@ namespace ElmeZo
                     // but fails the > 65535 check, and "abc" fails TryParse. In each failure case
                     // the user is warned and focus returns to the box.
                     int port; if (!int.TryParse(txtPort.Text.Trim(), out port) || port < 1 || port > 65535) { UiMsg.Warn("Geçersiz port numarası (1-65535)."); txtPort.Focus(); return; }
-                    string exeDir = rbCc.Checked ? @"C:\CCProxy" : @"C:\Program Files\Eylem Proxy";
                     string exePath = rbCc.Checked ? @"C:\CCProxy\CCProxy.exe" : @"C:\Program Files\Eylem Proxy\EylemProxy.exe";
                     // The executable must exist before any firewall change is attempted, because
                     // the rule is tied to this program path.
