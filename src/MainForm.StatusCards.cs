@@ -111,14 +111,14 @@ namespace ElmeZo
                         using (Pen pen = new Pen(Color.FromArgb(52, 255, 255, 255), 1)) g.DrawPath(pen, gp);
                     }
                 };
-                Panel ctw = new Panel { Dock = DockStyle.Fill, BackColor = Color.Transparent };
-                ctw.Paint += delegate(object s, PaintEventArgs e) {
+                Panel statusContent = new Panel { Dock = DockStyle.Fill, BackColor = Color.Transparent };
+                statusContent.Paint += delegate(object s, PaintEventArgs e) {
                     Graphics g = e.Graphics;
                     g.SmoothingMode = SmoothingMode.AntiAlias;
                     g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
                     // Everything is laid out from cy, which centres a 38-pixel block. For example,
                     // a 56-pixel panel gives cy 9, caption at 9, value at 25 and dot centre at 35.
-                    int cy = (ctw.Height - 38) / 2;
+                    int cy = (statusContent.Height - 38) / 2;
                     using (Font f1 = new Font("Segoe UI", 8f))
                         TextRenderer.DrawText(g, caption, f1, new Point(6, cy), onHeadSoft, TextFormatFlags.NoPadding);
                     float dy = cy + 26;
@@ -135,7 +135,7 @@ namespace ElmeZo
                 // The Fill panel is added before the left-docked icon. WinForms docks the
                 // later-added control first, so the icon claims its 48 pixels and the content
                 // takes the rest.
-                card.Controls.Add(ctw);
+                card.Controls.Add(statusContent);
                 card.Controls.Add(icon);
                 return card;
             }
