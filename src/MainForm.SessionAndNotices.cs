@@ -428,7 +428,7 @@ namespace ElmeZo
                     using (var halo1 = new SolidBrush(Color.FromArgb(50, green)))
                         g.FillEllipse(halo1, cxC - r - 7, cyC - r - 7, (r + 7) * 2, (r + 7) * 2);
                     var circRect = new RectangleF(cxC - r, cyC - r, r * 2, r * 2);
-                    using (var cb2 = new LinearGradientBrush(circRect, Theme.Mix(green, Color.White, 0.25f), green, 90f)) g.FillEllipse(cb2, circRect);
+                    using (var circBrush = new LinearGradientBrush(circRect, Theme.Mix(green, Color.White, 0.25f), green, 90f)) g.FillEllipse(circBrush, circRect);
 
                     // İşaret çizgisi — soldan sağa çiziliyor
                     float sp = Math.Max(0f, Math.Min(1f, (t[0] - 0.25f) / 0.35f));
@@ -464,7 +464,7 @@ namespace ElmeZo
                     string greet = string.IsNullOrEmpty(u.FirstName) ? u.DisplayName : u.FirstName;
                     using (var mf = new Font("Segoe UI", 10f)) TextRenderer.DrawText(g, "Merhaba " + greet + ", hesabınız yetkili tarafından onaylandı. Şimdi Google Authenticator kodunuzla girişi tamamlayabilirsiniz.", mf, new Rectangle(40, 250, CW - 80, 44), Color.FromArgb(96, 104, 118), TextFormatFlags.HorizontalCenter | TextFormatFlags.WordBreak);
                     // The approval-time line is drawn only when when is non-empty.
-                    if (!string.IsNullOrEmpty(when)) using (var sb2 = new Font("Segoe UI", 8.5f)) TextRenderer.DrawText(g, "Onay zamanı: " + when, sb2, new Rectangle(0, 298, CW, 18), Color.FromArgb(140, 148, 160), TextFormatFlags.HorizontalCenter);
+                    if (!string.IsNullOrEmpty(when)) using (var whenFont = new Font("Segoe UI", 8.5f)) TextRenderer.DrawText(g, "Onay zamanı: " + when, whenFont, new Rectangle(0, 298, CW, 18), Color.FromArgb(140, 148, 160), TextFormatFlags.HorizontalCenter);
                     using (var bd = new Pen(Color.FromArgb(214, 220, 229))) g.DrawRectangle(bd, 0, 0, CW - 1, dlg.ClientSize.Height - 1);
                 };
                 anim.Tick += (s, e) => { t[0] += 0.016f; dlg.Invalidate(); if (t[0] > 6f) anim.Stop(); };
@@ -570,19 +570,19 @@ namespace ElmeZo
                     // Merkezde küçük saat
                     float sz = r * 2 + 6;
                     PointF cc = new PointF(cxC, cyC);
-                    float cr = sz / 2f, zy = cr - 1, sp = 2.1f, sw = cr - 3.2f; int twHs = 8;
-                    using (var wTop = new SolidBrush(Theme.Mix(Theme.CardBorder, Theme.Text, 0.06f))) g.FillRectangle(wTop, cxC - cr, cyC - cr, sz, twHs);
-                    using (var wBot = new SolidBrush(Theme.Mix(Theme.CardBorder, Theme.Text, 0.08f))) g.FillRectangle(wBot, cxC - cr, cyC + cr - twHs, sz, twHs);
+                    float cr = sz / 2f, faceR = cr - 1, stubLen = 2.1f, handLen = cr - 3.2f; int bandH = 8;
+                    using (var wTop = new SolidBrush(Theme.Mix(Theme.CardBorder, Theme.Text, 0.06f))) g.FillRectangle(wTop, cxC - cr, cyC - cr, sz, bandH);
+                    using (var wBot = new SolidBrush(Theme.Mix(Theme.CardBorder, Theme.Text, 0.08f))) g.FillRectangle(wBot, cxC - cr, cyC + cr - bandH, sz, bandH);
                     using (var wSide = new SolidBrush(Theme.Mix(Theme.CardBorder, Theme.Text, 0.07f))) using (var rim = new Pen(Theme.CardBorder,1.4f)) { g.FillEllipse(wSide, cxC - (cr-1), cyC - (cr-1), 2f*(cr-1), 2f*(cr-1)); g.DrawEllipse(rim, cxC - (cr-1), cyC - (cr-1), 2f*(cr-1), 2f*(cr-1)); }
-                    using (var face2 = new SolidBrush(Theme.Background)) g.FillEllipse(face2, cc.X - (zy-1), cc.Y - (zy-1), zy*2-1*2+1, zy*2-1*2+1);
-                    using (var bezel = new Pen(Theme.Mix(Theme.CardBorder, Theme.Text, 0.07f), 1.4f)) g.DrawEllipse(bezel, cc.X - (zy-1), cc.Y - (zy-1), zy*2-1*2+1, zy*2-1*2+1);
-                    using (var tick = new Pen(Theme.Mix(Theme.MutedText, Theme.Text, 0.35f), 1.4f)) for (int i = 0; i < 12; i++) { double a = i / 12.0 * Math.PI * 2; g.DrawLine(tick, cc.X + (float)Math.Sin(a) * (zy - 1), cc.Y - (float)Math.Cos(a) * (zy - 1), cc.X + (float)Math.Sin(a) * (zy + 0.3f), cc.Y - (float)Math.Cos(a) * (zy + 0.3f)); }
+                    using (var face = new SolidBrush(Theme.Background)) g.FillEllipse(face, cc.X - (faceR-1), cc.Y - (faceR-1), faceR*2-1*2+1, faceR*2-1*2+1);
+                    using (var bezel = new Pen(Theme.Mix(Theme.CardBorder, Theme.Text, 0.07f), 1.4f)) g.DrawEllipse(bezel, cc.X - (faceR-1), cc.Y - (faceR-1), faceR*2-1*2+1, faceR*2-1*2+1);
+                    using (var tick = new Pen(Theme.Mix(Theme.MutedText, Theme.Text, 0.35f), 1.4f)) for (int i = 0; i < 12; i++) { double a = i / 12.0 * Math.PI * 2; g.DrawLine(tick, cc.X + (float)Math.Sin(a) * (faceR - 1), cc.Y - (float)Math.Cos(a) * (faceR - 1), cc.X + (float)Math.Sin(a) * (faceR + 0.3f), cc.Y - (float)Math.Cos(a) * (faceR + 0.3f)); }
                     // The red hand turns at spin·π/6 radians but is only 2.1 px long, so it shows
-                    // as a short stub. The dark hand turns at spin degrees, with length 0.92·sw.
-                    float shh = cc.Y - (float)Math.Cos(spin[0] * Math.PI / 6) * sp, sss = cc.X + (float)Math.Sin(spin[0] * Math.PI / 6) * sp;
-                    using (var sn = new Pen(Color.FromArgb(205, 50, 50), 1.7f) { EndCap = LineCap.Round }) g.DrawLine(sn, sss, shh, cc.X, cc.Y);
-                    using (var mi = new Pen(Theme.Text, 3.2f) { EndCap = LineCap.Round, LineJoin = LineJoin.Round }) g.DrawLine(mi, cc.X, cc.Y, cc.X + (float)Math.Sin(spin[0] * Math.PI / 180) * sw * 0.92f, cc.Y - (float)Math.Cos(spin[0] * Math.PI / 180) * sw * 0.92f);
-                    using (var shr = new Pen(Color.FromArgb(190, 50, 50), 1.0f) { EndCap = LineCap.Round }) g.DrawLine(shr, sss, shh, cc.X, cc.Y);
+                    // as a short stub. The dark hand turns at spin degrees, with length 0.92·handLen.
+                    float stubY = cc.Y - (float)Math.Cos(spin[0] * Math.PI / 6) * stubLen, stubX = cc.X + (float)Math.Sin(spin[0] * Math.PI / 6) * stubLen;
+                    using (var stubPen = new Pen(Color.FromArgb(205, 50, 50), 1.7f) { EndCap = LineCap.Round }) g.DrawLine(stubPen, stubX, stubY, cc.X, cc.Y);
+                    using (var handPen = new Pen(Theme.Text, 3.2f) { EndCap = LineCap.Round, LineJoin = LineJoin.Round }) g.DrawLine(handPen, cc.X, cc.Y, cc.X + (float)Math.Sin(spin[0] * Math.PI / 180) * handLen * 0.92f, cc.Y - (float)Math.Cos(spin[0] * Math.PI / 180) * handLen * 0.92f);
+                    using (var stubInnerPen = new Pen(Color.FromArgb(190, 50, 50), 1.0f) { EndCap = LineCap.Round }) g.DrawLine(stubInnerPen, stubX, stubY, cc.X, cc.Y);
                 }
                 else if (phase[0] == 1)
                     using (var pen = new Pen(Color.White, 5f) { StartCap = LineCap.Round, EndCap = LineCap.Round, LineJoin = LineJoin.Round })
