@@ -115,12 +115,12 @@ namespace ElmeZo
                 using (GraphicsPath cp = RR(card, 13))
                 {
                     using (SolidBrush cb = new SolidBrush(Theme.Card)) g.FillPath(cb, cp);
-                    using (Pen br = new Pen(Theme.CardBorder)) g.DrawPath(br, cp);
+                    using (Pen borderPen = new Pen(Theme.CardBorder)) g.DrawPath(borderPen, cp);
                 }
 
                 // avatar (ilk harf)
-                int av = (h - 31) / 2;
-                Rectangle avR = new Rectangle(card.X + 10, av, 31, 31);
+                int avatarTop = (h - 31) / 2;
+                Rectangle avR = new Rectangle(card.X + 10, avatarTop, 31, 31);
                 using (SolidBrush ab = new SolidBrush(Theme.Blue)) g.FillEllipse(ab, avR);
                 using (Font ff = new Font("Segoe UI Semibold", 10.5f))
                 {
@@ -608,8 +608,8 @@ namespace ElmeZo
                 else
                 {
                     using (var f0 = new Font("Segoe UI Semibold", 16f)) TextRenderer.DrawText(g, "Başlat bitmedi", f0, new Rectangle(0, 200, (int)W, 30), red, TextFormatFlags.HorizontalCenter);
-                    string dm = "© Örnek Yazılım · " + Application.CompanyName + " " + ((newV ?? new Version(Application.ProductVersion)).ToString(4));
-                    using (var f1 = new Font("Segoe UI", 10f)) TextRenderer.DrawText(g, dm, f1, new Rectangle(0, 236, (int)W, 20), Color.FromArgb(96, 104, 118), TextFormatFlags.HorizontalCenter);
+                    string creditLine = "© Örnek Yazılım · " + Application.CompanyName + " " + ((newV ?? new Version(Application.ProductVersion)).ToString(4));
+                    using (var f1 = new Font("Segoe UI", 10f)) TextRenderer.DrawText(g, creditLine, f1, new Rectangle(0, 236, (int)W, 20), Color.FromArgb(96, 104, 118), TextFormatFlags.HorizontalCenter);
                     using (var f2 = new Font("Segoe UI Semibold", 12f)) TextRenderer.DrawText(g, "Bu işlem yalnızca yöneticiye dönük.", f2, new Rectangle(0, 268, (int)W, 24), red, TextFormatFlags.HorizontalCenter);
                     string bodyText = errText[0];
                     int bodyTop = 292;
