@@ -101,9 +101,9 @@ namespace ElmeZo {
                 MakeFlatRoundButton(bCancel, 11, Color.White, Color.White, Color.FromArgb(244, 247, 251), Color.FromArgb(236, 240, 245), Color.FromArgb(205, 211, 220), 1.3f, Color.FromArgb(78, 88, 103), "Vazgeç", '\uE711', 12);
                 // The two buttons are centered as a group: 170 + 12 + 120 = 302, so bOk starts at
                 // (470 - 302) / 2 = 84 and bCancel at 84 + 170 + 12 = 266.
-                int gap12 = 12, total12 = bOk.Width + gap12 + bCancel.Width;
-                bOk.Location = new Point((W - total12) / 2, 332);
-                bCancel.Location = new Point(bOk.Right + gap12, 332);
+                int buttonGap = 12, buttonsWidth = bOk.Width + buttonGap + bCancel.Width;
+                bOk.Location = new Point((W - buttonsWidth) / 2, 332);
+                bCancel.Location = new Point(bOk.Right + buttonGap, 332);
 
                 LinkLabel llOut = new LinkLabel { Text = "Telefonum yanımda değil — Oturumu Güvenli Kapat", AutoSize = false, Size = new Size(W, 20),
                     Location = new Point(0, 378), TextAlign = ContentAlignment.MiddleCenter, Font = new Font("Segoe UI", 8.5f),
@@ -222,11 +222,11 @@ namespace ElmeZo {
             try {
                 // The 64-bit registry view is opened so a 32-bit process reads the real value
                 // instead of the redirected WOW6432Node copy.
-                using (RegistryKey s = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
-                using (RegistryKey k = s.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography")) {
-                    string g = k == null ? null : k.GetValue("MachineGuid") as string;
+                using (RegistryKey hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
+                using (RegistryKey k = hklm.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography")) {
+                    string guid = k == null ? null : k.GetValue("MachineGuid") as string;
                     // The value is upper-cased so the same machine always gives the same string.
-                    if (!string.IsNullOrEmpty(g)) return g.ToUpperInvariant();
+                    if (!string.IsNullOrEmpty(guid)) return guid.ToUpperInvariant();
                 }
             } catch { }
             // A missing key, an empty value or any registry error all lead to the same fallback
