@@ -91,7 +91,7 @@ namespace ElmeZo
             row.Controls.Add(btnCopy); row.Controls.Add(btnQr);
 
             Label sep = new Label(); sep.Dock = DockStyle.Top; sep.Height = 1; sep.BackColor = border;
-            Panel g2 = new Panel(); g2.Dock = DockStyle.Top; g2.Height = 14; g2.BackColor = Color.White;
+            Panel spacer = new Panel(); spacer.Dock = DockStyle.Top; spacer.Height = 14; spacer.BackColor = Color.White;
             Label lblR = new Label(); lblR.Dock = DockStyle.Top; lblR.Height = 20; lblR.Text = "AUTHENTICATOR SIFIRLAMA";
             lblR.ForeColor = accent; lblR.Font = new Font("Segoe UI Semibold", 8.5f); lblR.BackColor = Color.White;
             Label lblRi = new Label(); lblRi.Dock = DockStyle.Top; lblRi.Height = 56;
@@ -135,7 +135,7 @@ namespace ElmeZo
             // Top docking is applied from the last added control to the first. This Add order
             // therefore gives, top to bottom: caption, key box, button row, separator, spacer,
             // reset caption, explanation, reset button.
-            d.Controls.Add(btnReset); d.Controls.Add(lblRi); d.Controls.Add(lblR); d.Controls.Add(g2); d.Controls.Add(sep);
+            d.Controls.Add(btnReset); d.Controls.Add(lblRi); d.Controls.Add(lblR); d.Controls.Add(spacer); d.Controls.Add(sep);
             d.Controls.Add(row); d.Controls.Add(keyBox); d.Controls.Add(lblK);
 
             Panel foot = new Panel(); foot.Dock = DockStyle.Bottom; foot.Height = 52; foot.BackColor = Color.FromArgb(247, 245, 240);
@@ -186,7 +186,7 @@ namespace ElmeZo
                     // is inset 14 pixels, giving 96 - 2 × 14 = 68 pixels across. The glyph is
                     // centred in the same 14,14,68,68 rectangle.
                     using (SolidBrush lb = new SolidBrush(Color.FromArgb(230, 247, 238))) g.FillEllipse(lb, 0, 0, 96, 96);
-                    using (SolidBrush ok2 = new SolidBrush(ok)) g.FillEllipse(ok2, 14, 14, 68, 68);
+                    using (SolidBrush okBrush = new SolidBrush(ok)) g.FillEllipse(okBrush, 14, 14, 68, 68);
                     using (Font fm = new Font("Segoe MDL2 Assets", 34f, GraphicsUnit.Pixel))
                     using (SolidBrush wb = new SolidBrush(Color.White))
                     using (StringFormat sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center })
@@ -203,15 +203,15 @@ namespace ElmeZo
 
                 // x 120 centres the 140-pixel button: (380 - 140) / 2 = 120. The title (20 to 360)
                 // and the message (28 to 352) are centred the same way.
-                Button ok3 = new Button(); ok3.Text = "Tamam"; ok3.Size = new Size(140, 38); ok3.Location = new Point(120, 242);
-                ok3.FlatStyle = FlatStyle.Flat; ok3.BackColor = ok; ok3.ForeColor = Color.White;
-                ok3.Font = new Font("Segoe UI Semibold", 10.5f); ok3.Cursor = Cursors.Hand;
-                ok3.FlatAppearance.BorderSize = 0;
-                ok3.Click += delegate { dlg.Close(); };
+                Button btnOk = new Button(); btnOk.Text = "Tamam"; btnOk.Size = new Size(140, 38); btnOk.Location = new Point(120, 242);
+                btnOk.FlatStyle = FlatStyle.Flat; btnOk.BackColor = ok; btnOk.ForeColor = Color.White;
+                btnOk.Font = new Font("Segoe UI Semibold", 10.5f); btnOk.Cursor = Cursors.Hand;
+                btnOk.FlatAppearance.BorderSize = 0;
+                btnOk.Click += delegate { dlg.Close(); };
 
                 // With no title bar, the button, or Enter through AcceptButton, closes the pop-up.
-                dlg.AcceptButton = ok3;
-                dlg.Controls.Add(icon); dlg.Controls.Add(title); dlg.Controls.Add(msg); dlg.Controls.Add(ok3);
+                dlg.AcceptButton = btnOk;
+                dlg.Controls.Add(icon); dlg.Controls.Add(title); dlg.Controls.Add(msg); dlg.Controls.Add(btnOk);
                 dlg.ShowDialog(this);
             }
         }
@@ -297,7 +297,7 @@ namespace ElmeZo
             keyBox.BackColor = Color.FromArgb(248, 246, 241); keyBox.ForeColor = brand;
             keyBox.GotFocus += delegate { keyBox.SelectAll(); };
 
-            Panel g2 = new Panel(); g2.Dock = DockStyle.Top; g2.Height = 8; g2.BackColor = Color.White;
+            Panel spacer = new Panel(); spacer.Dock = DockStyle.Top; spacer.Height = 8; spacer.BackColor = Color.White;
 
             Label lbl2fa = new Label(); lbl2fa.Dock = DockStyle.Top; lbl2fa.Height = 32;
             lbl2fa.Text = "Bu anahtar hesaba özeldir; güvenli saklayın.";
@@ -305,7 +305,7 @@ namespace ElmeZo
 
             // Controls are added bottom-up for Top docking, so the final order top to bottom is:
             // pending banner, QR image, QR caption, steps, key caption, key box, spacer, note.
-            d.Controls.Add(lbl2fa); d.Controls.Add(g2); d.Controls.Add(keyBox); d.Controls.Add(lblKey); d.Controls.Add(lblSteps);
+            d.Controls.Add(lbl2fa); d.Controls.Add(spacer); d.Controls.Add(keyBox); d.Controls.Add(lblKey); d.Controls.Add(lblSteps);
             if (qrHost != null) { d.Controls.Add(lblQr); d.Controls.Add(qrHost); }
             if (pending) d.Controls.Add(pend);
 
