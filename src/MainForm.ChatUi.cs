@@ -58,7 +58,7 @@ namespace ElmeZo
             // (14, 14) therefore sits centred vertically: (64 - 36) / 2 = 14.
             chatHeadSlot = new Panel { Dock = DockStyle.Left, Width = 58, BackColor = Color.Transparent};
             chatHeadSlot.Paint += ChatHeadAvatarPaint;
-            Panel ttext = new Panel { Dock = DockStyle.Fill, BackColor = Color.Transparent };
+            Panel titleBlock = new Panel { Dock = DockStyle.Fill, BackColor = Color.Transparent };
             chatPeerTitle = new Label { Text = "Sohbet", AutoSize = false, Dock = DockStyle.Top, Height = 32,
                 Font = new Font("Segoe UI Semibold", 11.5f), ForeColor = Theme.Text,
                 Padding = new Padding(2, 11, 10, 0), BackColor = Color.Transparent, AutoEllipsis = true };
@@ -67,8 +67,8 @@ namespace ElmeZo
             // The status label is added before the title. Docking handles the last-added control
             // first, so the title ends up on top. Together they take 32 + 20 = 52 of the head's 64
             // pixels.
-            ttext.Controls.Add(chatPeerStatus);
-            ttext.Controls.Add(chatPeerTitle);
+            titleBlock.Controls.Add(chatPeerStatus);
+            titleBlock.Controls.Add(chatPeerTitle);
             Panel headRight = new Panel { Dock = DockStyle.Right, Width = 206, BackColor = Color.Transparent,
                 Padding = new Padding(0, 15, 14, 15) };
             chatNudgeBtn = new RoundActionButton { Text = "Dürt", Dock = DockStyle.Left, Width = 104, Primary = true,
@@ -93,7 +93,7 @@ namespace ElmeZo
             headRight.Controls.Add(chatNudgeBtn);
             // The Fill panel is added before the Right and Left panels so that it is docked last
             // and only takes the space between them.
-            head.Controls.Add(ttext);
+            head.Controls.Add(titleBlock);
             head.Controls.Add(headRight);
             head.Controls.Add(chatHeadSlot);
 
@@ -241,8 +241,8 @@ namespace ElmeZo
                 int cx = p.Width / 2, cy = p.Height / 2 - 40;
                 // Two concentric circles with diameters 92 and 68 share the same centre. The inner
                 // one is tinted more strongly, and the glyph is centred in its 68-pixel square.
-                using (SolidBrush b3 = new SolidBrush(Theme.Mix(Theme.Background, Theme.Primary, 0.08f))) g.FillEllipse(b3, cx - 46, cy - 46, 92, 92);
-                using (SolidBrush b2 = new SolidBrush(Theme.Mix(Theme.Background, Theme.Primary, 0.16f))) g.FillEllipse(b2, cx - 34, cy - 34, 68, 68);
+                using (SolidBrush outerRing = new SolidBrush(Theme.Mix(Theme.Background, Theme.Primary, 0.08f))) g.FillEllipse(outerRing, cx - 46, cy - 46, 92, 92);
+                using (SolidBrush innerRing = new SolidBrush(Theme.Mix(Theme.Background, Theme.Primary, 0.16f))) g.FillEllipse(innerRing, cx - 34, cy - 34, 68, 68);
                 using (Font f = new Font("Segoe MDL2 Assets", 26f, GraphicsUnit.Pixel))
                     TextRenderer.DrawText(g, glyph.ToString(), f, new Rectangle(cx - 34, cy - 34, 68, 68), Theme.Primary, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
                 using (Font ft = new Font("Segoe UI Semibold", 13f))
@@ -266,16 +266,16 @@ namespace ElmeZo
             int cx = w / 2, cy = h / 2 - 50;
             Color accent = Theme.Primary;
 
-            using (SolidBrush h3 = new SolidBrush(Theme.Mix(chatMsgScroll.BackColor, accent, 0.07f))) g.FillEllipse(h3, cx - 58, cy - 58, 116, 116);
-            using (SolidBrush h2 = new SolidBrush(Theme.Mix(chatMsgScroll.BackColor, accent, 0.14f))) g.FillEllipse(h2, cx - 44, cy - 44, 88, 88);
+            using (SolidBrush outerRing = new SolidBrush(Theme.Mix(chatMsgScroll.BackColor, accent, 0.07f))) g.FillEllipse(outerRing, cx - 58, cy - 58, 116, 116);
+            using (SolidBrush innerRing = new SolidBrush(Theme.Mix(chatMsgScroll.BackColor, accent, 0.14f))) g.FillEllipse(innerRing, cx - 44, cy - 44, 88, 88);
 
             // iki konusma balonu
             Rectangle body = new Rectangle(cx - 30, cy - 22, 40, 28);
             // The second rounded rectangle overlaps the first one's lower right corner and is
             // painted after it, so it appears in front with its own outline.
-            Rectangle env = new Rectangle(cx - 6, cy - 4, 38, 26);
+            Rectangle frontBubble = new Rectangle(cx - 6, cy - 4, 38, 26);
             using (GraphicsPath pa = RR(body, 9)) using (SolidBrush bb = new SolidBrush(accent)) g.FillPath(bb, pa);
-            using (GraphicsPath pe = RR(env, 9)) {
+            using (GraphicsPath pe = RR(frontBubble, 9)) {
                 using (SolidBrush be = new SolidBrush(Theme.Dark ? Theme.Card : Color.White)) g.FillPath(be, pe);
                 using (Pen pen = new Pen(Theme.Mix(chatMsgScroll.BackColor, accent, 0.40f), 1.4f)) g.DrawPath(pen, pe);
             }
