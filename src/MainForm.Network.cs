@@ -43,20 +43,20 @@ namespace ElmeZo
         {
             return Task.Run(delegate
             {
-                var ok = NetworkInterface.GetAllNetworkInterfaces().Where(IsUsableIpv4Interface)
+                var results = NetworkInterface.GetAllNetworkInterfaces().Where(IsUsableIpv4Interface)
                     .Select(n => SetDns(new NetAdapterInfo { Name = n.Name, Display = n.Name }, name, d1, d2)).ToList();
-                if (!ok.Contains(true)) throw new Exception("DNS (" + name + ") hiçbir bağdaştırıcıya uygulanamadı.");
+                if (!results.Contains(true)) throw new Exception("DNS (" + name + ") hiçbir bağdaştırıcıya uygulanamadı.");
             });
         }
 
         /// <summary>Writes the adapter's DNS with netsh (blocking; call off the UI thread). d1 null = DHCP.</summary>
         private bool SetDns(NetAdapterInfo a, string name, string d1, string d2)
         {
-            string n = "interface ip ";
+            string netshIp = "interface ip ";
             bool ok = d1 == null
-                ? RunCommand("netsh", n + "set dns name=\"" + a.Name + "\" source=dhcp").Result.Item1 == 0
-                : RunCommand("netsh", n + "set dns name=\"" + a.Name + "\" source=static address=" + d1 + " register=primary").Result.Item1 == 0
-                  && (string.IsNullOrEmpty(d2) || RunCommand("netsh", n + "add dns name=\"" + a.Name + "\" address=" + d2 + " index=2").Result.Item1 == 0);
+                ? RunCommand("netsh", netshIp + "set dns name=\"" + a.Name + "\" source=dhcp").Result.Item1 == 0
+                : RunCommand("netsh", netshIp + "set dns name=\"" + a.Name + "\" source=static address=" + d1 + " register=primary").Result.Item1 == 0
+                  && (string.IsNullOrEmpty(d2) || RunCommand("netsh", netshIp + "add dns name=\"" + a.Name + "\" address=" + d2 + " index=2").Result.Item1 == 0);
             Log((ok ? "[✓] DNS " : "[X] DNS atanamadı: ") + name + (d1 == null ? " (otomatik)" : " (" + d1 + " / " + d2 + ")") + "  |  " + a.Name);
             return ok;
         }
