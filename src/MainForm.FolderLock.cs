@@ -52,17 +52,17 @@ namespace ElmeZo
         private Control FolderLockRow(FolderLockEntry fe, Action rebuild)
         {
             bool locked = fe.State == "locked", partial = fe.State == "partial";
-            string st = locked ? "Kilitli" : partial ? "Yarım kaldı — işlemi tekrar başlatın" : "Kilit açık";
-            Color sc = locked ? FlBlue : partial ? FlAmber : FlGreen;
+            string stateText = locked ? "Kilitli" : partial ? "Yarım kaldı — işlemi tekrar başlatın" : "Kilit açık";
+            Color stateColor = locked ? FlBlue : partial ? FlAmber : FlGreen;
             var row = new DbPanel { Dock = DockStyle.Top, Height = 76, Width = 1000, BackColor = Theme.Background };
             row.Paint += (s, e) => {
                 var g = e.Graphics; g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
                 PaintCard(g, new RectangleF(0.5f, 0.5f, row.Width - 1.5f, row.Height - 1.5f), Theme.Card, Theme.CardBorder, 12f);
-                using (var gf = new Font("Segoe MDL2 Assets", 20f, GraphicsUnit.Pixel)) TextRenderer.DrawText(g, locked ? "\uE72E" : "\uE785", gf, new Rectangle(16, 20, 36, 36), sc, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+                using (var gf = new Font("Segoe MDL2 Assets", 20f, GraphicsUnit.Pixel)) TextRenderer.DrawText(g, locked ? "\uE72E" : "\uE785", gf, new Rectangle(16, 20, 36, 36), stateColor, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
                 using (var tf = new Font("Segoe UI Semibold", 11f)) TextRenderer.DrawText(g, fe.Name + "   ·   " + (fe.IsEnc ? "Şifreleme (AES-256)" : "Erişim kilidi"), tf, new Point(62, 12), Theme.Text, TextFormatFlags.NoPadding);
                 using (var pf = new Font("Segoe UI", 9f)) {
                     TextRenderer.DrawText(g, Theme.TrunPath(fe.Path, pf, Math.Max(120, row.Width - 480)), pf, new Point(62, 34), Theme.MutedText, TextFormatFlags.NoPadding);
-                    TextRenderer.DrawText(g, st, pf, new Point(62, 52), sc, TextFormatFlags.NoPadding);
+                    TextRenderer.DrawText(g, stateText, pf, new Point(62, 52), stateColor, TextFormatFlags.NoPadding);
                 }
             };
             // Buttons sit right to left: Kaldır, then Kilitle and/or Kilidi Aç as the state allows.
