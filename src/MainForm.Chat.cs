@@ -65,9 +65,9 @@ namespace ElmeZo
         // Bilinen ad: sohbet geçmişi / demo kişiler, yoksa bu bilgisayardaki hesap
         private string PeerNameOf(string peer)
         {
-            ChatMessage k = ChatStore.Latest(MyPhone()).Concat(chatDemoPeers ?? new List<ChatMessage>())
+            ChatMessage known = ChatStore.Latest(MyPhone()).Concat(chatDemoPeers ?? new List<ChatMessage>())
                 .FirstOrDefault(m => m.Peer == peer && !string.IsNullOrEmpty(m.PeerName));
-            if (k != null) return k.PeerName;
+            if (known != null) return known.PeerName;
             AuthUser u = AuthStore.FindByPhone(peer);
             return u != null ? u.DisplayName : null;
         }
@@ -104,10 +104,10 @@ namespace ElmeZo
                 Border = mine ? Color.Empty : Theme.CardBorder, TextCol = mine ? Color.White : Theme.Text,
                 Font = new Font("Segoe UI", 10f) };
             b.Text = m.Text ?? "";
-            string st = !mine ? "" : m.Status == "delivered" ? "  ✓✓" : m.Status == "offline" ? "  ·  iletilemedi (karşı taraf çevrimdışı)"
+            string statusSuffix = !mine ? "" : m.Status == "delivered" ? "  ✓✓" : m.Status == "offline" ? "  ·  iletilemedi (karşı taraf çevrimdışı)"
                 : m.Status == "failed" ? "  ·  gönderilemedi" : "  ✓";
             Label meta = new Label { AutoSize = true, Font = new Font("Segoe UI", 7.5f), ForeColor = Theme.MutedText,
-                BackColor = Color.Transparent, Text = ChatTime(m.Ts, false) + st };
+                BackColor = Color.Transparent, Text = ChatTime(m.Ts, false) + statusSuffix };
             meta.Size = meta.PreferredSize;
             // Solid like the scroller: the bubble paints its corners in its parent's colour.
             Panel row = new Panel { Tag = m, BackColor = chatMsgScroll.BackColor, Margin = new Padding(0, 0, 0, 6) };
