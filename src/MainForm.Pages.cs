@@ -51,7 +51,7 @@ namespace ElmeZo
                 Dns("Türk Telekom DNS", TurkTelekomDns), Dns("Türk Telekom DNS (alternatif)", TurkTelekomAltDns),
                 Dns("Turkcell Superonline DNS", SuperonlineDns), Dns("Turkcell Superonline DNS (alternatif)", SuperonlineAltDns),
                 Dns("Otomatik (DHCP)", AutomaticDns)));
-            // No code says what these do: they exist for SetBusy only and are never shown.
+            // These exist for SetBusy only and are never shown.
             btnDns = MakeButton("DNS", '\uE774', FlRed); btnGeneralSec = MakeButton("Genel Güvenlik", '\uEA18', PurpleC);
             btnPower = MakeButton("Güç Ayarları", '\uE945', OrangeC); btnClean = MakeButton("Temizlik", '\uE74D', OrangeC);
             btnResetSettings = MakeButton("Ayarları Sıfırla", '\uE777', OrangeC); btnEdgeCache = MakeButton("Edge Önbelleği", '\uE774', OrangeC);
