@@ -22,35 +22,35 @@ namespace ElmeZo
             // Kurulum ve Güncelleme
             btnUpdate = Tile("Güncelleme Yap", '\uE896', FlBlue, "Cynotix Hızlı Teklif programını son sürüme günceller.", Guarded("Güncelleme", DoUpdate));
             btnFramework = Tile(".NET Framework", '\uE943', FlBlue, ".NET Desktop Runtime sürümünü denetler; eksik ya da eskiyse indirip kurar.", Guarded(".NET Framework", CheckFramework));
-            btnWebView2 = Tile("WebView2 Kontrolü", '\uE774', TealC, "Microsoft Edge WebView2 bileşeninin kurulu ve güncel olduğunu denetler.", Tool(WebView2CheckClick));
-            btnHelperApps = Tile("Yardımcı Programlar", '\uE71D', TealC, "Destek için gereken yardımcı programları indirir ve kurar.", Tool(HelperAppsClick));
+            btnWebView2 = Tile("WebView2 Kontrolü", '\uE774', TealC, "Microsoft Edge WebView2 bileşeninin kurulu ve güncel olduğunu denetler.", ToolGate(WebView2CheckClick));
+            btnHelperApps = Tile("Yardımcı Programlar", '\uE71D', TealC, "Destek için gereken yardımcı programları indirir ve kurar.", ToolGate(HelperAppsClick));
             btnHtmlAgility = Tile("HtmlAgility Ayarı", '\uE90F', TealC, "Programın yapılandırmasındaki HtmlAgility değerini 0 ya da 1 yapar.",
                 Choose(Tuple.Create("HtmlAgility değeri: 0", (EventHandler)HtmlAgilityValue0Click), Tuple.Create("HtmlAgility değeri: 1", (EventHandler)HtmlAgilityValue1Click)));
-            btnApk = Tile("Android Uygulaması", '\uE8EA', FlGreen, "Cynotix Sigorta Android uygulamasının bağlantısını paylaşır ya da APK'yı indirir.", Tool(ApkClick));
+            btnApk = Tile("Android Uygulaması", '\uE8EA', FlGreen, "Cynotix Sigorta Android uygulamasının bağlantısını paylaşır ya da APK'yı indirir.", ToolGate(ApkClick));
             btnApk.Enabled = !string.IsNullOrEmpty(settings.ApkUrl);
             // Bakım ve Optimizasyon
             btnFull = Tile("Tam Bakım", '\uE713', OrangeC, "Programı günceller ya da temiz kurar, ardından bileşen, güvenlik ve performans adımlarını çalıştırır.", MaintGate(FullMaintenanceClick));
             btnSmartApp = Tile("Smart App Control", '\uE83D', OrangeC, "Programların engellenmemesi için Smart App Control'ü kapatır.", MaintGate(SmartAppControlClick));
-            btnDisk = Tile("Disk Analizi", '\uEDA2', OrangeC, "Diskte en çok yer kaplayan klasörleri bulur.", Tool(DiskAnalysisClick));
-            btnPerf = Tile("Performans Kontrolü", '\uEC4A', PurpleC, "İşlemci, bellek, disk ve güç ayarlarını denetler.", Tool(PerformanceChecksClick));
-            btnPerfSpeed = Tile("Performans ve Hız Testi", '\uEC48', PurpleC, "Performans kontrollerini ve internet hız testini birlikte çalıştırır.", Tool(PerformanceSpeedClick));
-            btnStartup = Tile("Başlangıç Programları", '\uE7B5', PurpleC, "Windows ile birlikte açılan programları listeler.", Tool(StartupCheckClick));
+            btnDisk = Tile("Disk Analizi", '\uEDA2', OrangeC, "Diskte en çok yer kaplayan klasörleri bulur.", ToolGate(DiskAnalysisClick));
+            btnPerf = Tile("Performans Kontrolü", '\uEC4A', PurpleC, "İşlemci, bellek, disk ve güç ayarlarını denetler.", ToolGate(PerformanceChecksClick));
+            btnPerfSpeed = Tile("Performans ve Hız Testi", '\uEC48', PurpleC, "Performans kontrollerini ve internet hız testini birlikte çalıştırır.", ToolGate(PerformanceSpeedClick));
+            btnStartup = Tile("Başlangıç Programları", '\uE7B5', PurpleC, "Windows ile birlikte açılan programları listeler.", ToolGate(StartupCheckClick));
             // Sistem Kontrolleri
-            btnSecurity = Tile("Windows Güvenlik Kontrolü", '\uEA18', PurpleC, "Antivirüs, güvenlik duvarı, güncellemeler ve UAC durumunu denetler.", Tool(SecurityChecksClick));
-            btnPorts = Tile("Port Güvenliği", '\uE968', PurpleC, "Dinlemedeki portları ve riskli açık portları gösterir.", Tool(PortSecurityClick));
-            btnResources = Tile("Kaynak Kullanımı", '\uE9D9', BlIndigo, "İşlemci ve belleği en çok kullanan programları gösterir.", Tool(ResourceUsageClick));
-            btnDisplay = Tile("Ekran Kontrolü", '\uE7F4', BlIndigo, "Ekran çözünürlüğü, ölçekleme ve ekran kartı sürücüsünü denetler.", Tool(DisplayChecksClick));
+            btnSecurity = Tile("Windows Güvenlik Kontrolü", '\uEA18', PurpleC, "Antivirüs, güvenlik duvarı, güncellemeler ve UAC durumunu denetler.", ToolGate(SecurityChecksClick));
+            btnPorts = Tile("Port Güvenliği", '\uE968', PurpleC, "Dinlemedeki portları ve riskli açık portları gösterir.", ToolGate(PortSecurityClick));
+            btnResources = Tile("Kaynak Kullanımı", '\uE9D9', BlIndigo, "İşlemci ve belleği en çok kullanan programları gösterir.", ToolGate(ResourceUsageClick));
+            btnDisplay = Tile("Ekran Kontrolü", '\uE7F4', BlIndigo, "Ekran çözünürlüğü, ölçekleme ve ekran kartı sürücüsünü denetler.", ToolGate(DisplayChecksClick));
             // Ağ ve İnternet
-            btnSpeed = Tile("Hız Testi", '\uEC48', TealC, "İnternet indirme/yükleme hızını ve gecikmeyi ölçer.", Tool(SpeedTestClick));
-            btnProxy = Tile("Proxy Testi", '\uE12B', TealC, "Proxy ayarlarını ve proxy üzerinden bağlantıyı dener.", Tool(ProxyTestClick));
-            btnLocalIp = Tile("Yerel IP Ayarı", '\uE839', TealC, "Ağ bağdaştırıcısına sabit yerel IP ve DNS atar.", Tool(LocalIpClick));
-            btnNetSec = Tile("Ağ Güvenliği", '\uE72E', FlRed, "Açık bağlantıları ve ağ güvenlik ayarlarını denetler.", Tool(NetworkSecurityClick));
-            btnFirewall = Tile("Güvenlik Duvarı Portu", '\uE785', FlRed, "Proxy programı için güvenlik duvarında gelen TCP portu açar.", Tool(FirewallPortClick));
+            btnSpeed = Tile("Hız Testi", '\uEC48', TealC, "İnternet indirme/yükleme hızını ve gecikmeyi ölçer.", ToolGate(SpeedTestClick));
+            btnProxy = Tile("Proxy Testi", '\uE12B', TealC, "Proxy ayarlarını ve proxy üzerinden bağlantıyı dener.", ToolGate(ProxyTestClick));
+            btnLocalIp = Tile("Yerel IP Ayarı", '\uE839', TealC, "Ağ bağdaştırıcısına sabit yerel IP ve DNS atar.", ToolGate(LocalIpClick));
+            btnNetSec = Tile("Ağ Güvenliği", '\uE72E', FlRed, "Açık bağlantıları ve ağ güvenlik ayarlarını denetler.", ToolGate(NetworkSecurityClick));
+            btnFirewall = Tile("Güvenlik Duvarı Portu", '\uE785', FlRed, "Proxy programı için güvenlik duvarında gelen TCP portu açar.", ToolGate(FirewallPortClick));
             btnDnsSet = Tile("DNS Ayarla", '\uE774', FlRed, "Etkin bağdaştırıcının DNS sunucularını hazır bir seçenekle değiştirir.", Choose(
-                Dns("Google DNS (8.8.8.8)", GoogleDns), Dns("Cloudflare DNS (1.1.1.1)", CloudflareDns),
-                Dns("Türk Telekom DNS", TurkTelekomDns), Dns("Türk Telekom DNS (alternatif)", TurkTelekomAltDns),
-                Dns("Turkcell Superonline DNS", SuperonlineDns), Dns("Turkcell Superonline DNS (alternatif)", SuperonlineAltDns),
-                Dns("Otomatik (DHCP)", AutomaticDns)));
+                DnsChoice("Google DNS (8.8.8.8)", GoogleDns), DnsChoice("Cloudflare DNS (1.1.1.1)", CloudflareDns),
+                DnsChoice("Türk Telekom DNS", TurkTelekomDns), DnsChoice("Türk Telekom DNS (alternatif)", TurkTelekomAltDns),
+                DnsChoice("Turkcell Superonline DNS", SuperonlineDns), DnsChoice("Turkcell Superonline DNS (alternatif)", SuperonlineAltDns),
+                DnsChoice("Otomatik (DHCP)", AutomaticDns)));
             // These exist for SetBusy only and are never shown.
             btnDns = MakeButton("DNS", '\uE774', FlRed); btnGeneralSec = MakeButton("Genel Güvenlik", '\uEA18', PurpleC);
             btnPower = MakeButton("Güç Ayarları", '\uE945', OrangeC); btnClean = MakeButton("Temizlik", '\uE74D', OrangeC);
@@ -67,10 +67,10 @@ namespace ElmeZo
             return b;
         }
 
-        EventHandler Tool(EventHandler h) { return (s, e) => { if (ToolFeatureGate()) h(s, e); }; }
+        EventHandler ToolGate(EventHandler h) { return (s, e) => { if (ToolFeatureGate()) h(s, e); }; }
         EventHandler MaintGate(EventHandler h) { return (s, e) => { if (MaintFeatureGate()) h(s, e); }; }
         EventHandler Guarded(string name, Func<Task> job) { return async (s, e) => { if (MaintFeatureGate()) await RunGuarded(name, job); }; }
-        Tuple<string, EventHandler> Dns(string text, Func<Task> job) { return Tuple.Create(text, (EventHandler)(async (s, e) => await RunGuarded("DNS: " + text, job))); }
+        Tuple<string, EventHandler> DnsChoice(string text, Func<Task> job) { return Tuple.Create(text, (EventHandler)(async (s, e) => await RunGuarded("DNS: " + text, job))); }
 
         /// <summary>Passes the gate, then offers the choices in a menu under the tile.</summary>
         EventHandler Choose(params Tuple<string, EventHandler>[] items)
