@@ -73,7 +73,7 @@ namespace ElmeZo {
                     using (LinearGradientBrush lg = new LinearGradientBrush(lockRect, Color.FromArgb(70, 140, 230), Color.FromArgb(24, 90, 200), 90f))
                         g.FillPath(lg, lb);
                     using (GraphicsPath innerPanel = RR(new Rectangle(36, 28, 24, 36), 3))
-                    using (SolidBrush ip = new SolidBrush(Color.FromArgb(235, 244, 255))) g.FillPath(ip, innerPanel);
+                    using (SolidBrush panelFill = new SolidBrush(Color.FromArgb(235, 244, 255))) g.FillPath(panelFill, innerPanel);
                     using (SolidBrush dot = new SolidBrush(Color.FromArgb(200, 255, 255, 255))) g.FillEllipse(dot, 46, 66, 4, 4);
                     using (SolidBrush sc = new SolidBrush(Color.FromArgb(40, 110, 215))) {
                         g.FillRectangle(sc, 39, 40, 5, 6);
