@@ -5,7 +5,7 @@
  * others. OnAction is the one action-button handler. In step 1 it calls Accounts.Login and then
  * sends the user to server setup or registration, shows an error, or switches the panels to step
  * 2. In step 2 it passes VerifyCode, CompleteLogin, ShowVerifyError and ShowVerifySuccess as
- * callbacks to ajr.RunCodeCheck. PaintActionButton redraws the label from actText[0], so every
+ * callbacks to mainForm.RunCodeCheck. PaintActionButton redraws the label from actText[0], so every
  * step change also invalidates actBtn.
  */
 using System;
@@ -21,7 +21,7 @@ namespace ElmeZo
         // ------------------------------------------------------------------
         //  Giriş ekranı — e-posta/şifre (adım 1) → doğrulama kodu (adım 2)
         // ------------------------------------------------------------------
-        private sealed partial class bn
+        private sealed partial class SignInHandlers
         {
             // Simgeli, yuvarlak köşeli giriş kutusu; şifre kutusunda göster/gizle düğmesi bulunur
             public Control BuildInputBox(char glyph, bool pw, string cue, TextBox[] outBox)
@@ -136,7 +136,7 @@ namespace ElmeZo
             // Hatırlanan bilgileri temizle
             public void ClearRemembered(object s, EventArgs e)
             {
-                ajr.ClearRemember();
+                mainForm.ClearRemember();
                 if (emailBoxOut[0] != null) emailBoxOut[0].Clear();
                 if (passBoxOut[0] != null) passBoxOut[0].Clear();
                 chk.Checked = false;
@@ -180,7 +180,7 @@ namespace ElmeZo
                         if (res.ServerEmpty && local != null && local.Role == AuthRole.SuperAdmin && AuthStore.CheckPassword(email, pass) != null)
                         {
                             msg.Text = "";
-                            if (ajr.ShowServerSetupDialog(local, pass))
+                            if (mainForm.ShowServerSetupDialog(local, pass))
                             {
                                 msg.ForeColor = okGreen;
                                 msg.Text = "Hesabınız sunucuya taşındı. Şimdi \"Devam Et\" ile giriş yapın.";
@@ -191,7 +191,7 @@ namespace ElmeZo
                         }
                         msg.ForeColor = mutedC;
                         msg.Text = "Bu e-posta kayıtlı değil, kayıt formu açılıyor…";
-                        ajr.ShowRegisterDialog(AuthStore.NeedsBootstrap(), email, pass);
+                        mainForm.ShowRegisterDialog(AuthStore.NeedsBootstrap(), email, pass);
                         msg.Text = "";
                         return;
                     }
@@ -216,11 +216,11 @@ namespace ElmeZo
                     cur[0] = user;
                     curLogin[0] = res;
                     if (res.Offline)
-                        ajr.Log("Sunucuya ulaşılamadı; bu bilgisayardaki önbellekle çevrimdışı giriş: " + user.Email + ".");
+                        mainForm.Log("Sunucuya ulaşılamadı; bu bilgisayardaki önbellekle çevrimdışı giriş: " + user.Email + ".");
                     if (res.ApprovedAt != null)
-                        ajr.ShowApprovedNotice(user, res.ApprovedAt);
+                        mainForm.ShowApprovedNotice(user, res.ApprovedAt);
                     if (!user.Activated && !string.IsNullOrEmpty(user.Secret))
-                        ajr.ShowTotpSetup(user, false);
+                        mainForm.ShowTotpSetup(user, false);
 
                     // Moving to step 2 swaps the panels, changes the button label and invalidates
                     // both the step indicator and the button so they repaint with the new state.
@@ -248,8 +248,8 @@ namespace ElmeZo
                 }
                 msg.ForeColor = mutedC;
                 msg.Text = "Kod doğrulanıyor…";
-                // ajr.RunCodeCheck decides which of the three callbacks runs after VerifyCode.
-                ajr.RunCodeCheck(otp, VerifyCode, CompleteLogin, ShowVerifyError, ShowVerifySuccess);
+                // mainForm.RunCodeCheck decides which of the three callbacks runs after VerifyCode.
+                mainForm.RunCodeCheck(otp, VerifyCode, CompleteLogin, ShowVerifyError, ShowVerifySuccess);
             }
 
             // Kod kutuları dolunca adım 2'de eylemi tetikler
@@ -279,18 +279,18 @@ namespace ElmeZo
                 // firstAct[0] is the value recorded by the last successful VerifyCode.
                 bool first = firstAct[0];
                 if (first)
-                    ajr.Log("Google Authenticator aktivasyonu tamamlandı: " + cur[0].Email + ".");
-                ajr.authedUser = cur[0];
+                    mainForm.Log("Google Authenticator aktivasyonu tamamlandı: " + cur[0].Email + ".");
+                mainForm.authedUser = cur[0];
                 // The login time comes from the local clock, and the public IP is reset so it is
                 // not carried over from an earlier login.
-                ajr.authedAt = DateTime.Now;
-                ajr.loginPublicIp = null;
+                mainForm.authedAt = DateTime.Now;
+                mainForm.loginPublicIp = null;
                 // Leaving the box unchecked also wipes any credentials saved earlier. When it is
                 // checked, the password is saved exactly as typed.
                 if (chk.Checked)
-                    ajr.SaveRemember(cur[0].Email, passBoxOut[0] == null ? "" : passBoxOut[0].Text);
+                    mainForm.SaveRemember(cur[0].Email, passBoxOut[0] == null ? "" : passBoxOut[0].Text);
                 else
-                    ajr.ClearRemember();
+                    mainForm.ClearRemember();
 
                 msg.ForeColor = okGreen;
                 msg.Text = "Giriş başarılı — " + AuthRoles.Display(cur[0].Role) + ".";
@@ -299,23 +299,23 @@ namespace ElmeZo
                 actBtn.Enabled = false;
                 actBtn.Cursor = Cursors.Default;
                 actBtn.Invalidate();
-                ajr.Log("Yetkili giriş: " + cur[0].Email + " (" + AuthRoles.Display(cur[0].Role) + ").");
+                mainForm.Log("Yetkili giriş: " + cur[0].Email + " (" + AuthRoles.Display(cur[0].Role) + ").");
 
                 // The pending button and the users entry are shown only to SuperAdmin, while chat
                 // is shown for every role. The null checks skip controls that were never created.
-                if (cur[0].Role == AuthRole.SuperAdmin && ajr.pendingBtn != null)
+                if (cur[0].Role == AuthRole.SuperAdmin && mainForm.pendingBtn != null)
                 {
-                    ajr.UpdatePendingButton();
-                    ajr.pendingBtn.Visible = true;
+                    mainForm.UpdatePendingButton();
+                    mainForm.pendingBtn.Visible = true;
                 }
-                if (cur[0].Role == AuthRole.SuperAdmin && ajr.navUsers != null)
-                    ajr.navUsers.Visible = true;
-                if (ajr.navChat != null)
-                    ajr.navChat.Visible = true;
+                if (cur[0].Role == AuthRole.SuperAdmin && mainForm.navUsers != null)
+                    mainForm.navUsers.Visible = true;
+                if (mainForm.navChat != null)
+                    mainForm.navChat.Visible = true;
                 // Chat starts before the activation notice, and EnterAfterLogin always runs last.
-                ajr.StartChat();
-                if (first) ajr.ShowActivationSuccess();
-                ajr.EnterAfterLogin();
+                mainForm.StartChat();
+                if (first) mainForm.ShowActivationSuccess();
+                mainForm.EnterAfterLogin();
             }
 
             public void ShowVerifyError()

@@ -3,7 +3,7 @@
  * around it. Paint, click and input handlers are closures that share local state: the current
  * step, the user of the accepted login, and that login's result, each held in a one-element
  * array so every delegate sees the same value. The action button and the code boxes are handled by
- * bn (MainForm.16.cs): Accounts.Login with the e-mail and password, then Accounts.Verify with the
+ * SignInHandlers (MainForm.16.cs): Accounts.Login with the e-mail and password, then Accounts.Verify with the
  * six-digit authenticator code, which opens the session. The other dialogs each
  * build their own controls, run modally, and return a result after closing.
  */
@@ -293,14 +293,14 @@ namespace ElmeZo
             Label lbHint = new Label { Dock = DockStyle.Top, Height = 40, Text = "Google Authenticator uygulamanızda WELRETOR Security hesabı için görünen 6 haneli kodu girin.", Font = new Font("Segoe UI", 8.75f), ForeColor = mutedC, BackColor = Color.Transparent };
             s2.Controls.Add(use6); s2.Controls.Add(codeRow); s2.Controls.Add(lbO); s2.Controls.Add(lbHint);
 
-            // Shared with the handler half bn: the user of the accepted login, that login's result
+            // Shared with SignInHandlers: the user of the accepted login, that login's result
             // (Verify needs it), and whether the code completed the first authenticator activation.
             AuthUser[] cur = { null };
             LoginResult[] curLogin = { null };
             bool[] firstAct = { false };
 
-            // bn handles the action button and the code boxes; a server session that ends logs out.
-            bn h = new bn { ajr = this, navy = navy, gold = gold, goldDark = goldDark, mutedC = mutedC, errRed = errRed, okGreen = okGreen, fbord = bord,
+            // SignInHandlers handles the action button and the code boxes; a server session that ends logs out.
+            SignInHandlers h = new SignInHandlers { mainForm = this, navy = navy, gold = gold, goldDark = goldDark, mutedC = mutedC, errRed = errRed, okGreen = okGreen, fbord = bord,
                 step = step, cur = cur, curLogin = curLogin, firstAct = firstAct, actText = actText, emailBoxOut = emailBoxOut, passBoxOut = passBoxOut,
                 msg = msg, actBtn = actBtn, forgot = forgot, remRow = remRow, chk = chk, clearRow = clearRow, s1 = s1, s2 = s2, steps = steps, otp = otp };
             h.act = h.OnAction;

@@ -4,7 +4,7 @@
  * account from Accounts.List, adding through ShowUserEditDialog, requests through
  * ShowPendingDialog), the sign-in page's gear (DrawGear, FitCover for its background,
  * ShowAdminTempMenu), the field builders of the register and profile dialogs (AddField, Reg, Ob,
- * Paint2 and the OB_ row heights), and the fields of the closure classes bn (sign-in handlers,
+ * Paint2 and the OB_ row heights), and the fields of the nested classes SignInHandlers (the sign-in handlers,
  * filled by MakeAuthPage) and cz (a session info strip).
  */
 using System;
@@ -182,9 +182,9 @@ namespace ElmeZo
         }
 
         // Giriş sayfasının işleyici yarısı: MakeAuthPage doldurur
-        private sealed partial class bn
+        private sealed partial class SignInHandlers
         {
-            public MainForm ajr;
+            public MainForm mainForm;
             public Color navy, gold, goldDark, mutedC, errRed, okGreen, fbord;
             public int[] step;
             public AuthUser[] cur;
