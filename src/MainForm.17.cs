@@ -129,7 +129,7 @@ namespace ElmeZo
             int[] score = new int[] { 0 };
             Panel bar = new Panel(); bar.Location = new Point(28, y); bar.Size = new Size(cw - 130, 5); bar.BackColor = Color.FromArgb(230, 234, 240);
             body.Controls.Add(bar);
-            bar.Paint += new bx { score = score, bar = bar, okGreen = okGreen }.PaintStrengthBar;
+            bar.Paint += new RequestFormPainter { score = score, bar = bar, okGreen = okGreen }.PaintStrengthBar;
             // The strength label sits 120 pixels from the right of the content area and 12 pixels
             // above the bar, so it lines up beside the bar rather than under it.
             Label strength = new Label(); strength.Text = ""; strength.AutoSize = true; strength.Location = new Point(28 + cw - 120, y - 12);

@@ -3,7 +3,7 @@
  * handlers change before calling Invalidate. FlatButtonPainter tracks hover and press in hv and
  * paints a rounded gradient button with the optional glyph and text centred together.
  * SearchBoxState tracks focus for the search frame's border and shows the clear button only while
- * there is text. bx holds the request form's controls and colours and paints its header, field
+ * there is text. RequestFormPainter holds the request form's controls and colours and paints its header, field
  * captions, country-code box and a six-segment password strength bar driven by score[0].
  */
 using System;
@@ -165,7 +165,7 @@ namespace ElmeZo
         }
 
         // Kullanıcı oluşturma talebi / ilk Süper Admin formu
-        private sealed partial class bx
+        private sealed partial class RequestFormPainter
         {
             public Color navy;
             public Color gold;
@@ -197,7 +197,7 @@ namespace ElmeZo
             public CheckBox chkKvkk;
             public Label msg;
             public Panel footer;
-            public MainForm alq;
+            public MainForm mainForm;
 
             public void PaintHeader(object s, PaintEventArgs e)
             {
