@@ -116,9 +116,9 @@ namespace ElmeZo
             /// Keeps the link right-aligned in remRow. It must run again whenever remRow or the
             /// link changes size.
             /// </summary>
-            public void PlaceForgotLink(object s, EventArgs e)
+            public void PlaceCreateUserLink(object s, EventArgs e)
             {
-                forgot.Location = new Point(remRow.Width - forgot.Width, 5);
+                createUserLink.Location = new Point(remRow.Width - createUserLink.Width, 5);
             }
 
             // E-posta kutusunda Enter → şifre kutusuna geç

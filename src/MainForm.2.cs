@@ -249,11 +249,11 @@ namespace ElmeZo
 
             Panel remRow = new Panel { Dock = DockStyle.Top, Height = 28, BackColor = Color.Transparent, Padding = new Padding(0, 4, 0, 0) };
             CheckBox chk = new CheckBox { Text = "Bu cihazı hatırla", AutoSize = true, Location = new Point(0, 4), ForeColor = navy, BackColor = Color.Transparent, Font = new Font("Segoe UI", 9f), Checked = true };
-            LinkLabel forgot = new LinkLabel { Text = "Kullanıcı Oluştur", AutoSize = true, Font = new Font("Segoe UI Semibold", 9f), LinkColor = gold, ActiveLinkColor = goldDark, BackColor = Color.Transparent, LinkBehavior = LinkBehavior.HoverUnderline };
+            LinkLabel createUserLink = new LinkLabel { Text = "Kullanıcı Oluştur", AutoSize = true, Font = new Font("Segoe UI Semibold", 9f), LinkColor = gold, ActiveLinkColor = goldDark, BackColor = Color.Transparent, LinkBehavior = LinkBehavior.HoverUnderline };
             // The dialog opens once the link's click is over: registering rebuilds this page, link included.
-            forgot.Click += delegate { BeginInvoke(new Action(ShowCreateUserDialog)); };
-            remRow.Resize += delegate { forgot.Left = remRow.Width - forgot.Width; };
-            remRow.Controls.Add(chk); remRow.Controls.Add(forgot);
+            createUserLink.Click += delegate { BeginInvoke(new Action(ShowCreateUserDialog)); };
+            remRow.Resize += delegate { createUserLink.Left = remRow.Width - createUserLink.Width; };
+            remRow.Controls.Add(chk); remRow.Controls.Add(createUserLink);
 
             // The clear row is shown only when HasRemember reports saved sign-in data at the
             // moment the page is built.
@@ -302,7 +302,7 @@ namespace ElmeZo
             // SignInHandlers handles the action button and the code boxes; a server session that ends logs out.
             SignInHandlers h = new SignInHandlers { mainForm = this, navy = navy, gold = gold, goldDark = goldDark, mutedC = mutedC, errRed = errRed, okGreen = okGreen, fbord = bord,
                 step = step, cur = cur, curLogin = curLogin, firstAct = firstAct, actText = actText, emailBoxOut = emailBoxOut, passBoxOut = passBoxOut,
-                msg = msg, actBtn = actBtn, forgot = forgot, remRow = remRow, chk = chk, clearRow = clearRow, s1 = s1, s2 = s2, steps = steps, otp = otp };
+                msg = msg, actBtn = actBtn, createUserLink = createUserLink, remRow = remRow, chk = chk, clearRow = clearRow, s1 = s1, s2 = s2, steps = steps, otp = otp };
             h.act = h.OnAction;
             actBtn.Click += h.act;
             otp.Completed += h.OnCodeComplete;

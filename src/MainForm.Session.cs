@@ -194,7 +194,7 @@ namespace ElmeZo
             public TextBox[] emailBoxOut, passBoxOut;
             public Label msg;
             public Panel actBtn, remRow, clearRow, s1, s2, steps;
-            public LinkLabel forgot;
+            public LinkLabel createUserLink;
             public CheckBox chk;
             public CodeBoxes otp;
             public EventHandler act;
