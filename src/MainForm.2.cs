@@ -178,16 +178,16 @@ namespace ElmeZo
             // through outBox[0] so the caller can wire it after the row is built.
             Control RowPair(char icon, bool secret, string val, TextBox[] outBox)
             {
-                Panel pw = new Panel { Dock = DockStyle.Top, Height = 44, Padding = new Padding(0, 3, 0, 3), BackColor = Color.Transparent };
+                Panel row = new Panel { Dock = DockStyle.Top, Height = 44, Padding = new Padding(0, 3, 0, 3), BackColor = Color.Transparent };
                 Panel box = new RoundSurface { Dock = DockStyle.Fill, Fill = Color.White, Border = Color.FromArgb(205, 211, 220), Radius = 11 };
                 Label ic = new Label { Text = new string(icon, 1), Font = new Font("Segoe MDL2 Assets", 9.5f), Size = new Size(36, 36), Location = new Point(12, 8), ForeColor = gold, BackColor = Color.Transparent, TextAlign = ContentAlignment.MiddleCenter };
                 RoundedTextBox tb2 = new RoundedTextBox { Location = new Point(52, 11), Width = 338, Font = new Font("Segoe UI", 11f), BorderStyle = BorderStyle.None, UseSystemPasswordChar = secret, Text = val, BackColor = Color.White };
-                Panel sow = new Panel { Location = new Point(52, 36), Width = 338, Height = 2, BackColor = Color.FromArgb(200, 210, 226) };
+                Panel underline = new Panel { Location = new Point(52, 36), Width = 338, Height = 2, BackColor = Color.FromArgb(200, 210, 226) };
                 // The underline and the text box's own focus mark turn gold on focus and return to
                 // grey on blur. This is what shows which field is active.
-                tb2.Enter += delegate { tb2.MarkFocus(gold); sow.BackColor = gold; };
-                tb2.Leave += delegate { tb2.MarkBlur(); sow.BackColor = Color.FromArgb(200, 210, 226); };
-                box.Controls.Add(sow); box.Controls.Add(tb2); box.Controls.Add(ic);
+                tb2.Enter += delegate { tb2.MarkFocus(gold); underline.BackColor = gold; };
+                tb2.Leave += delegate { tb2.MarkBlur(); underline.BackColor = Color.FromArgb(200, 210, 226); };
+                box.Controls.Add(underline); box.Controls.Add(tb2); box.Controls.Add(ic);
                 // Only password rows get the eye button. Each click flips UseSystemPasswordChar,
                 // so the text alternates between masked and plain.
                 if (secret)
@@ -200,9 +200,9 @@ namespace ElmeZo
                     // button is therefore re-anchored 46 px from the right edge on every resize.
                     box.Resize += delegate { eye.Location = new Point(box.Width - 46, 11); };
                 }
-                pw.Controls.Add(box);
+                row.Controls.Add(box);
                 outBox[0] = tb2;
-                return pw;
+                return row;
             }
 
             Panel actBtn = new Panel { Dock = DockStyle.Top, Height = 48, BackColor = Color.Transparent, Cursor = Cursors.Hand, Margin = new Padding(0, 6, 0, 0) };
@@ -289,9 +289,9 @@ namespace ElmeZo
             // treats that event as the submit action for step 2.
             CodeBoxes otp = new CodeBoxes { Dock = DockStyle.Top, Height = 64, Accent = gold };
             Control codeRow = otp;
-            LinkLabel use6 = new LinkLabel { Dock = DockStyle.Top, Height = 24, Text = "Google Authenticator'ı açın ve kodu girin", Font = new Font("Segoe UI", 9f), LinkColor = gold, ActiveLinkColor = goldDark, BackColor = Color.Transparent, Padding = new Padding(2, 4, 0, 0), LinkBehavior = LinkBehavior.NeverUnderline };
+            LinkLabel openAppLink = new LinkLabel { Dock = DockStyle.Top, Height = 24, Text = "Google Authenticator'ı açın ve kodu girin", Font = new Font("Segoe UI", 9f), LinkColor = gold, ActiveLinkColor = goldDark, BackColor = Color.Transparent, Padding = new Padding(2, 4, 0, 0), LinkBehavior = LinkBehavior.NeverUnderline };
             Label lbHint = new Label { Dock = DockStyle.Top, Height = 40, Text = "Google Authenticator uygulamanızda WELRETOR Security hesabı için görünen 6 haneli kodu girin.", Font = new Font("Segoe UI", 8.75f), ForeColor = mutedC, BackColor = Color.Transparent };
-            s2.Controls.Add(use6); s2.Controls.Add(codeRow); s2.Controls.Add(lbO); s2.Controls.Add(lbHint);
+            s2.Controls.Add(openAppLink); s2.Controls.Add(codeRow); s2.Controls.Add(lbO); s2.Controls.Add(lbHint);
 
             // Shared with SignInHandlers: the user of the accepted login, that login's result
             // (Verify needs it), and whether the code completed the first authenticator activation.
