@@ -102,7 +102,7 @@ namespace ElmeZo
             // The card's position is set only in this handler, so it stays at its default location
             // until the page first resizes. It is centred horizontally and placed vertically at
             // max(28, (H - 588) / 2) + 18, so on very short pages it never rises above y 46.
-            page.Resize += delegate { card.Left = card.Left = (page.ClientRectangle.Width - card.Width) / 2; card.Top = Math.Max(28, (page.ClientRectangle.Height - card.Height) / 2) + 18; };
+            page.Resize += delegate { card.Left = (page.ClientRectangle.Width - card.Width) / 2; card.Top = Math.Max(28, (page.ClientRectangle.Height - card.Height) / 2) + 18; };
 
             Panel deco = new Panel { Dock = DockStyle.Right, Width = 346, BackColor = cream };
             deco.Paint += delegate (object s, PaintEventArgs e)
@@ -288,10 +288,9 @@ namespace ElmeZo
             // CodeBoxes raises Completed with the entered code string. The handler further down
             // treats that event as the submit action for step 2.
             CodeBoxes otp = new CodeBoxes { Dock = DockStyle.Top, Height = 64, Accent = gold };
-            Control codeRow = otp;
             LinkLabel openAppLink = new LinkLabel { Dock = DockStyle.Top, Height = 24, Text = "Google Authenticator'ı açın ve kodu girin", Font = new Font("Segoe UI", 9f), LinkColor = gold, ActiveLinkColor = goldDark, BackColor = Color.Transparent, Padding = new Padding(2, 4, 0, 0), LinkBehavior = LinkBehavior.NeverUnderline };
             Label lbHint = new Label { Dock = DockStyle.Top, Height = 40, Text = "Google Authenticator uygulamanızda WELRETOR Security hesabı için görünen 6 haneli kodu girin.", Font = new Font("Segoe UI", 8.75f), ForeColor = mutedC, BackColor = Color.Transparent };
-            s2.Controls.Add(openAppLink); s2.Controls.Add(codeRow); s2.Controls.Add(lbO); s2.Controls.Add(lbHint);
+            s2.Controls.Add(openAppLink); s2.Controls.Add(otp); s2.Controls.Add(lbO); s2.Controls.Add(lbHint);
 
             // Shared with SignInHandlers: the user of the accepted login, that login's result
             // (Verify needs it), and whether the code completed the first authenticator activation.
