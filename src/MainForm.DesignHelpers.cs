@@ -83,7 +83,7 @@ namespace ElmeZo
             // highlight never shows a square box around the rounded shape.
             b.FlatAppearance.BorderSize = 0; b.FlatAppearance.MouseOverBackColor = behind; b.FlatAppearance.MouseDownBackColor = behind;
             b.UseVisualStyleBackColor = false;
-            // FlatButtonPainter (MainForm.2.2.cs) keeps the hover/press state and paints the
+            // FlatButtonPainter (MainForm.Painters.cs) keeps the hover/press state and paints the
             // rounded fill with the glyph and text centred together.
             var fp = new FlatButtonPainter { hv = new bool[2], b = b, radius = radius, behind = behind, fill = fill, fillHover = fillHover,
                 fillDown = fillDown, border = border, borderW = borderW, fg = fg, text = text ?? "", glyph = glyph, glyphSize = glyphSize };

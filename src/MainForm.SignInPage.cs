@@ -3,7 +3,7 @@
  * around it. Paint, click and input handlers are closures that share local state: the current
  * step, the user of the accepted login, and that login's result, each held in a one-element
  * array so every delegate sees the same value. The action button and the code boxes are handled by
- * SignInHandlers (MainForm.16.cs): Accounts.Login with the e-mail and password, then Accounts.Verify with the
+ * SignInHandlers (MainForm.SignInHandlers.cs): Accounts.Login with the e-mail and password, then Accounts.Verify with the
  * six-digit authenticator code, which opens the session. The other dialogs each
  * build their own controls, run modally, and return a result after closing.
  */
