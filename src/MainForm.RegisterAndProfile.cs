@@ -62,7 +62,7 @@ namespace ElmeZo
             // The header is fully owner-drawn on each paint: a horizontal gradient, a 2-pixel
             // accent line at the bottom edge, the brand lockup and the title, which depends on
             // first.
-            Paint2(head, delegate(object s, PaintEventArgs e)
+            PaintDoubleBuffered(head, delegate(object s, PaintEventArgs e)
             {
                 Graphics g = e.Graphics; g.SmoothingMode = SmoothingMode.AntiAlias; g.TextRenderingHint = TextRenderingHint.ClearTypeGridFit;
                 using (LinearGradientBrush br = new LinearGradientBrush(new Rectangle(0, 0, head.Width, head.Height), Color.FromArgb(13, 71, 161), Color.FromArgb(21, 101, 192), 0f))
@@ -82,7 +82,7 @@ namespace ElmeZo
             // The role box is only a painted label with no input; the role actually registered is
             // decided later from first, not from anything shown here.
             Panel rolePanel = new Panel(); rolePanel.Size = new Size(cw, 38); rolePanel.Location = new Point(28, 138); rolePanel.BackColor = Color.White; rolePanel.Cursor = Cursors.Default;
-            Paint2(rolePanel, delegate(object s, PaintEventArgs e)
+            PaintDoubleBuffered(rolePanel, delegate(object s, PaintEventArgs e)
             {
                 Graphics g = e.Graphics; g.SmoothingMode = SmoothingMode.AntiAlias; g.TextRenderingHint = TextRenderingHint.ClearTypeGridFit;
                 using (GraphicsPath p = RR(new Rectangle(0, 0, rolePanel.Width - 1, rolePanel.Height - 1), 9))
@@ -140,7 +140,7 @@ namespace ElmeZo
             bool[] met = new bool[5];
             string[] ruleTexts = new string[] { "En az 8 karakter", "Büyük harf içermeli (A-Z)", "Küçük harf içermeli (a-z)", "Rakam içermeli (0-9)", "Özel karakter içermeli (!@#$…)" };
             Panel rules = new Panel(); rules.Location = new Point(28, y); rules.Size = new Size(cw, 154); rules.BackColor = Color.White;
-            Paint2(rules, delegate(object s, PaintEventArgs e)
+            PaintDoubleBuffered(rules, delegate(object s, PaintEventArgs e)
             {
                 Graphics g = e.Graphics; g.SmoothingMode = SmoothingMode.AntiAlias; g.TextRenderingHint = TextRenderingHint.ClearTypeGridFit;
                 using (GraphicsPath p = RR(new Rectangle(0, 0, rules.Width - 1, rules.Height - 1), 12))
@@ -208,7 +208,7 @@ namespace ElmeZo
             Panel kv = new Panel(); kv.Size = new Size(cw, 120); kv.Location = new Point(28, y); kv.BackColor = Color.White;
             // Only draws the rounded background; the checkbox and labels are separate controls
             // placed over it at y + 14 to y + 64.
-            Paint2(kv, delegate(object s, PaintEventArgs e)
+            PaintDoubleBuffered(kv, delegate(object s, PaintEventArgs e)
             {
                 Graphics g = e.Graphics; g.SmoothingMode = SmoothingMode.AntiAlias;
                 using (GraphicsPath p = RR(new Rectangle(0, 0, kv.Width - 1, kv.Height - 1), 11))
@@ -271,10 +271,10 @@ namespace ElmeZo
             };
 
             Button btnOk = new Button(); btnOk.Text = "✚  Oluştur..."; btnOk.Font = new Font("Calibri", 11f, FontStyle.Bold);
-            Reg(btnOk, 24, 17, 248, 46); btnOk.ForeColor = Color.White;
+            PlaceDialogControl(btnOk, 24, 17, 248, 46); btnOk.ForeColor = Color.White;
             // The button is fully owner-painted; its gradient reflects state, checked in priority
             // order: disabled, then pressed (mouse captured), then hovered, then normal.
-            Paint2(btnOk, delegate(object s, PaintEventArgs e)
+            PaintDoubleBuffered(btnOk, delegate(object s, PaintEventArgs e)
             {
                 Graphics g = e.Graphics; g.SmoothingMode = SmoothingMode.AntiAlias; g.TextRenderingHint = TextRenderingHint.ClearTypeGridFit;
                 Color c1, c2;
@@ -293,8 +293,8 @@ namespace ElmeZo
             });
 
             Button btnCxl = new Button(); btnCxl.Text = "İptal"; btnCxl.Font = new Font("Calibri", 11f, FontStyle.Bold);
-            Reg(btnCxl, 282, 17, 254, 46); btnCxl.ForeColor = Color.FromArgb(95, 100, 112);
-            Paint2(btnCxl, delegate(object s, PaintEventArgs e)
+            PlaceDialogControl(btnCxl, 282, 17, 254, 46); btnCxl.ForeColor = Color.FromArgb(95, 100, 112);
+            PaintDoubleBuffered(btnCxl, delegate(object s, PaintEventArgs e)
             {
                 Graphics g = e.Graphics; g.SmoothingMode = SmoothingMode.AntiAlias; g.TextRenderingHint = TextRenderingHint.ClearTypeGridFit;
                 // The Cancel button follows the same state order as Create but with light greys
@@ -570,7 +570,7 @@ namespace ElmeZo
                 };
                 // Added to body before the phone field is created, which starts at x = 103, right
                 // after this 75-pixel box.
-                body.Controls.Add(cc); Reg(cc, 28, 266, 75, FH);
+                body.Controls.Add(cc); PlaceDialogControl(cc, 28, 266, 75, FH);
                 // The phone field starts at x = 103, flush against the prefix box.
                 TextBox tbPhone = AddField(body, "GSM Numarası", 103, 266, 31, 'E', 15, FH, 354, 355);
 
@@ -626,7 +626,7 @@ namespace ElmeZo
 
                 Button btnApply = new Button(); btnApply.Text = "Değişiklikleri Kaydet"; btnApply.Font = new Font("Calibri", 11f, FontStyle.Bold);
                 // Same owner-drawn gradient scheme as the Create button in the register dialog.
-                Ob(btnApply, 28, 17, 230, 46); btnApply.ForeColor = Color.White;
+                PlaceOwnerDrawnButton(btnApply, 28, 17, 230, 46); btnApply.ForeColor = Color.White;
                 btnApply.Paint += delegate(object s, PaintEventArgs e)
                 {
                     Graphics g = e.Graphics; g.SmoothingMode = SmoothingMode.AntiAlias; g.TextRenderingHint = TextRenderingHint.ClearTypeGridFit;
@@ -644,7 +644,7 @@ namespace ElmeZo
                 };
 
                 Button btnClose = new Button(); btnClose.Text = "İptal"; btnClose.Font = new Font("Calibri", 11f, FontStyle.Bold);
-                Ob(btnClose, 278, 17, 254, 46); btnClose.ForeColor = Color.FromArgb(95, 100, 112);
+                PlaceOwnerDrawnButton(btnClose, 278, 17, 254, 46); btnClose.ForeColor = Color.FromArgb(95, 100, 112);
                 btnClose.Paint += delegate(object s, PaintEventArgs e)
                 {
                     Graphics g = e.Graphics; g.SmoothingMode = SmoothingMode.AntiAlias; g.TextRenderingHint = TextRenderingHint.ClearTypeGridFit;

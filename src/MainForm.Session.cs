@@ -3,8 +3,8 @@
  * requests button, the lock state, the login IP cache, the Kullanıcılar page (one MakeUserRow per
  * account from Accounts.List, adding through ShowUserEditDialog, requests through
  * ShowPendingDialog), the sign-in page's gear (DrawGear, FitCover for its background,
- * ShowAdminTempMenu), the field builders of the register and profile dialogs (AddField, Reg, Ob,
- * Paint2 and the OB_ row heights), and the fields of the nested classes SignInHandlers (the sign-in handlers,
+ * ShowAdminTempMenu), the field builders of the register and profile dialogs (AddField, PlaceDialogControl, PlaceOwnerDrawnButton,
+ * PaintDoubleBuffered and the OB_ row heights), and the fields of the nested classes SignInHandlers (the sign-in handlers,
  * filled by MakeAuthPage) and cz (a session info strip).
  */
 using System;
@@ -159,23 +159,23 @@ namespace ElmeZo
         }
 
         /// <summary>Places c; a button becomes flat, borderless and hand-cursored for its own painting.</summary>
-        static void Reg(Control c, int x, int y, int w, int h)
+        static void PlaceDialogControl(Control c, int x, int y, int w, int h)
         {
             c.SetBounds(x, y, w, h);
             Button b = c as Button;
             if (b != null) { b.FlatStyle = FlatStyle.Flat; b.FlatAppearance.BorderSize = 0; b.Cursor = Cursors.Hand; }
         }
 
-        /// <summary>An owner-drawn button: Reg plus a repaint on every hover and press change.</summary>
-        static void Ob(Button b, int x, int y, int w, int h)
+        /// <summary>An owner-drawn button: PlaceDialogControl plus a repaint on every hover and press change.</summary>
+        static void PlaceOwnerDrawnButton(Button b, int x, int y, int w, int h)
         {
-            Reg(b, x, y, w, h);
+            PlaceDialogControl(b, x, y, w, h);
             b.MouseEnter += delegate { b.Invalidate(); }; b.MouseLeave += delegate { b.Invalidate(); };
             b.MouseDown += delegate { b.Invalidate(); }; b.MouseUp += delegate { b.Invalidate(); };
         }
 
         /// <summary>Adds the paint handler to a double-buffered c, so repaints do not flicker.</summary>
-        static void Paint2(Control c, PaintEventHandler h)
+        static void PaintDoubleBuffered(Control c, PaintEventHandler h)
         {
             try { typeof(Control).GetProperty("DoubleBuffered", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(c, true, null); } catch { }
             c.Paint += h;
