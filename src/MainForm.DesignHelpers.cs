@@ -240,11 +240,10 @@ namespace ElmeZo
             y += lh;
             fl(L, y, '\uE717', "GSM (Cep Telefonu)");
             Label flag = new Label { Text = '\uE946'.ToString(), Location = new Point(L + 160, y + 1), Size = new Size(16, 16), Font = new Font("Segoe MDL2 Assets", 8.5f), ForeColor = Color.FromArgb(120, 150, 200), BackColor = Color.White, TextAlign = ContentAlignment.MiddleCenter }; body.Controls.Add(flag);
-            int gh = (y + lbl);
             // The 96 px panel left of the phone box only draws a rounded border. The phone input
             // starts 8 px after it, at L + 104, and is cw - 104 = 528 wide, so it ends at the
             // shared right edge.
-            Panel cc = new Panel { Location = new Point(L, gh), Size = new Size(96, ihh), BackColor = Color.White };
+            Panel cc = new Panel { Location = new Point(L, y + lbl), Size = new Size(96, ihh), BackColor = Color.White };
             cc.Paint += (s, e) => { e.Graphics.SmoothingMode = SmoothingMode.AntiAlias; using (Pen pen = new Pen(Color.FromArgb(197, 203, 212))) { Rectangle rr = new Rectangle(0, 0, cc.Width - 1, cc.Height - 1); using (GraphicsPath p = RoundRectPath(rr, 7)) e.Graphics.DrawPath(pen, p); } };
             body.Controls.Add(cc);
             TextBox tbPhone = RoundInput(body, L + 104, y + lbl, cw - 104, ihh, false, 14);
@@ -365,7 +364,7 @@ namespace ElmeZo
             body.Controls.Add(new Label { Text = '\uE946'.ToString(), Location = new Point(R + w - 18, y + 1), Size = new Size(16, 16), Font = new Font("Segoe MDL2 Assets", 8.5f), ForeColor = Color.FromArgb(120, 150, 200), BackColor = Color.White, TextAlign = ContentAlignment.MiddleCenter });
             // custom rol chip (bg + border)
             Panel rolePanel = new Panel { Location = new Point(R, y + lbl), Size = new Size(w, ihh), BackColor = Color.White };
-            rolePanel.Paint += (s, e) => { e.Graphics.SmoothingMode = SmoothingMode.AntiAlias; using (SolidBrush bg = new SolidBrush(Color.FromArgb(244, 247, 252))) { Rectangle rr = new Rectangle(0, 0, rolePanel.Width - 1, rolePanel.Height - 1); using (GraphicsPath pgpb = RoundRectPath(rr, 8)) e.Graphics.FillPath(bg, pgpb); using (Pen pen = new Pen(Color.FromArgb(197, 203, 212))) { Rectangle rr2 = new Rectangle(0, 0, rolePanel.Width - 1, rolePanel.Height - 1); using (GraphicsPath pgp = RoundRectPath(rr2, 8)) e.Graphics.DrawPath(pen, pgp); } } };
+            rolePanel.Paint += (s, e) => { e.Graphics.SmoothingMode = SmoothingMode.AntiAlias; using (SolidBrush bg = new SolidBrush(Color.FromArgb(244, 247, 252))) { Rectangle rr = new Rectangle(0, 0, rolePanel.Width - 1, rolePanel.Height - 1); using (GraphicsPath fillPath = RoundRectPath(rr, 8)) e.Graphics.FillPath(bg, fillPath); using (Pen pen = new Pen(Color.FromArgb(197, 203, 212))) { using (GraphicsPath borderPath = RoundRectPath(rr, 8)) e.Graphics.DrawPath(pen, borderPath); } } };
             body.Controls.Add(rolePanel);
             body.Controls.Add(new Label { Text = '\uE946'.ToString(), Location = new Point(R, y + lbl + ihh + 6), Size = new Size(14, 14), Font = new Font("Segoe MDL2 Assets", 7.5f), ForeColor = Color.FromArgb(140, 146, 156), BackColor = Color.White, TextAlign = ContentAlignment.MiddleCenter });
             body.Controls.Add(new Label { Text = "Rol ataması yetkili tarafından yapılacaktır.", AutoSize = true, Location = new Point(R + 18, y + lbl + ihh + 6), ForeColor = Color.FromArgb(130, 136, 146), Font = new Font("Segoe UI", 8.25f), BackColor = Color.White });

@@ -126,7 +126,7 @@ namespace ElmeZo
                 Font f2 = new Font("Segoe UI Semibold", 8.6f);
                 // The first line's width is measured so the gold phrase on the same line starts
                 // exactly where the navy text ends.
-                SizeF sz1 = g.MeasureString("Beyaz eşya, AC ve", f2), sz2 = g.MeasureString("dikey servisler", f2), sz3 = g.MeasureString("ve zahmetleri beraber çekeriz", f2);
+                SizeF sz1 = g.MeasureString("Beyaz eşya, AC ve", f2);
                 SolidBrush tNavy = new SolidBrush(navy), tGold = new SolidBrush(gold);
                 float bx = badgeR.Left + 10;
                 g.DrawString("Beyaz eşya, AC ve", f2, tNavy, bx, badgeR.Top + 3);
