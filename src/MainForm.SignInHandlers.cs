@@ -237,8 +237,8 @@ namespace ElmeZo
                     return;
                 }
 
-                // Any non-zero otp.State ends the click silently, with no message.
-                if (otp.State != 0) return;
+                // Any otp.State other than Idle ends the click silently, with no message.
+                if (otp.State != CodeBoxes.S.Idle) return;
                 if (otp.Code.Length < 6)
                 {
                     msg.ForeColor = errRed;
