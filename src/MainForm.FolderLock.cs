@@ -61,7 +61,7 @@ namespace ElmeZo
                 using (var gf = new Font("Segoe MDL2 Assets", 20f, GraphicsUnit.Pixel)) TextRenderer.DrawText(g, locked ? "\uE72E" : "\uE785", gf, new Rectangle(16, 20, 36, 36), stateColor, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
                 using (var tf = new Font("Segoe UI Semibold", 11f)) TextRenderer.DrawText(g, fe.Name + "   ·   " + (fe.IsEnc ? "Şifreleme (AES-256)" : "Erişim kilidi"), tf, new Point(62, 12), Theme.Text, TextFormatFlags.NoPadding);
                 using (var pf = new Font("Segoe UI", 9f)) {
-                    TextRenderer.DrawText(g, Theme.TrunPath(fe.Path, pf, Math.Max(120, row.Width - 480)), pf, new Point(62, 34), Theme.MutedText, TextFormatFlags.NoPadding);
+                    TextRenderer.DrawText(g, Theme.TruncatePath(fe.Path, pf, Math.Max(120, row.Width - 480)), pf, new Point(62, 34), Theme.MutedText, TextFormatFlags.NoPadding);
                     TextRenderer.DrawText(g, stateText, pf, new Point(62, 52), stateColor, TextFormatFlags.NoPadding);
                 }
             };

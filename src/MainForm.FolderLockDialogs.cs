@@ -320,13 +320,13 @@ namespace ElmeZo
                 Color col = cur[0] == 0 ? FlAmber : (FlBlue);
                 // With no total, pct is 0; for 30 of 120 files it is 0.25, drawn as "25%".
                 double pct = tot[0] <= 0 ? 0 : (double)cur[0] / tot[0];
-                Theme.FigBar(g, new Rectangle(32, 84, body.Width - 64, 10), col, pct);
+                Theme.DrawProgressBar(g, new Rectangle(32, 84, body.Width - 64, 10), col, pct);
                 // Until a total is reported, only the status text is drawn, in a larger font,
                 // instead of the counts.
                 if (tot[0] > 0) {
                     using (Font f = new Font("Segoe UI Semibold", 9.25f)) TextRenderer.DrawText(g, (int)(pct * 100) + "%", f, new Rectangle(32, 65, body.Width - 64, 18), col, TextFormatFlags.Right);
                     using (Font f = new Font("Segoe UI Semibold", 13f)) TextRenderer.DrawText(g, "Dosya " + cur[0] + " / " + tot[0], f, new Rectangle(32, 107, body.Width - 64, 26), Color.FromArgb(32, 52, 78), TextFormatFlags.NoPadding);
-                    using (Font f = new Font("Segoe UI", 9f)) TextRenderer.DrawText(g, Theme.TrunPath(file[0] ?? "", f, body.Width - 64), f, new Rectangle(32, 136, body.Width - 64, 34), Color.FromArgb(107, 119, 135), TextFormatFlags.WordBreak | TextFormatFlags.NoPadding);
+                    using (Font f = new Font("Segoe UI", 9f)) TextRenderer.DrawText(g, Theme.TruncatePath(file[0] ?? "", f, body.Width - 64), f, new Rectangle(32, 136, body.Width - 64, 34), Color.FromArgb(107, 119, 135), TextFormatFlags.WordBreak | TextFormatFlags.NoPadding);
                 } else using (Font f = new Font("Segoe UI Semibold", 11f)) TextRenderer.DrawText(g, file[0] ?? "", f, new Rectangle(32, 106, body.Width - 64, 34), Color.FromArgb(32, 52, 78), TextFormatFlags.WordBreak | TextFormatFlags.NoPadding);
             };
 

@@ -26,14 +26,14 @@ internal partial class MainForm : Form
             await this.LiveUpdateCheck();
         }
 
-        private sealed partial class cz
+        private sealed partial class LoginInfoStrip
         {
             public void PaintStrip(object s, PaintEventArgs e)
             {
                 Graphics graphics = e.Graphics;
                 graphics.SmoothingMode = SmoothingMode.AntiAlias;
                 graphics.TextRenderingHint = TextRenderingHint.ClearTypeGridFit;
-                using (GraphicsPath cardPath = MainForm.RR(new Rectangle(0, 0, this.p.Width - 1, this.p.Height - 1), 12))
+                using (GraphicsPath cardPath = MainForm.RR(new Rectangle(0, 0, this.panel.Width - 1, this.panel.Height - 1), 12))
                 {
                     using (SolidBrush cardBrush = new SolidBrush(Theme.Card))
                     {
@@ -45,12 +45,12 @@ internal partial class MainForm : Form
                     }
                 }
                 int colWidth = this.colW();
-                string ipText = (this.aqd.loginPublicIp == null) ? "alınıyor…" : ((this.aqd.loginPublicIp.Length > 0) ? this.aqd.loginPublicIp : "alınamadı");
-                string ipLabel = "Giriş IP Adresi" + ((this.lip.Length > 0) ? ("  ·  yerel " + this.lip) : "");
+                string ipText = (this.owner.loginPublicIp == null) ? "alınıyor…" : ((this.owner.loginPublicIp.Length > 0) ? this.owner.loginPublicIp : "alınamadı");
+                string ipLabel = "Giriş IP Adresi" + ((this.localIp.Length > 0) ? ("  ·  yerel " + this.localIp) : "");
                 var rows = new Tuple<char, Color, string, string>[]
                 {
                     Tuple.Create('\uE774', Color.FromArgb(0, 137, 123), ipLabel, ipText),
-                    Tuple.Create('\uE977', Color.FromArgb(103, 58, 183), "Makine Kimliği  ·  " + this.pc, this.copied[0] ? "Kopyalandı ✓" : this.mid),
+                    Tuple.Create('\uE977', Color.FromArgb(103, 58, 183), "Makine Kimliği  ·  " + this.pc, this.copied[0] ? "Kopyalandı ✓" : this.machineId),
                     Tuple.Create('\uE823', Color.FromArgb(30, 100, 200), "Giriş Zamanı", this.at.ToString("dd.MM.yyyy  HH:mm"))
                 };
                 for (int col = 0; col < 3; col++)
@@ -60,10 +60,10 @@ internal partial class MainForm : Form
                     {
                         using (Pen sep = new Pen(Theme.CardBorder))
                         {
-                            graphics.DrawLine(sep, left, 14, left, this.p.Height - 14);
+                            graphics.DrawLine(sep, left, 14, left, this.panel.Height - 14);
                         }
                     }
-                    Rectangle iconRect = new Rectangle(left + 16, (this.p.Height - 34) / 2, 34, 34);
+                    Rectangle iconRect = new Rectangle(left + 16, (this.panel.Height - 34) / 2, 34, 34);
                     Color accent = rows[col].Item2;
                     using (GraphicsPath iconPath = MainForm.RR(iconRect, 9))
                     {
@@ -101,25 +101,25 @@ internal partial class MainForm : Form
             {
                 int colWidth = this.colW();
                 bool overMachineId = e.X > colWidth && e.X < colWidth * 2;
-                this.p.Cursor = overMachineId ? Cursors.Hand : Cursors.Default;
+                this.panel.Cursor = overMachineId ? Cursors.Hand : Cursors.Default;
             }
             public void StripMouseClick(object s, MouseEventArgs e)
             {
                 int colWidth = this.colW();
-                if (e.X <= colWidth || e.X >= colWidth * 2 || this.mid == "Alınamadı")
+                if (e.X <= colWidth || e.X >= colWidth * 2 || this.machineId == "Alınamadı")
                 {
                     return;
                 }
                 try
                 {
-                    Clipboard.SetText(this.mid);
+                    Clipboard.SetText(this.machineId);
                 }
                 catch
                 {
                     return;
                 }
                 this.copied[0] = true;
-                this.p.Invalidate();
+                this.panel.Invalidate();
                 Timer timer = new Timer();
                 timer.Interval = 1600;
                 timer.Tick += (s2, e2) =>
@@ -127,18 +127,18 @@ internal partial class MainForm : Form
                     timer.Stop();
                     timer.Dispose();
                     this.copied[0] = false;
-                    if (!this.p.IsDisposed)
+                    if (!this.panel.IsDisposed)
                     {
-                        this.p.Invalidate();
+                        this.panel.Invalidate();
                     }
                 };
                 timer.Start();
             }
             public void RepaintStrip()
             {
-                if (!this.p.IsDisposed)
+                if (!this.panel.IsDisposed)
                 {
-                    this.p.Invalidate();
+                    this.panel.Invalidate();
                 }
             }
         }

@@ -5,7 +5,7 @@
  * ShowPendingDialog), the sign-in page's gear (DrawGear, FitCover for its background,
  * ShowAdminTempMenu), the field builders of the register and profile dialogs (AddField, PlaceDialogControl, PlaceOwnerDrawnButton,
  * PaintDoubleBuffered and the OB_ row heights), and the fields of the nested classes SignInHandlers (the sign-in handlers,
- * filled by MakeAuthPage) and cz (a session info strip).
+ * filled by MakeAuthPage) and LoginInfoStrip (a session info strip).
  */
 using System;
 using System.Collections.Generic;
@@ -201,12 +201,12 @@ namespace ElmeZo
         }
 
         // Oturum bilgi şeridi (giriş IP'si, makine kimliği, giriş zamanı)
-        private sealed partial class cz
+        private sealed partial class LoginInfoStrip
         {
-            public MainForm aqd;
-            public Panel p;
+            public MainForm owner;
+            public Panel panel;
             public Func<int> colW;
-            public string lip, pc, mid;
+            public string localIp, pc, machineId;
             public bool[] copied;
             public DateTime at;
         }

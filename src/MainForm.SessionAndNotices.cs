@@ -316,7 +316,7 @@ namespace ElmeZo
         {
             // A State other than Idle means a check is running or a result is showing. New input is
             // ignored until CodeBoxes returns to Idle.
-            if (cb.State != CodeBoxes.S.Idle) return; // (doğrulanıyor/doğru/yanlış) tekrar girmesin
+            if (cb.State != CodeBoxes.CodeState.Idle) return; // (doğrulanıyor/doğru/yanlış) tekrar girmesin
             // The code is read before the delay, so edits made during the delay do not change what
             // gets verified.
             string code = cb.Code;

@@ -238,7 +238,7 @@ namespace ElmeZo
                 }
 
                 // Any otp.State other than Idle ends the click silently, with no message.
-                if (otp.State != CodeBoxes.S.Idle) return;
+                if (otp.State != CodeBoxes.CodeState.Idle) return;
                 if (otp.Code.Length < 6)
                 {
                     msg.ForeColor = errRed;

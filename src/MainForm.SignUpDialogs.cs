@@ -436,7 +436,7 @@ namespace ElmeZo
                 // start a second check while one is in progress.
                 Action tryVerify = delegate
                 {
-                    if (otp.State != CodeBoxes.S.Idle) return;
+                    if (otp.State != CodeBoxes.CodeState.Idle) return;
                     // Fewer than six characters gives an error message without a check and does
                     // not count as a failed attempt.
                     if (otp.Code.Length != 6) { lblMsg.ForeColor = errRed; lblMsg.Text = "Lütfen 6 haneli kodu girin."; otp.Focus(); return; }

@@ -579,7 +579,7 @@ namespace ElmeZo
         {
             if (opBusy) { MessageBox.Show(this, "Devam eden bir işlem var.", "Bilgi", MessageBoxButtons.OK, MessageBoxIcon.Information); return; }
             // A non-null name means this card's reminder is on. Answering Yes passes that name to
-            // settings.SetPolicyOsk, and either answer goes on to run the task.
+            // settings.TurnOffReminder, and either answer goes on to run the task.
             string reminderName = TryGetSecondRunName(name);
             if (reminderName != null)
             {
@@ -589,12 +589,12 @@ namespace ElmeZo
                         + "Hatırlatıcıyı açık tutmak için; \"Hayır\" deyin.",
                     "Hatırlatıcı — " + name, MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
                 {
-                    settings.SetPolicyOsk(reminderName);
+                    settings.TurnOffReminder(reminderName);
                 }
             }
             // SetBusy(true) runs before the first await, so the buttons are locked before any work
             // starts; progress starts at 0, and Status then moves it to 10.
-            SetBusy(true); progress.Value = 0; Check(name);
+            SetBusy(true); progress.Value = 0; RecordRunTime(name);
             Log("=== " + name + " başladı (" + DateTime.Now + ") ===");
             Status(name + " işlemi sürüyor...", 10);
             bool ok = false;
@@ -716,7 +716,7 @@ namespace ElmeZo
             // then it closes, as the status text announces.
             if (StartSelfUpdate(exe, isInstaller, lastSource))
             {
-                Check(lastSource);
+                RecordRunTime(lastSource);
                 Status("Güncelleme indiriliyor; kurulum başlayınca uygulamadan çıkıyoruz...", 100);
                 await Task.Delay(1500);
                 Close();

@@ -83,7 +83,7 @@ namespace ElmeZo
         public string ProxyTestUrl { get { return Get("proxytesturl", "http://www.msftconnecttest.com/connecttest.txt"); } }
 
         /// <summary>Turns off the fifth-day reminder of the card whose reminder name is given.</summary>
-        public void SetPolicyOsk(string name) { Set("reminder." + name, "0"); }
+        public void TurnOffReminder(string name) { Set("reminder." + name, "0"); }
 
         /// <summary>Hands the SMTP settings to Mailer; with no smtpuser/smtppass set, mail stays off.</summary>
         public void ApplyMailer()

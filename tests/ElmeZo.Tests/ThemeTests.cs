@@ -55,7 +55,7 @@ namespace ElmeZo.Tests {
                 Press(cb, '9');
                 Assert.Equal("123456", cb.Code);
                 DateTime end = DateTime.Now.AddSeconds(5);
-                while (cb.State != CodeBoxes.S.Idle && DateTime.Now < end) { Application.DoEvents(); System.Threading.Thread.Sleep(20); }
+                while (cb.State != CodeBoxes.CodeState.Idle && DateTime.Now < end) { Application.DoEvents(); System.Threading.Thread.Sleep(20); }
                 Assert.Equal(CodeBoxes.Idle, cb.State);
                 Assert.Equal("", cb.Code);
                 Press(cb, '4');
