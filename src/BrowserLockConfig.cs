@@ -1,5 +1,5 @@
 /*
- * Browser-lock settings shared by the settings page (MainForm.14) and the lock agent
+ * Browser-lock settings shared by the settings page (MainForm.BrowserLockCanvas.cs) and the lock agent
  * (BrowserLockAgent), which run in different processes. They live in one key=value file that Save
  * writes whole (a temp file swapped in) and every Load reads afresh, so the agent's 3-second
  * reread sees each saved change. Outside test mode the file sits in the machine-wide data folder,

@@ -161,7 +161,7 @@ namespace ElmeZo
         /// <summary>The first known install path that exists, or null when not installed.</summary>
         public string InstalledExe { get { return ExePaths.FirstOrDefault(File.Exists); } }
 
-        /// <summary>The two proxy programs whose firewall ports the main window opens (MainForm.9.cs).</summary>
+        /// <summary>The two proxy programs whose firewall ports the main window opens (MainForm.SupportAndFirewall.cs).</summary>
         public static HelperApp[] All()
         {
             return new[]

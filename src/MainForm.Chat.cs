@@ -1,6 +1,6 @@
 /*
  * The chat page's working half (the page itself is built in MainForm.ChatUi.cs, the client events
- * are handled in MainForm.7.cs). OpenChat makes a number the open conversation: it clears that
+ * are handled in MainForm.ChatEvents.cs). OpenChat makes a number the open conversation: it clears that
  * number's unread count, redraws the header and the bubbles from ChatStore and offers our profile
  * photo to the peer once (the peer answers with theirs). RefreshChatList redraws the left list
  * (latest message per number, plus the preview modes' demo peers, filtered by the search box);
