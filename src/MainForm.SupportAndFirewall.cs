@@ -122,13 +122,13 @@ namespace ElmeZo
             }
 
             // 2. satır: güvenlik uyarısı
-            var warningRow = new Panel { Dock = DockStyle.Top, Height = 22, BackColor = Color.Transparent };
+            var anydeskRow = new Panel { Dock = DockStyle.Top, Height = 22, BackColor = Color.Transparent };
             // AutoEllipsis cuts the long warning with "…" instead of wrapping when the 22 px row
             // is too narrow. The full text is not available anywhere else in this bar.
-            warningRow.Controls.Add(new Label { Text = "Güvenliğiniz için, resmî destek numaralarımız dışında hiç kimseye bilgisayarınıza dosya yükletmeyin ve uzaktan bağlantı kodunuzu kesinlikle paylaşmayın.", Dock = DockStyle.Fill, Font = new Font("Segoe UI Semibold", 9f), ForeColor = Color.FromArgb(197, 48, 48), BackColor = Color.Transparent, TextAlign = ContentAlignment.MiddleLeft, Padding = new Padding(26, 0, 0, 0), AutoEllipsis = true });
+            anydeskRow.Controls.Add(new Label { Text = "Güvenliğiniz için, resmî destek numaralarımız dışında hiç kimseye bilgisayarınıza dosya yükletmeyin ve uzaktan bağlantı kodunuzu kesinlikle paylaşmayın.", Dock = DockStyle.Fill, Font = new Font("Segoe UI Semibold", 9f), ForeColor = Color.FromArgb(197, 48, 48), BackColor = Color.Transparent, TextAlign = ContentAlignment.MiddleLeft, Padding = new Padding(26, 0, 0, 0), AutoEllipsis = true });
             // Added after the label, so this icon docks first at the left and the warning label
             // fills the rest of the row.
-            warningRow.Controls.Add(new PictureBox { Dock = DockStyle.Left, Width = 26, BackColor = Color.Transparent, SizeMode = PictureBoxSizeMode.CenterImage, Image = GlyphImage('\uEA18', 15, Color.FromArgb(197, 48, 48)) });
+            anydeskRow.Controls.Add(new PictureBox { Dock = DockStyle.Left, Width = 26, BackColor = Color.Transparent, SizeMode = PictureBoxSizeMode.CenterImage, Image = GlyphImage('\uEA18', 15, Color.FromArgb(197, 48, 48)) });
 
             // 3. satır: AnyDesk notu
             var anydeskNoteRow = new Panel { Dock = DockStyle.Top, Height = 22, BackColor = Color.Transparent };
@@ -138,7 +138,7 @@ namespace ElmeZo
             // The Top-docked rows stack in reverse order of adding. The phones row, added last,
             // lands at the top, then the note row, then the warning row. This gives 34 + 22 + 22 =
             // 78 px inside the 96 px bar.
-            bar.Controls.Add(warningRow);
+            bar.Controls.Add(anydeskRow);
             bar.Controls.Add(anydeskNoteRow);
             bar.Controls.Add(phones);
             return bar;
